@@ -1,0 +1,11 @@
+using Phantom.Culture.Buildings.Structure;
+
+namespace PhantomGrammar.GrammarCore
+{
+    class GenerationCheck
+    {
+        public GenerationCheck()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CydeBex.Generator
+{
+    public enum GeneratorStatus
+    {
+        Ready,
+        Generating,
+        Done,
+        Aborted
+    }
+}
