@@ -1,0 +1,12 @@
+// Stand-in for the Phantom engine (not in the repo), written from its callers.
+namespace Phantom.Utils
+{
+    public enum PCNOperator
+    {
+        Set,
+        Plus,
+        Minus,
+        Multiply,
+        Divide
+    }
+}
