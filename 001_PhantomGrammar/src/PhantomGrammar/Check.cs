@@ -99,7 +99,7 @@ namespace PhantomGrammar.GrammarCore
                 {
                     if (parts[j].Trim().Length > 0)
                     {
-                        Inputs.Add(Context.GetModule(parts[j]));
+                        AddInputByName(parts[j]);
                     }
                 }
             }
@@ -110,10 +110,21 @@ namespace PhantomGrammar.GrammarCore
                     object value = PhantomComponentNotation.StringToValue(s);
                     if (value is string)
                     {
-                        Inputs.Add(Context.GetModule((string)value));
+                        AddInputByName((string)value);
                     }
                 }
             }
+        }
+
+        private void AddInputByName(string name)
+        {
+            Module module = Context.GetModule(name);
+            if (module == null)
+            {
+                Context.Errors.Add("Module '" + Name + "' has an unknown input '" + name + "'.");
+                return;
+            }
+            Inputs.Add(module);
         }
 
         internal void AddInput(Module module)

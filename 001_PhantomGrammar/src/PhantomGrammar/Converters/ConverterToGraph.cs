@@ -83,8 +83,8 @@ namespace PhantomGrammar.Converters
                 for (int y = 0; y < expression.Height; y++)
                 {
                     Symbol edge = new Symbol(graph, defaultEdge, true);
-                    edge.Start = expression.Symbols[(x - 1) + y * expression.Width];
-                    edge.End = expression.Symbols[x + y * expression.Width];
+                    edge.Start = graph.Symbols[(x - 1) * expression.Height + y];
+                    edge.End = graph.Symbols[x * expression.Height + y];
                     edge.Type = SymbolType.BidirectionalEdge;
                 }
             }
@@ -94,8 +94,8 @@ namespace PhantomGrammar.Converters
                 for (int y = 1; y < expression.Height; y++)
                 {
                     Symbol edge = new Symbol(graph, defaultEdge, true);
-                    edge.Start = expression.Symbols[x + (y - 1) * expression.Width];
-                    edge.End = expression.Symbols[x + y * expression.Width];
+                    edge.Start = graph.Symbols[x * expression.Height + (y - 1)];
+                    edge.End = graph.Symbols[x * expression.Height + y];
                     edge.Type = SymbolType.BidirectionalEdge;
                 }
             }

@@ -565,7 +565,7 @@ namespace PhantomGrammar.GrammarCore
             return result;
         }
 
-        static public object Evaluate(string value, Module module, Expression expression )
+        static public object Evaluate(string value, Module module, Expression expression = null )
         {
             return Evaluate( ToPostFix( value ), module, expression );
         }

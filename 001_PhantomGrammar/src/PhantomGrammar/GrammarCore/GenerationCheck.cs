@@ -1,5 +1,3 @@
-using Phantom.Culture.Buildings.Structure;
-
 namespace PhantomGrammar.GrammarCore
 {
     class GenerationCheck

@@ -1,6 +1,5 @@
 using System;
 using Phantom.Core;
-using Phantom.Math;
 using Phantom.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

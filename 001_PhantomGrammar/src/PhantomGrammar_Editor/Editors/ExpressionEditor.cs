@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Phantom.Math;
 using Phantom.Core;
 using Phantom.Graphics;
 using Microsoft.Xna.Framework;

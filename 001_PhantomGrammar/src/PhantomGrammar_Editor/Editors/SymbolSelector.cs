@@ -2,13 +2,11 @@ using System;
 using System.Linq;
 using Phantom.Core;
 using Phantom.Graphics;
-using Phantom.Math;
 using System.Xml.Linq;
 using Phantom.Shapes;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Phantom.XnaHelpers;
 using PhantomGrammar.GrammarCore;
 using PhantomGrammar.Renderers;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Phantom.Core;
 using Phantom.Graphics;
-using Phantom.Serialization;
 using Microsoft.Xna.Framework;
 using PhantomGrammar.GrammarCore;
 using Microsoft.Xna.Framework.Graphics;

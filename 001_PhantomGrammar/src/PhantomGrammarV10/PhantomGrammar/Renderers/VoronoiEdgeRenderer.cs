@@ -1,13 +1,9 @@
 using System;
 using Phantom.Core;
-using Phantom.Graphics.Content;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Phantom.ECS.Components;
 using Phantom.Graphics;
-using Phantom.ECS.Messages.Basic;
 using PhantomGrammar.GrammarCore;
-using Phantom.ECS.Components.Physics;
 using PhantomGrammar.Utils;
 using PhantomGrammar.Editors;
 using PhantomGrammar.Voronoi;

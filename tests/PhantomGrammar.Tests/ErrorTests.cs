@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using PhantomGrammar.GrammarCore;
+using Xunit;
+
+namespace PhantomGrammar.Tests
+{
+    public class ErrorTests
+    {
+        // Files and arguments that cannot be used are reported in the module's errors.
+        [Theory]
+        [InlineData("OpenGrammar(\"missing.grm\")", "Grammar file not found")]
+        [InlineData("OpenGrammar(\"bad.grm\")", "Unknown line in grammar file")]
+        [InlineData("OpenFile(\"missing.map\")", "File not found")]
+        [InlineData("CreateTileMap(0, 2, \"a\")", "width should be larger than 0")]
+        [InlineData("ExecuteRule(\"nothing\", 10)", "Rules not found 'nothing'")]
+        public void UnusableInstructionIsReported(string instruction, string error)
+        {
+            var system = new GenerationSystem();
+            system.FileContext = Path.Combine(AppContext.BaseDirectory, "Data") + "\\";
+            var module = new GenerationModule(system);
+
+            module.ApplyInstruction(new Instruction(instruction, module));
+
+            Assert.Contains(module.Errors, e => e.Contains(error));
+        }
+
+        [Fact]
+        public void UnknownModuleInputIsReportedAndTheSystemStillRuns()
+        {
+            var system = new GenerationSystem();
+            system.OpenFromFile(GenerationSystemTests.DataPath("unknown.ldp"));
+
+            Assert.Contains("Module 'Lonely' has an unknown input 'Nobody'.", system.Errors);
+            system.Reset();
+            Assert.Equal("Lonely", system.Execute().Name);
+            Assert.Empty(system.GetModule("Lonely").Inputs);
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using PhantomGrammar.GrammarCore;
+using Xunit;
+
+namespace PhantomGrammar.Tests
+{
+    public class RuleTests
+    {
+        internal static GenerationModule ModuleWithGrammar(string start, string rules)
+        {
+            var module = new GenerationModule(new GenerationSystem());
+            module.Output = new Expression(module, start);
+            module.Output.ClearReplaceIDs();
+            module.Grammar = new Grammar(module.Output.Type, module);
+            foreach (string rule in rules.Split('\n'))
+            {
+                module.Grammar.Rules.Add(new Rule(module.Grammar, rule));
+            }
+            return module;
+        }
+
+        // A grammar rewrites each expression type, run by the module's Execute, ExecuteLSystem and ExecuteCellular instructions.
+        [Theory]
+        [InlineData("STRING a b a", "a > c", "Execute(10)", "STRING c b c")]
+        [InlineData("GRAPH a b e(0>1)", "0:a 1:b 2:e(0>1) > 0:a 1:c 2:e(0>1) 3:d 4:e(1>3)", "Execute(1)", "GRAPH a c e(0>1) d e(1>3)")]
+        [InlineData("TILEMAP 3 1 water water grass", "TILEMAP 2 1 water grass > TILEMAP 2 1 grass grass", "Execute(10)", "TILEMAP 3 1 grass grass grass")]
+        [InlineData("SHAPE p(x=10f, y=5f)", "p(x=0f, y=0f) > q(x=1f, y=0f)", "Execute(1)", "SHAPE q(x=11f, y=5f)")]
+        [InlineData("VORONOI 100 100 a(x=20f, y=30f) b(x=70f, y=60f) e(0<>1)", "a > c", "Execute(10)", "VORONOI 100 100 c(x=20f, y=30f) b(x=70f, y=60f) e(0<>1)")]
+        [InlineData("STRING a", "a > a b\nb > a", "ExecuteLSystem(4)", "STRING a b a a b a b a")]
+        [InlineData("TILEMAP 3 3 o o o o x o o o o", "spread(gt=1) = TILEMAP 2 1 o x > TILEMAP 2 1 x x", "ExecuteCellular(1)", "TILEMAP 3 3 o x o x x x o x o")]
+        [InlineData("STRING x a a a", "r(max=2) = 0:x 1:a > {0(prob=0f) = 0:b 1:x} | {1 = 0:c 1:x}", "Execute(10)", "STRING c c x a")]
+        public void GrammarRewritesTheExpression(string start, string rules, string instruction, string expected)
+        {
+            GenerationModule module = ModuleWithGrammar(start, rules);
+
+            Assert.True(module.ApplyInstruction(new Instruction(instruction, module)));
+
+            Assert.Equal(expected, module.Output.ToString());
+            Assert.Empty(module.Errors);
+        }
+
+        // What a left hand matches (labels, *, !x, members) and how a right hand rewrites (members, operators,
+        // evaluated values, =N labels, edge ends); a rule that matches nothing leaves the expression alone.
+        [Theory]
+        [InlineData("STRING a(k=1) a(k=2)", "a(k=2) > b", "Execute(10)", "STRING a(k=1) b(k=2)")]
+        [InlineData("STRING a b", "!a > c", "Execute(10)", "STRING a c")]
+        [InlineData("STRING a b", "0:* 1:b > 0:c 1:=0", "Execute(1)", "STRING c a")]
+        [InlineData("STRING a(n=1)", "r(max=1) = a > a(n+=2)", "Execute(10)", "STRING a(n=3)")]
+        [InlineData("STRING a", "r(max=1) = a > a(n=1D1+4)", "Execute(10)", "STRING a(n=5)")]
+        [InlineData("GRAPH a b e(0>1)", "0:a 1:b 2:e(0>1) > 0:a 1:b 2:e(1>0)", "Execute(1)", "GRAPH a b e(1>0)")]
+        [InlineData("STRING a", "never = z > y", "Execute(5)", "STRING a")]
+        [InlineData("STRING a", "never = z > y\nfallback = a > b", "TryRule(\"never\", \"fallback\")", "STRING b")]
+        public void RuleMatchesAndRewrites(string start, string rules, string instruction, string expected)
+        {
+            GrammarRewritesTheExpression(start, rules, instruction, expected);
+        }
+    }
+}
