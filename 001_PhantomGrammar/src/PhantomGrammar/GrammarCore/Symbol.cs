@@ -545,6 +545,10 @@ namespace PhantomGrammar.GrammarCore
                 {
                     items.Add(s + connectionMarks[Array.IndexOf(connectionTypes, Type)] + e);
                 }
+                else
+                {
+                    items.Add("0, 0");
+                }
             }
             for (int i = 0; i < Vertices.Length && !float.IsNaN(Vertices[i].X); i++)
             {
@@ -613,10 +617,21 @@ namespace PhantomGrammar.GrammarCore
                 }
             }
 
+            if (Type == SymbolType.Node && Members.Count >= 2 && IsOpenEnd(Members[0]) && IsOpenEnd(Members[1]))
+            {
+                // "edge(0,0, ...)": an edge with open ends, such as the edge tool of the design alphabet
+                Type = SymbolType.Edge;
+                Members.RemoveRange(0, 2);
+            }
             if (Type >= SymbolType.Point)
             {
                 Type = shapeTypes[VerticeCount() - 1];
             }
+        }
+
+        private static bool IsOpenEnd(Member member)
+        {
+            return member.ID == "" && member.Value is int && (int)member.Value == 0;
         }
 
         private void ParseMember(string item)
