@@ -4,7 +4,10 @@ namespace CydeBex
     {
         public static void Main(string[] args)
         {
-            // Game1 joins the build with the game's missing classes.
+            using (Game1 game = new Game1())
+            {
+                game.Run();
+            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
@@ -63,7 +62,7 @@ namespace CydeBex
                 true,
                 SurfaceFormat.Color,
                 DepthFormat.None,
-                1,
+                0,
                 RenderTargetUsage.PreserveContents);
 
             this.PreRender = this.DoPreRender;

@@ -10,7 +10,6 @@ using CydeBex.Game.Entities.Components;
 using CydeBex.Graphics.Sprites;
 using Phantom.Misc;
 using CydeBex.Graphics.Particles;
-using Phantom.Physics.Collision;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Phantom.Cameras.Components;

@@ -14,16 +14,13 @@ using CydeBex.Graphics.Particles;
 using CydeBex.Graphics.Sprites;
 using Phantom.Cameras;
 using System.Collections.Generic;
-using Phantom.UI;
 using CydeBex.Generator;
-using Phantom.Physics.Collision;
 using Phantom.Audio;
-using CydeBex.Game.PowerUps;
-using CydeBex.Game.ChallengeRelated;
 using CydeBex.Game.Entities.PlayerPowers;
 using Phantom;
 using CydeBex.Game.Entities.Input;
 using CydeBex.Game.World;
+using KeyboardInput = CydeBex.Game.Entities.Input.KeyboardInput;
 
 namespace CydeBex.Game.World
 {
@@ -48,6 +45,10 @@ namespace CydeBex.Game.World
         public const int PassSheep = 5;
 
         public const int PassEffects = 6;
+
+        public const int ENTITY_LAYER = 4;
+
+        public const int ABSOLUTE_LAYER = 5;
 
         public PlayState(PhantomGrammar.GrammarCore.Expression map)
             : this(map, null)
@@ -140,6 +141,7 @@ namespace CydeBex.Game.World
             powers.Add(new Hugger());
             powers.Add(new Bark());
             powers.Add(new Bark());
+            powers.Add(new LumberJack());
 
             for (int i = 0; i < Entities.Players.Count; i++)
             {
@@ -181,7 +183,7 @@ namespace CydeBex.Game.World
         public override void Update(float elapsed)
         {
             base.Update(elapsed);
-            Water.Timer += elapsed;
+            CydeBex.Game.Entities.Statics.Water.Timer += elapsed;
 
             if (sheepSoundTimer < 0)
             {
@@ -201,7 +203,7 @@ namespace CydeBex.Game.World
 
             if (Entities.Sheep.Count < 1)
             {
-                PhantomGame.Game.PopAndPushState(new GeneratingState(true));
+                PhantomGame.Game.PushState(new GameOver());
             }
 
             KeyboardState current = Keyboard.GetState();

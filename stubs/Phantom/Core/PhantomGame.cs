@@ -61,6 +61,7 @@ namespace Phantom.Core
         private Content content = new Content();
         private List<GameState> states = new List<GameState>();
         private Component globals = new Component();
+        private bool contentLoaded;
 
         public PhantomGame(int width, int height, string title)
         {
@@ -93,6 +94,12 @@ namespace Phantom.Core
         protected override void BeginRun()
         {
             base.BeginRun();
+            if (contentLoaded)
+                return;
+            contentLoaded = true;
+            // MonoGame's Initialize, which Game1 does not call, would apply the window size and load the content.
+            SetupGraphics();
+            graphics.ApplyChanges();
             LoadContent(content);
         }
 

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework;
 using Phantom.Misc;
 using Phantom.Shapes;
 using CydeBex.Game.World;
-using Phantom.Levels;
 
 namespace CydeBex.Game.Entities
 {

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Phantom.Shapes;
 using Phantom.Physics;
 using Phantom.Graphics;
-using Phantom.Phyzzy;
 using Phantom.Misc;
 using Microsoft.Xna.Framework.Graphics;
 using CydeBex.Game.Entities.Components;

@@ -2,14 +2,12 @@ using System;
 using Phantom.Core;
 using Phantom.Graphics;
 using CydeBex.Graphics.Sprites;
-using Phantom.Graphics.Sprites;
 using Phantom.Utils;
 using Microsoft.Xna.Framework;
 using Phantom.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Phantom.Misc;
-using Phantom.Core.Particles;
 using CydeBex.Game.World;
 namespace CydeBex.Game.Entities.Components
 {

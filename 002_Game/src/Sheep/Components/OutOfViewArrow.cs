@@ -1,7 +1,6 @@
 using Phantom.Core;
 using Phantom.Graphics;
 using CydeBex.Graphics.Sprites;
-using Phantom.Graphics.Sprites;
 using Phantom.Utils;
 using Phantom.Cameras;
 using Microsoft.Xna.Framework;

@@ -41,7 +41,7 @@ namespace CydeBex.Game.Menu
                     || kbState.IsKeyDown(Keys.Space))
                 {
                     PhantomGame.Game.PopStateUntil<PlayState>();
-                    PhantomGame.Game.PushState(new GeneratingState(true));
+                    PhantomGame.Game.PopAndPushState(new GeneratingState(true));
                 }
             }
         }

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using CydeBex.Game.World;
 using Microsoft.Xna.Framework.Graphics;
 using CydeBex.Game.Entities.Components;
-using CydeBex.Game.Entities.Misc;
 using CydeBex.Game.Entities.PlayerPowers;
 using CydeBex.Graphics;
 

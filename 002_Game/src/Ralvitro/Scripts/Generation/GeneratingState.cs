@@ -1,15 +1,10 @@
 using System;
 using Phantom.Core;
 using Phantom.PhantomGame;
-using Phantom.Dat;
-using Phantom.Grammar;
-using Phantom.GUI;
 using Phantom.GameUI;
 using Phantom.Graphics;
-using Phantom.Controllers.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Phantom.Controllers;
 using CydeBex.Graphics;
 
 namespace CydeBex.Generator

@@ -1,6 +1,5 @@
 using CydeBex.Graphics;
 using CydeBex.Graphics.Sprites;
-using CydeBex.Statics;
 using Microsoft.Xna.Framework;
 using Phantom;
 using Phantom.Cameras;

@@ -7,15 +7,10 @@ using Phantom.Misc;
 using CydeBex.Graphics.Sprites;
 using Phantom.Core;
 using Phantom.Shapes;
-using Phantom.Rendering;
 using CydeBex.Graphics;
-using CydeBex.Statics;
-using Phantom.Gameplay.Things;
 using Phantom.Utils;
 using CydeBex.Game.Entities.Components;
 using Phantom.Audio;
-using CydeBex.Game.Entities.Components.EnemyAI;
-using Phantom.Messages;
 
 namespace CydeBex.Game.Entities.Statics
 {

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework;
 using CydeBex.Game.World;
 using CydeBex.Graphics.Sprites;
 using CydeBex.Game.Entities.Components;
-using CydeBex.Game.Levels;
 using CydeBex.Graphics;
 
 namespace CydeBex.Game.Entities.Statics

@@ -1,6 +1,5 @@
 using CydeBex.Game.World;
 using CydeBex.Graphics.Particles;
-using CydeBex.Statics;
 using Microsoft.Xna.Framework;
 using Phantom;
 using Phantom.Core;
@@ -11,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CydeBex.Graphics.Sprites;
 using CydeBex.Graphics;
-using CydeBex.Game.Entities.Misc;
 
 namespace CydeBex.Game.Entities.Statics
 {

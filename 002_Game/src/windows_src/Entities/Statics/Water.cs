@@ -1,6 +1,5 @@
 using CydeBex.Game.World;
 using CydeBex.Graphics.Particles;
-using CydeBex.Statics;
 using Microsoft.Xna.Framework;
 using Phantom;
 using Phantom.Core;
