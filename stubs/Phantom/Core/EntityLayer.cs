@@ -1,6 +1,5 @@
 // Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Xna.Framework;
 using Phantom.Graphics;
 using Phantom.Physics;
@@ -35,20 +34,12 @@ namespace Phantom.Core
         }
 
         /// <summary>
-        /// Drops destroyed children, updates the others (static scenery too: trees shake and shed leaves),
+        /// Updates the children (static scenery too: trees shake and shed leaves),
         /// then lets the integrator move and collide the entities.
         /// </summary>
         public override void Update(float elapsed)
         {
-            foreach (Component child in Components.ToArray())
-            {
-                if (child.Parent != this)
-                    continue;
-                if (child.Destroyed)
-                    RemoveComponent(child);
-                else
-                    child.Update(elapsed);
-            }
+            base.Update(elapsed);
             integrator.Integrate(elapsed);
         }
 
