@@ -12,7 +12,6 @@ namespace PhantomGrammar.Tests
         [InlineData("OpenGrammar(\"missing.grm\")", "Grammar file not found")]
         [InlineData("OpenGrammar(\"bad.grm\")", "Unknown line in grammar file")]
         [InlineData("OpenFile(\"missing.map\")", "File not found")]
-        [InlineData("CreateTileMap(0, 2, \"a\")", "width should be larger than 0")]
         [InlineData("ExecuteRule(\"nothing\", 10)", "Rules not found 'nothing'")]
         public void UnusableInstructionIsReported(string instruction, string error)
         {

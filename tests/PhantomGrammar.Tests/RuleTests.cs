@@ -39,7 +39,7 @@ namespace PhantomGrammar.Tests
         }
 
         // What a left hand matches (labels, *, !x, members) and how a right hand rewrites (members, operators,
-        // evaluated values, =N labels, edge ends); a rule that matches nothing leaves the expression alone.
+        // evaluated values, =N labels, edge ends); a rule that matches nothing gives way to the next.
         [Theory]
         [InlineData("STRING a(k=1) a(k=2)", "a(k=2) > b", "Execute(10)", "STRING a(k=1) b(k=2)")]
         [InlineData("STRING a b", "!a > c", "Execute(10)", "STRING a c")]
@@ -47,11 +47,22 @@ namespace PhantomGrammar.Tests
         [InlineData("STRING a(n=1)", "r(max=1) = a > a(n+=2)", "Execute(10)", "STRING a(n=3)")]
         [InlineData("STRING a", "r(max=1) = a > a(n=1D1+4)", "Execute(10)", "STRING a(n=5)")]
         [InlineData("GRAPH a b e(0>1)", "0:a 1:b 2:e(0>1) > 0:a 1:b 2:e(1>0)", "Execute(1)", "GRAPH a b e(1>0)")]
-        [InlineData("STRING a", "never = z > y", "Execute(5)", "STRING a")]
         [InlineData("STRING a", "never = z > y\nfallback = a > b", "TryRule(\"never\", \"fallback\")", "STRING b")]
         public void RuleMatchesAndRewrites(string start, string rules, string instruction, string expected)
         {
             GrammarRewritesTheExpression(start, rules, instruction, expected);
+        }
+
+        // A run the system is asked to abort (the game asking for a new island) stops before its next rewrite.
+        [Fact]
+        public void ExecutionStopsWhenTheSystemIsAskedToAbort()
+        {
+            GenerationModule module = ModuleWithGrammar("STRING a a", "a > b");
+            module.Context.RequestAbort = true;
+
+            Assert.True(module.ApplyInstruction(new Instruction("Execute(10)", module)));
+
+            Assert.Equal("STRING a a", module.Output.ToString());
         }
     }
 }

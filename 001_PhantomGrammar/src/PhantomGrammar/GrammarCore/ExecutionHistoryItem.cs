@@ -3,18 +3,17 @@ using System.Collections.Generic;
 namespace PhantomGrammar.GrammarCore
 {
     /// <summary>
-    /// One execution of a module: when it ran, what it got, what it made and which modules it activated.
+    /// One execution of a module: what it got, what it made and which modules it activated (the time stamp
+    /// its callers pass is not read back).
     /// </summary>
     public class ExecutionHistoryItem
     {
-        public int TimeStamp;
         public List<Module> ActivatedModules;
         public Expression Input;
         public Expression Output;
 
         public ExecutionHistoryItem(int timeStamp)
         {
-            TimeStamp = timeStamp;
             ActivatedModules = new List<Module>();
         }
     }

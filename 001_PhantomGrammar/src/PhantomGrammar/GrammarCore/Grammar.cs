@@ -163,50 +163,38 @@ namespace PhantomGrammar.GrammarCore
         /// <summary>
         /// Applies single rewrites until no rule applies or maxIterations is reached. Null rules means all rules.
         /// </summary>
-        public int Execute(Expression expression, int maxIterations, List<Rule> rules)
+        public void Execute(Expression expression, int maxIterations, List<Rule> rules)
         {
-            Prepare();
-            for (Begin(maxIterations); iterations < maxIterations && Iterate(expression, rules); iterations++)
-            {
-            }
-            return End();
+            Run(expression, maxIterations, rules, Iterate);
         }
 
         /// <summary>
         /// Rewrites all symbols in parallel, maxIterations times or until no rule applies.
         /// </summary>
-        public int ExecuteLSystem(Expression expression, int maxIterations, List<Rule> rules)
+        public void ExecuteLSystem(Expression expression, int maxIterations, List<Rule> rules)
         {
-            Prepare();
-            for (Begin(maxIterations); iterations < maxIterations && IterateLSystem(expression, rules); iterations++)
-            {
-            }
-            return End();
+            Run(expression, maxIterations, rules, IterateLSystem);
         }
 
         /// <summary>
         /// Rewrites the expression as a cellular automaton, maxIterations steps or until no cell changes.
         /// </summary>
-        public int ExecuteCellular(Expression expression, int maxIterations, List<Rule> rules)
+        public void ExecuteCellular(Expression expression, int maxIterations, List<Rule> rules)
+        {
+            Run(expression, maxIterations, rules, IterateCellular);
+        }
+
+        /// <summary>
+        /// Repeats the step until it changes nothing, maxIterations is reached or the system is asked to abort.
+        /// </summary>
+        private void Run(Expression expression, int maxIterations, List<Rule> rules, Func<Expression, List<Rule>, bool> iterate)
         {
             Prepare();
-            for (Begin(maxIterations); iterations < maxIterations && IterateCellular(expression, rules); iterations++)
+            this.maxIterations = maxIterations;
+            for (iterations = 0; iterations < maxIterations && !Context.Context.RequestAbort && iterate(expression, rules); iterations++)
             {
             }
-            return End();
-        }
-
-        private void Begin(int maxIterations)
-        {
-            this.maxIterations = maxIterations;
-            iterations = 0;
-        }
-
-        private int End()
-        {
-            int done = iterations;
             iterations = maxIterations;
-            return done;
         }
 
         /// <summary>
@@ -287,7 +275,7 @@ namespace PhantomGrammar.GrammarCore
             List<Rule> candidates = new List<Rule>();
             foreach (Rule rule in rules != null ? rules : Rules)
             {
-                if (Context != null && Context.ExecutionFilter != "" && !rule.Name.Contains(Context.ExecutionFilter))
+                if (Context.ExecutionFilter != "" && !rule.Name.Contains(Context.ExecutionFilter))
                 {
                     continue;
                 }

@@ -21,19 +21,7 @@ namespace PhantomGrammar.GrammarCore
         /// </summary>
         public void Execute()
         {
-            Complete(true);
-        }
-
-        /// <summary>
-        /// Runs the instructions not run yet; from the first one if restart is set.
-        /// </summary>
-        public void Complete(bool restart)
-        {
-            if (restart)
-            {
-                current = 0;
-            }
-            for (; current < Instructions.Symbols.Count; current++)
+            for (current = 0; current < Instructions.Symbols.Count; current++)
             {
                 Instruction instruction = new Instruction(Instructions.Symbols[current], module);
                 if (!module.Output.ApplyInstruction(instruction) && !module.ApplyInstruction(instruction))
@@ -41,6 +29,14 @@ namespace PhantomGrammar.GrammarCore
                     module.Errors.Add("Unknown instruction '" + instruction.Name + "'.");
                 }
             }
+        }
+
+        /// <summary>
+        /// Runs the whole recipe (the module always asks for a restart).
+        /// </summary>
+        public void Complete(bool restart)
+        {
+            Execute();
         }
 
         public int GetProgress()

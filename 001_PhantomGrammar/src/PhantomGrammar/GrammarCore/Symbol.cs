@@ -442,7 +442,7 @@ namespace PhantomGrammar.GrammarCore
             {
                 return a == b;
             }
-            if ((a is int || a is float || a is double) && (b is int || b is float || b is double))
+            if ((a is int || a is float) && (b is int || b is float))
             {
                 return Convert.ToDouble(a) == Convert.ToDouble(b);
             }
@@ -477,7 +477,7 @@ namespace PhantomGrammar.GrammarCore
             {
                 return (T)value;
             }
-            if ((value is int || value is float || value is double) && (typeof(T) == typeof(int) || typeof(T) == typeof(float) || typeof(T) == typeof(double)))
+            if ((value is int || value is float) && (typeof(T) == typeof(int) || typeof(T) == typeof(float)))
             {
                 return (T)Convert.ChangeType(value, typeof(T));
             }

@@ -63,15 +63,8 @@ namespace PhantomGrammar.Utils
 
         private static string ContextDirectory(string context)
         {
-            if (context == null)
-            {
-                return ".";
-            }
-            if (context.EndsWith("\\"))
-            {
-                context = context.Substring(0, context.Length - 1);
-            }
-            return context == "" ? "." : context.Replace('\\', Path.DirectorySeparatorChar);
+            context = context.TrimEnd('\\').Replace('\\', Path.DirectorySeparatorChar);
+            return context == "" ? "." : context;
         }
 
         /// <summary>

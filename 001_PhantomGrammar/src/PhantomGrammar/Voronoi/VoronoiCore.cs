@@ -11,18 +11,10 @@ namespace PhantomGrammar.Voronoi
         public List<VoronoiCell> Cells;     // One cell per site, in the order of the sites.
         public List<VoronoiEdge> Edges;
 
-        private List<Vertex> sites;
         private Boundary boundary;
-
-        public VoronoiCore()
-        {
-            Cells = new List<VoronoiCell>();
-            Edges = new List<VoronoiEdge>();
-        }
 
         public void Compute(List<Vertex> sites, Boundary b)
         {
-            this.sites = new List<Vertex>(sites);
             this.boundary = b;
             Cells = new List<VoronoiCell>();
             Edges = new List<VoronoiEdge>();
@@ -72,7 +64,7 @@ namespace PhantomGrammar.Voronoi
                     points.Add(new Vertex(polygon[k][0], polygon[k][1]));
 
                 neighbours[i] = sides;
-                Cells.Add(new VoronoiCell(this.sites[i], points));
+                Cells.Add(new VoronoiCell(sites[i], points));
             }
 
             // One edge for every side against the bounds and for every pair of neighbouring cells.
@@ -98,9 +90,6 @@ namespace PhantomGrammar.Voronoi
         // One step of Lloyd's relaxation: every site moves to the centroid of its cell.
         public void Relax()
         {
-            if (sites == null)
-                return;
-
             List<Vertex> relaxed = new List<Vertex>();
             for (int i = 0; i < Cells.Count; i++)
             {
@@ -118,7 +107,7 @@ namespace PhantomGrammar.Voronoi
                 if (area != 0)
                     relaxed.Add(new Vertex(cx / (3 * area), cy / (3 * area)));
                 else
-                    relaxed.Add(sites[i]);
+                    relaxed.Add(Cells[i].Vertex);
             }
             Compute(relaxed, boundary);
         }
@@ -158,21 +147,12 @@ namespace PhantomGrammar.Voronoi
 
                 if (dc <= 0)
                 {
-                    if (dn <= 0)
+                    // A corner on the line whose side leaves the kept part gets the new side along the line.
+                    clipped.Add(current);
+                    clippedSides.Add(dc == 0 && dn > 0 ? neighbour : sides[k]);
+                    if (dc < 0 && dn > 0)
                     {
-                        clipped.Add(current);
-                        clippedSides.Add(sides[k]);
-                    }
-                    else if (dc < 0)
-                    {
-                        clipped.Add(current);
-                        clippedSides.Add(sides[k]);
                         clipped.Add(Intersect(current, next, dc, dn));
-                        clippedSides.Add(neighbour);
-                    }
-                    else
-                    {
-                        clipped.Add(current);
                         clippedSides.Add(neighbour);
                     }
                 }
