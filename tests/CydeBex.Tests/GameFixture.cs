@@ -24,6 +24,10 @@ namespace CydeBex.Tests
     {
         private readonly BlockingCollection<Action> steps = new BlockingCollection<Action>();
         private readonly Thread thread;
+        private readonly Clock clock = new Clock();
+
+        // MonoGame's Game.Update, which Tick calls: the game's update.
+        private static readonly MethodInfo GameUpdate = typeof(Microsoft.Xna.Framework.Game).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public Game1 Game { get; private set; }
 
@@ -39,6 +43,7 @@ namespace CydeBex.Tests
             {
                 Game = new Game1();
                 Game.RunOneFrame();
+                Game.AddComponent(clock);
             });
         }
 
@@ -79,16 +84,19 @@ namespace CydeBex.Tests
         }
 
         /// <summary>
-        /// Runs whole frames of the game (update and draw; Tick, since RunOneFrame would begin the run anew) until the condition holds; fails after the given seconds.
+        /// Runs frames until the condition holds; fails after the given seconds of game time.
         /// </summary>
         public void RunUntil(Func<bool> condition, double seconds)
         {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!Do(condition))
+            Do(() =>
             {
-                Assert.True(DateTime.Now < end, "condition not reached in " + seconds + " s");
-                Do(() => Game.Tick());
-            }
+                double end = clock.Seconds + seconds;
+                while (!condition())
+                {
+                    Assert.True(clock.Seconds < end, "condition not reached in " + seconds + " s of game time");
+                    Frame();
+                }
+            });
         }
 
         public void Frames(int count)
@@ -96,18 +104,35 @@ namespace CydeBex.Tests
             Do(() =>
             {
                 for (int i = 0; i < count; i++)
-                    Game.Tick();
+                    Frame();
             });
         }
 
         /// <summary>
-        /// Runs frames for about the given time.
+        /// Runs frames for the given seconds of game time.
         /// </summary>
         public void RunFor(double seconds)
         {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < end)
-                Do(() => Game.Tick());
+            Do(() =>
+            {
+                double end = clock.Seconds + seconds;
+                while (clock.Seconds < end)
+                    Frame();
+            });
+        }
+
+        /// <summary>
+        /// One frame of the game drawn six times a second: nine updates of 1/60 s, then MonoGame's Tick with
+        /// the tenth update and the draw (Tick, since RunOneFrame would begin the run anew). The time since the last frame is forgotten before the Tick, so that
+        /// it updates once (seldom twice) however slowly the loaded machine runs: the game time between two
+        /// checks does not depend on the machine's load.
+        /// </summary>
+        private void Frame()
+        {
+            for (int i = 1; i < 10; i++)
+                GameUpdate.Invoke(Game, new object[] { new GameTime(TimeSpan.Zero, Game.TargetElapsedTime) });
+            Game.ResetElapsedTime();
+            Game.Tick();
         }
 
         /// <summary>
@@ -141,6 +166,14 @@ namespace CydeBex.Tests
         };
 
         /// <summary>
+        /// The centre of a tile (56 px tiles).
+        /// </summary>
+        public static Vector2 Tile(int x, int y)
+        {
+            return new Vector2(x + 0.5f, y + 0.5f) * 56;
+        }
+
+        /// <summary>
         /// Makes a play state (or the title) on the small island the only state of the game.
         /// </summary>
         public PlayState Play(bool title = false)
@@ -160,13 +193,13 @@ namespace CydeBex.Tests
                 while (States.Count > 0)
                     Game.PopState();
                 Game.PushState(state);
-                Game.Tick();
+                Frame();
                 return state;
             });
         }
 
         /// <summary>
-        /// Gives a dog the one power.
+        /// Gives a dog the one power, as if it had been its only one (a removed Bark leaves its pull behind).
         /// </summary>
         public static void SetPower(Player dog, Component power)
         {
@@ -176,6 +209,7 @@ namespace CydeBex.Tests
             dog.RemoveAllComponentsByType<Hugger>();
             dog.RemoveAllComponentsByType<Bark>();
             dog.RemoveAllComponentsByType<LumberJack>();
+            dog.Pull = 1;
             dog.AddComponent(power);
         }
 
@@ -208,6 +242,20 @@ namespace CydeBex.Tests
         private static List<Keys> PressedKeys
         {
             get { return (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        /// <summary>
+        /// Added to the game's global components: the game time, the sum of the elapsed times of its updates.
+        /// </summary>
+        private class Clock : Component
+        {
+            public double Seconds;
+
+            public override void Update(float elapsed)
+            {
+                Seconds += elapsed;
+                base.Update(elapsed);
+            }
         }
 
         public void Dispose()

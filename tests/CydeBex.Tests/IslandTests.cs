@@ -7,7 +7,6 @@ using CydeBex.Game.Entities;
 using CydeBex.Game.Entities.Statics;
 using CydeBex.Game.World;
 using CydeBex.Generator;
-using Microsoft.Xna.Framework;
 using Phantom.Core;
 using PhantomGrammar.GrammarCore;
 using Xunit;
@@ -30,11 +29,6 @@ namespace CydeBex.Tests
         public IslandTests(GameFixture fixture)
         {
             this.fixture = fixture;
-        }
-
-        private static Vector2 Tile(int x, int y)
-        {
-            return new Vector2((x + 0.5f) * 56, (y + 0.5f) * 56);
         }
 
         private static Expression Generate()
@@ -86,13 +80,13 @@ namespace CydeBex.Tests
             Assert.Equal(8, entities.Count(e => e.StartsWith("Grass ")));
             Assert.Equal(new[] { "CloneZone 2 2", "Rock 3 2", "Sheep 2 1", "TargetArea 4 1", "TargetArea 4 2", "Tree 3 1" },
                 entities.Where(e => !e.StartsWith("Water ") && !e.StartsWith("Grass ")));
-            Assert.Equal(new[] { Tile(1, 1) }, state.Entities.SpawnPoints);
-            Assert.Equal(new[] { Tile(1, 2) }, state.Entities.HunterSpawnPoints);
+            Assert.Equal(new[] { GameFixture.Tile(1, 1) }, state.Entities.SpawnPoints);
+            Assert.Equal(new[] { GameFixture.Tile(1, 2) }, state.Entities.HunterSpawnPoints);
 
             // target0 is visited first.
             Assert.Equal(0, TargetArea.ActiveIndex);
             fixture.Do(() => state.Update(0.02f));
-            Assert.Equal(Tile(4, 2), TargetArea.CurrentTargetArea.Position);
+            Assert.Equal(GameFixture.Tile(4, 2), TargetArea.CurrentTargetArea.Position);
         }
 
         [Fact]

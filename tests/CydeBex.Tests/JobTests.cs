@@ -86,14 +86,24 @@ namespace CydeBex.Tests
             fixture.ReleaseAll();
             fixture.RunUntil(() => IsGame(fixture.Top), 300);
 
-            PlayState play = (PlayState)fixture.Top;
-            Player[] dogs = play.Entities.Players.ToArray();
+            Player[] dogs = ((PlayState)fixture.Top).Entities.Players.ToArray();
             for (int i = 0; i < 6; i++)
                 Assert.True((dogs[i].GetComponentByType<SimpleAutoPilot>() == null) == (i < 3), "dog " + i);
 
-            Vector2[] before = dogs.Select(d => d.Position).ToArray();
-            fixture.Do(() => dogs[4].Position = CameraSheepFollowComponent.LastKnownSheepCenter + new Vector2(10, 0));
-            Vector2 autopilotStart = dogs[4].Position;
+            // The keys and the autopilot move the dogs: seen on the small island, with nothing in their way
+            // (on a generated island water, a tree, a rock or another dog can stand next to a spawn point).
+            PlayState play = fixture.Play();
+            dogs = play.Entities.Players.ToArray();
+            Vector2[] before = { GameFixture.Tile(2, 1), GameFixture.Tile(21, 1), GameFixture.Tile(11, 7) };
+            Vector2 autopilotStart = Vector2.Zero;
+            fixture.Do(() =>
+            {
+                for (int i = 0; i < 3; i++)
+                    dogs[i].Position = before[i];
+                dogs[3].Position = GameFixture.Tile(16, 8);
+                dogs[5].Position = GameFixture.Tile(17, 8);
+                dogs[4].Position = autopilotStart = CameraSheepFollowComponent.LastKnownSheepCenter + new Vector2(100, 0);
+            });
             fixture.Press(Keys.D, Keys.Down, Keys.NumPad4);
             fixture.RunFor(1);
             fixture.ReleaseAll();
@@ -115,42 +125,52 @@ namespace CydeBex.Tests
         {
             PlayState play = fixture.Play();
             Player dog = play.Entities.Players[0];
+            Sheep[] near = null;
             Vector2 start = Vector2.Zero;
             fixture.Do(() =>
             {
-                foreach (Player other in play.Entities.Players.Skip(1))
-                    other.Position = new Vector2(100, 500);
+                for (int i = 1; i < 6; i++)
+                    play.Entities.Players[i].Position = GameFixture.Tile(11 + i, 8);
                 foreach (Sheep sheep in play.Entities.Sheep)
                     sheep.Mover.Velocity = Vector2.Zero;
-                start = Centre(play.Entities.Sheep);
                 GameFixture.SetPower(dog, new Hugger());
-                dog.Position = start - new Vector2(96, 0);
+                dog.Position = Centre(play.Entities.Sheep) - new Vector2(96, 0);
+                near = play.Entities.Sheep.Where(s => Vector2.Distance(s.Position, dog.Position) < 100).ToArray();
+                start = Centre(near);
             });
-            fixture.RunFor(1);
-            Assert.True(Centre(play.Entities.Sheep).X - start.X > 15);
+            fixture.RunFor(2);
+            // The sheep within the dog's reach run some 50 px; without the dog the flock drifts them some 30 px.
+            Assert.True(Centre(near).X - start.X > 42);
         }
 
         [Fact]
         public void EachPowerActsWhenTheDogsActionKeyIsHeld()
         {
-            PlayState play = fixture.Play();
-            Player dog = play.Entities.Players[0];
-            Sheep sheep = play.Entities.Sheep[0];
+            PlayState play = null;
+            Player dog = null;
+            Sheep sheep = null;
 
-            // Puts the dog (WASD, action E) with the power in the middle of the island, facing the one sheep left.
-            Action<Component, float> setUp = (power, distance) => fixture.Do(() =>
+            // Starts a game and puts the dog (WASD, action E) with the power in the middle of the island,
+            // facing the one sheep left (each power in a new game, before the first danger comes).
+            Action<Component, float> setUp = (power, distance) =>
             {
-                foreach (Sheep other in play.Entities.Sheep.Where(s => s != sheep).ToList())
-                    play.Entities.RemoveComponent(other);
-                foreach (Player other in play.Entities.Players.Skip(1))
-                    other.Position = sheep.Position + new Vector2(-150, 150);
-                GameFixture.SetPower(dog, power);
-                sheep.Position = new Vector2(700, 300);
-                dog.Position = sheep.Position - new Vector2(distance, 0);
-                dog.Orientation = 0;
-                dog.Mover.Velocity = Vector2.Zero;
-                sheep.Mover.Velocity = Vector2.Zero;
-            });
+                play = fixture.Play();
+                fixture.Do(() =>
+                {
+                    dog = play.Entities.Players[0];
+                    sheep = play.Entities.Sheep[0];
+                    foreach (Sheep other in play.Entities.Sheep.Skip(1).ToList())
+                        play.Entities.RemoveComponent(other);
+                    for (int i = 1; i < 6; i++)
+                        play.Entities.Players[i].Position = GameFixture.Tile(11 + i, 8);
+                    GameFixture.SetPower(dog, power);
+                    sheep.Position = new Vector2(700, 300);
+                    dog.Position = sheep.Position - new Vector2(distance, 0);
+                    dog.Orientation = 0;
+                    dog.Mover.Velocity = Vector2.Zero;
+                    sheep.Mover.Velocity = Vector2.Zero;
+                });
+            };
 
             setUp(new Hugger(), 30);
             fixture.Press(Keys.E);
@@ -169,8 +189,8 @@ namespace CydeBex.Tests
             fixture.RunUntil(() => dog.Pull == 3, 3);
             fixture.ReleaseAll();
 
-            Player partner = play.Entities.Players[3];
             setUp(new Rope(), 300);
+            Player partner = play.Entities.Players[3];
             fixture.Do(() => partner.Position = dog.Position + new Vector2(20, 0));
             fixture.Press(Keys.E);
             fixture.RunUntil(() => play.Entities.GetAllComponentsByTypeAsList<RopePart>().Any(p => p.Active), 3);

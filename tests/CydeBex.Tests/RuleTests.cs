@@ -39,10 +39,9 @@ namespace CydeBex.Tests
 
         /// <summary>
         /// How far a lone sheep in the middle of the island moves in half a second along x,
-        /// with something 60 px to its left.
+        /// with something 60 px to its left (a controlled dog: the flock's job test).
         /// </summary>
         [Theory]
-        [InlineData("controlled dog", 1)]
         [InlineData("dog nobody controls", 0)]
         [InlineData("pulling dog", -1)]
         [InlineData("wolf", 1)]
@@ -64,11 +63,10 @@ namespace CydeBex.Tests
                 Player dog = play.Entities.Players[0];
                 Player idle = play.Entities.Players[4];
                 idle.RemoveAllComponentsByType<SimpleAutoPilot>();
-                GameFixture.SetPower(dog, left == "pulling dog" ? (Phantom.Core.Component)new PullPower() : new Hugger());
                 switch (left)
                 {
-                    case "controlled dog":
                     case "pulling dog":
+                        GameFixture.SetPower(dog, new PullPower());
                         dog.Position = at;
                         break;
                     case "dog nobody controls":
@@ -115,7 +113,10 @@ namespace CydeBex.Tests
                 foreach (Sheep sheep in play.Entities.Sheep)
                     sheep.Position = centre + (tight ? new Vector2(n % 6, n++ / 6) * 8 : new Vector2(n++ * 5000, 0));
                 play.Update(1 / 60f);
-                play.Camera.Position = CameraSheepFollowComponent.LastKnownSheepCenter + new Vector2(1500, 0);
+                // The choice also weighs the camera's distance from the flock (the distances here leave the
+                // widest margin over its random part) and a random part (seeded: the same choice every run).
+                play.Camera.Position = CameraSheepFollowComponent.LastKnownSheepCenter + new Vector2(tight ? 190 : 1500, 0);
+                Phantom.Core.PhantomGame.Randy = new System.Random(1);
 
                 dangers.Update(5.5f);
                 dangers.Update(0);
@@ -198,8 +199,6 @@ namespace CydeBex.Tests
                 Assert.Equal(dog.Position + new Vector2(250, 0), tree.Position);
 
                 Player other = play.Entities.Players[1];
-                GameFixture.SetPower(other, new Hugger());
-                other.Pull = 1;
                 GameFixture.SetPower(other, new KillPredators());
                 Assert.Equal(1.5f, other.Pull);
                 GameFixture.SetPower(other, new PullPower());

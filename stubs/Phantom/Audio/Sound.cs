@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using Microsoft.Xna.Framework.Audio;
 
 namespace Phantom.Audio

@@ -39,7 +39,7 @@ namespace Phantom.Cameras
         /// </summary>
         private Vector2 HalfSize
         {
-            get { return Phantom.Core.PhantomGame.Game == null ? Vector2.Zero : Phantom.Core.PhantomGame.Game.Size * (0.5f / Zoom); }
+            get { return Phantom.Core.PhantomGame.Game.Size * (0.5f / Zoom); }
         }
 
         /// <summary>

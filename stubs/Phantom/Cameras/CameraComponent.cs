@@ -8,19 +8,14 @@ namespace Phantom.Cameras
     /// </summary>
     public class CameraComponent : Component
     {
-        private Camera camera;
-
         /// <summary>
         /// The camera this component was added to.
         /// </summary>
-        public Camera Camera
-        {
-            get { return camera; }
-        }
+        public Camera Camera { get; private set; }
 
         public override void OnAdd(Component parent)
         {
-            camera = parent as Camera;
+            Camera = parent as Camera;
             base.OnAdd(parent);
         }
     }

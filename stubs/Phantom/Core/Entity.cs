@@ -56,7 +56,7 @@ namespace Phantom.Core
         {
             get
             {
-                if (mover != null && (mover.Destroyed || mover.Parent != this))
+                if (mover != null && mover.Destroyed)
                     mover = FindLast<Mover>();
                 return mover;
             }
@@ -66,7 +66,7 @@ namespace Phantom.Core
         {
             get
             {
-                if (shape != null && (shape.Destroyed || shape.Parent != this))
+                if (shape != null && shape.Destroyed)
                     shape = FindLast<Shape>();
                 return shape;
             }
@@ -95,7 +95,7 @@ namespace Phantom.Core
             T found = null;
             foreach (Component component in Components)
             {
-                if (component is T && !component.Destroyed && component.Parent == this)
+                if (component is T && !component.Destroyed)
                     found = (T)component;
             }
             return found;

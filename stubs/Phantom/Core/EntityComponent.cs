@@ -6,19 +6,14 @@ namespace Phantom.Core
     /// </summary>
     public class EntityComponent : Component
     {
-        private Entity entity;
-
         /// <summary>
         /// The entity this component was added to.
         /// </summary>
-        public Entity Entity
-        {
-            get { return entity; }
-        }
+        public Entity Entity { get; private set; }
 
         public override void OnAdd(Component parent)
         {
-            entity = parent as Entity;
+            Entity = parent as Entity;
             base.OnAdd(parent);
         }
     }

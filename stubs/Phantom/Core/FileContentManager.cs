@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): content from plain files; the "overlay" effect is MonoGame's pass-through SpriteEffect as a placeholder, since no shader can be compiled here.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers; content from plain files, and the "overlay" effect is MonoGame's pass-through SpriteEffect as a placeholder, since no shader can be compiled here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,7 +89,6 @@ namespace Phantom.Core
             int baseline = (int)Math.Round(ascent * scale);
             int lineSpacing = (int)Math.Round((ascent - descent + lineGap) * scale);
 
-            int count = LastCharacter - FirstCharacter + 1;
             List<char> characters = new List<char>();
             List<Rectangle> bounds = new List<Rectangle>();
             List<Rectangle> cropping = new List<Rectangle>();
@@ -140,7 +139,7 @@ namespace Phantom.Core
             int atlasHeight = y + rowHeight + 1;
 
             Color[] pixels = new Color[AtlasWidth * atlasHeight];
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < characters.Count; i++)
             {
                 Rectangle r = bounds[i];
                 for (int py = 0; py < r.Height; py++)

@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using Phantom.Cameras;
 
 namespace Phantom.Core
@@ -21,20 +21,9 @@ namespace Phantom.Core
         /// <summary>
         /// The Camera among this state's children, or null.
         /// </summary>
-        public Camera Camera { get; private set; }
-
-        protected override void OnComponentAdded(Component component)
+        public Camera Camera
         {
-            base.OnComponentAdded(component);
-            if (component is Camera)
-                Camera = (Camera)component;
-        }
-
-        protected override void OnComponentRemoved(Component component)
-        {
-            base.OnComponentRemoved(component);
-            if (component == Camera)
-                Camera = GetComponentByType<Camera>();
+            get { return GetComponentByType<Camera>(); }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -30,7 +30,6 @@ namespace Phantom.Core
         private bool open;
         private bool holding;
         private KeyboardState previous;
-        private bool listening;
 
         private SpriteBatch batch;
         private Texture2D white;
@@ -59,11 +58,7 @@ namespace Phantom.Core
         public override void OnAdd(Component parent)
         {
             base.OnAdd(parent);
-            if (!listening && PhantomGame.Game != null)
-            {
-                PhantomGame.Game.Window.TextInput += OnTextInput;
-                listening = true;
-            }
+            PhantomGame.Game.Window.TextInput += OnTextInput;
         }
 
         public override void Update(float elapsed)

@@ -1,5 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
-
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 namespace Phantom.Core
 {
     /// <summary>
@@ -44,11 +43,6 @@ namespace Phantom.Core
         public object Data;
 
         /// <summary>
-        /// Set by Handle or Consume.
-        /// </summary>
-        internal bool Handled { get; private set; }
-
-        /// <summary>
         /// Set by Consume: the message goes no further down the tree.
         /// </summary>
         internal bool Consumed { get; private set; }
@@ -59,14 +53,15 @@ namespace Phantom.Core
             this.Data = data;
         }
 
+        /// <summary>
+        /// Nothing in the project asks afterwards whether a message was handled, so nothing is kept.
+        /// </summary>
         public void Handle()
         {
-            Handled = true;
         }
 
         public void Consume()
         {
-            Handled = true;
             Consumed = true;
         }
 

@@ -35,8 +35,6 @@ namespace Phantom.Core
         /// </summary>
         internal void Integrate(float elapsed)
         {
-            if (elapsed <= 0)
-                return;
             Velocity *= (float)Math.Pow(Math.Max(0, Damping), elapsed);
             Entity.Position += Velocity * elapsed;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -17,14 +17,20 @@ namespace Phantom.Core
     {
         public static PhantomGame Game { get; private set; }
 
-        public static Microsoft.Xna.Framework.Game XnaGame { get; private set; }
+        public static Microsoft.Xna.Framework.Game XnaGame
+        {
+            get { return Game; }
+        }
 
         public static Random Randy = new Random();
 
         /// <summary>
         /// The Konsoul added with AddComponent.
         /// </summary>
-        public Konsoul Console { get; private set; }
+        public Konsoul Console
+        {
+            get { return globals.GetComponentByType<Konsoul>(); }
+        }
 
         /// <summary>
         /// Logical screen width in pixels.
@@ -66,7 +72,6 @@ namespace Phantom.Core
         public PhantomGame(int width, int height, string title)
         {
             Game = this;
-            XnaGame = this;
             this.Width = width;
             this.Height = height;
             graphics = new GraphicsDeviceManager(this);
@@ -119,8 +124,6 @@ namespace Phantom.Core
         public void AddComponent(Component component)
         {
             globals.AddComponent(component);
-            if (component is Konsoul)
-                Console = (Konsoul)component;
         }
 
         public void PushState(GameState state)
@@ -217,15 +220,5 @@ namespace Phantom.Core
                 states[i].Render(info);
             }
         }
-    }
-}
-
-namespace Phantom.PhantomGame
-{
-    /// <summary>
-    /// Makes the namespace Phantom.PhantomGame exist in the assembly (the game imports it).
-    /// </summary>
-    internal static class NamespaceMarker
-    {
     }
 }

@@ -1,8 +1,7 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Phantom.Cameras;
 using Phantom.Core;
 
 namespace Phantom.Graphics
@@ -83,8 +82,8 @@ namespace Phantom.Graphics
 
             GameState state = layer.GetAncestor<GameState>();
             RenderInfo info = new RenderInfo();
-            info.Width = outer.Width > 0 ? outer.Width : viewport.Width;
-            info.Height = outer.Height > 0 ? outer.Height : viewport.Height;
+            info.Width = outer.Width;
+            info.Height = outer.Height;
             info.Camera = state != null ? state.Camera : null;
             info.Canvas = canvas;
             info.Batch = batch;

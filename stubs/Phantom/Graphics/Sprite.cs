@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo): written only from the calls made by the project.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -18,23 +18,21 @@ namespace Phantom.Graphics
         public int Width { get; private set; }
 
         /// <summary>
-        /// Frame height in pixels.
-        /// </summary>
-        public int Height { get; private set; }
-
-        /// <summary>
         /// 1 / Width, to turn a size in pixels into a scale.
         /// </summary>
-        public float InverseWidth { get; private set; }
+        public float InverseWidth
+        {
+            get { return 1f / Width; }
+        }
 
+        private int height;
         private Vector2 origin;
 
         public Sprite(Texture2D texture, int frameWidth, int frameHeight)
         {
             this.Texture = texture;
             this.Width = frameWidth;
-            this.Height = frameHeight;
-            this.InverseWidth = 1f / frameWidth;
+            this.height = frameHeight;
             this.origin = new Vector2(frameWidth * 0.5f, frameHeight * 0.5f);
         }
 
@@ -59,7 +57,7 @@ namespace Phantom.Graphics
         public void RenderFrame(RenderInfo info, int frame, Vector2 position, float angle, Vector2 scale, Color color, float alpha, bool flip)
         {
             int columns = Texture.Width / Width;
-            Rectangle source = new Rectangle((frame % columns) * Width, (frame / columns) * Height, Width, Height);
+            Rectangle source = new Rectangle((frame % columns) * Width, (frame / columns) * height, Width, height);
             info.Batch.Draw(Texture, position, source, color * alpha, angle, origin, scale,
                 flip ? SpriteEffects.FlipHorizontally : SpriteEffects.None, 0);
         }
@@ -79,7 +77,7 @@ namespace Phantom.Graphics
 
         public void RenderFrame(RenderInfo info, int frame, Vector2 position, Vector2 size, float angle, Color color, float alpha, bool flip)
         {
-            RenderFrame(info, frame, position, angle, new Vector2(size.X / Width, size.Y / Height), color, alpha, flip);
+            RenderFrame(info, frame, position, angle, new Vector2(size.X / Width, size.Y / height), color, alpha, flip);
         }
     }
 }

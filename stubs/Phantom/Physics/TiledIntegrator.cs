@@ -9,100 +9,30 @@ namespace Phantom.Physics
 {
     /// <summary>
     /// Moves entities by their Mover and pushes overlapping shapes apart, finding them through a grid of square tiles.
-    /// Entities without a Mover do not move and are put in the grid once (again only when they are moved or change shape).
+    /// Entities without a Mover do not move and are put in a grid of their own once (again only when they are moved
+    /// or change shape); those with a Mover are put in the moving grid at every pass.
     /// </summary>
     public class TiledIntegrator : Integrator
     {
-        private const int CellLimit = 1 << 20;
-        private const int LargeCellCount = 1024;
-
         private class Body
         {
             public Entity Entity;
-            public int Id;
             public bool Removed;
-            public bool InGrid;
-            public int MinX, MinY, MaxX, MaxY;
-            public Vector2 Position;
-            public float Orientation;
-            public Shape Shape;
-            public float Radius;
-            public int Stamp;
-        }
-
-        private class Grid
-        {
-            public readonly Dictionary<long, List<Body>> Cells = new Dictionary<long, List<Body>>();
-            public readonly List<Body> Large = new List<Body>();
-            private readonly List<List<Body>> used;
 
             /// <summary>
-            /// A refillable grid remembers its filled cells so that Clear is cheap.
+            /// Whether it is in the fixed grid, put there with this shape, radius, position and orientation.
             /// </summary>
-            public Grid(bool refillable)
-            {
-                if (refillable)
-                    used = new List<List<Body>>();
-            }
+            public bool Fixed;
+            public Shape Shape;
+            public float Radius;
+            public Vector2 Position;
+            public float Orientation;
 
-            public void Insert(Body body)
-            {
-                if ((long)(body.MaxX - body.MinX + 1) * (body.MaxY - body.MinY + 1) > LargeCellCount)
-                {
-                    Large.Add(body);
-                    return;
-                }
-                for (int x = body.MinX; x <= body.MaxX; x++)
-                {
-                    for (int y = body.MinY; y <= body.MaxY; y++)
-                    {
-                        List<Body> cell;
-                        if (!Cells.TryGetValue(Key(x, y), out cell))
-                            Cells.Add(Key(x, y), cell = new List<Body>());
-                        if (cell.Count == 0 && used != null)
-                            used.Add(cell);
-                        cell.Add(body);
-                    }
-                }
-            }
-
-            public void Remove(Body body)
-            {
-                if ((long)(body.MaxX - body.MinX + 1) * (body.MaxY - body.MinY + 1) > LargeCellCount)
-                {
-                    Large.Remove(body);
-                    return;
-                }
-                for (int x = body.MinX; x <= body.MaxX; x++)
-                {
-                    for (int y = body.MinY; y <= body.MaxY; y++)
-                    {
-                        List<Body> cell;
-                        if (Cells.TryGetValue(Key(x, y), out cell))
-                            cell.Remove(body);
-                    }
-                }
-            }
-
-            public void Clear()
-            {
-                if (used == null)
-                {
-                    Cells.Clear();
-                }
-                else
-                {
-                    for (int i = 0; i < used.Count; i++)
-                        used[i].Clear();
-                    used.Clear();
-                }
-                Large.Clear();
-            }
-
-            private static long Key(int x, int y)
-            {
-                return ((long)x << 32) | (uint)y;
-            }
+            /// <summary>
+            /// The last search that met it, and the last pass in which it searched itself.
+            /// </summary>
+            public int Stamp;
+            public int Searched;
         }
 
         private readonly int physicsExecutionCount;
@@ -111,14 +41,13 @@ namespace Phantom.Physics
         private int rows;
 
         private readonly List<Body> bodies = new List<Body>();
-        private readonly Dictionary<Entity, Body> lookup = new Dictionary<Entity, Body>();
         private readonly List<Body> moving = new List<Body>();
         private readonly List<Body> searching = new List<Body>();
-        private readonly Grid fixedGrid = new Grid(false);
-        private readonly Grid movingGrid = new Grid(true);
-        private readonly HashSet<long> pairs = new HashSet<long>();
-        private int nextId;
+        private readonly Dictionary<long, List<Body>> fixedGrid = new Dictionary<long, List<Body>>();
+        private readonly Dictionary<long, List<Body>> movingGrid = new Dictionary<long, List<Body>>();
+        private readonly List<long> cells = new List<long>();
         private int stamp;
+        private int pass;
 
         public TiledIntegrator(int physicsExecutionCount, float tileSize)
         {
@@ -128,23 +57,19 @@ namespace Phantom.Physics
 
         internal override void AddEntity(Entity entity)
         {
-            if (lookup.ContainsKey(entity))
-                return;
             Body body = new Body();
             body.Entity = entity;
-            body.Id = nextId++;
             bodies.Add(body);
-            lookup.Add(entity, body);
         }
 
+        /// <summary>
+        /// The body is dropped at the next Integrate, as the entity may be removed while the grids are searched.
+        /// </summary>
         internal override void RemoveEntity(Entity entity)
         {
-            Body body;
-            if (lookup.TryGetValue(entity, out body))
-            {
+            Body body = bodies.Find(b => b.Entity == entity && !b.Removed);
+            if (body != null)
                 body.Removed = true;
-                lookup.Remove(entity);
-            }
         }
 
         /// <summary>
@@ -152,42 +77,38 @@ namespace Phantom.Physics
         /// </summary>
         internal override void ChangeSize(float width, float height)
         {
-            columns = width > 0 ? (int)Math.Ceiling(width / tileSize) : 0;
-            rows = height > 0 ? (int)Math.Ceiling(height / tileSize) : 0;
+            columns = (int)Math.Ceiling(width / tileSize);
+            rows = (int)Math.Ceiling(height / tileSize);
             fixedGrid.Clear();
-            for (int i = 0; i < bodies.Count; i++)
-                bodies[i].InGrid = false;
+            foreach (Body body in bodies)
+                body.Fixed = false;
         }
 
         internal override void Integrate(float elapsed)
         {
             Sort();
             float step = elapsed / physicsExecutionCount;
-            for (int pass = 0; pass < physicsExecutionCount; pass++)
+            for (int i = 0; i < physicsExecutionCount; i++)
             {
-                for (int i = 0; i < moving.Count; i++)
+                foreach (Body body in moving)
                 {
-                    Entity entity = moving[i].Entity;
-                    Mover mover = entity.Mover;
-                    if (!moving[i].Removed && !entity.Destroyed && mover != null)
+                    Mover mover = body.Entity.Mover;
+                    if (!body.Removed && !body.Entity.Destroyed && mover != null)
                         mover.Integrate(step);
                 }
 
-                movingGrid.Clear();
-                for (int i = 0; i < moving.Count; i++)
+                foreach (List<Body> cell in movingGrid.Values)
+                    cell.Clear();
+                foreach (Body body in moving)
                 {
-                    Body body = moving[i];
                     Shape shape = body.Entity.Shape;
                     if (!body.Removed && body.Entity.Collidable && shape != null)
-                    {
-                        Place(body, shape.RoughRadius);
-                        movingGrid.Insert(body);
-                    }
+                        Insert(movingGrid, body, body.Entity.Position, shape.RoughRadius);
                 }
 
-                pairs.Clear();
-                for (int i = 0; i < searching.Count; i++)
-                    Search(searching[i]);
+                pass++;
+                foreach (Body body in searching)
+                    Search(body);
             }
         }
 
@@ -207,10 +128,11 @@ namespace Phantom.Physics
                 bool hasMover = !body.Removed && entity.Mover != null;
                 float radius = shape != null ? shape.RoughRadius : 0;
 
-                if (body.InGrid && (hasMover || shape != body.Shape || radius != body.Radius || entity.Position != body.Position || entity.Orientation != body.Orientation))
+                if (body.Fixed && (hasMover || shape != body.Shape || radius != body.Radius || entity.Position != body.Position || entity.Orientation != body.Orientation))
                 {
-                    fixedGrid.Remove(body);
-                    body.InGrid = false;
+                    foreach (long key in Cells(body.Position, body.Radius))
+                        fixedGrid[key].Remove(body);
+                    body.Fixed = false;
                 }
                 if (body.Removed)
                     continue;
@@ -220,13 +142,12 @@ namespace Phantom.Physics
                 {
                     moving.Add(body);
                 }
-                else if (shape != null && !body.InGrid)
+                else if (shape != null && !body.Fixed)
                 {
-                    Place(body, radius);
                     body.Shape = shape;
                     body.Orientation = entity.Orientation;
-                    fixedGrid.Insert(body);
-                    body.InGrid = true;
+                    Insert(fixedGrid, body, entity.Position, radius);
+                    body.Fixed = true;
                 }
                 if (entity.InitiateCollision && (hasMover || shape != null))
                     searching.Add(body);
@@ -234,80 +155,73 @@ namespace Phantom.Physics
             bodies.RemoveRange(kept, bodies.Count - kept);
         }
 
-        private void Place(Body body, float radius)
+        private void Insert(Dictionary<long, List<Body>> grid, Body body, Vector2 position, float radius)
         {
-            Vector2 position = body.Entity.Position;
             body.Position = position;
             body.Radius = radius;
-            body.MinX = Cell(position.X - radius, columns);
-            body.MaxX = Cell(position.X + radius, columns);
-            body.MinY = Cell(position.Y - radius, rows);
-            body.MaxY = Cell(position.Y + radius, rows);
+            foreach (long key in Cells(position, radius))
+            {
+                List<Body> cell;
+                if (!grid.TryGetValue(key, out cell))
+                    grid.Add(key, cell = new List<Body>());
+                cell.Add(body);
+            }
+        }
+
+        /// <summary>
+        /// The keys of the tiles under the square around the circle.
+        /// </summary>
+        private List<long> Cells(Vector2 position, float radius)
+        {
+            cells.Clear();
+            int maxX = Cell(position.X + radius, columns);
+            int maxY = Cell(position.Y + radius, rows);
+            for (int x = Cell(position.X - radius, columns); x <= maxX; x++)
+            {
+                for (int y = Cell(position.Y - radius, rows); y <= maxY; y++)
+                    cells.Add(((long)x << 32) | (uint)y);
+            }
+            return cells;
         }
 
         private int Cell(float value, int count)
         {
-            float cell = value / tileSize;
-            if (!(cell > -CellLimit))
-                cell = -CellLimit;
-            if (cell > CellLimit)
-                cell = CellLimit;
-            int index = (int)Math.Floor(cell);
-            if (count > 0)
-                index = Math.Min(Math.Max(index, 0), count - 1);
-            return index;
+            int index = (int)Math.Floor(value / tileSize);
+            return count > 0 ? MathHelper.Clamp(index, 0, count - 1) : index;
         }
 
         private void Search(Body body)
         {
             Entity entity = body.Entity;
-            if (body.Removed || entity.Destroyed || !entity.Collidable)
-                return;
             Shape shape = entity.Shape;
-            if (shape == null)
+            if (body.Removed || entity.Destroyed || !entity.Collidable || shape == null)
                 return;
 
             stamp++;
             body.Stamp = stamp;
-            float radius = shape.RoughRadius;
-            Vector2 position = entity.Position;
-            int minX = Cell(position.X - radius, columns);
-            int maxX = Cell(position.X + radius, columns);
-            int minY = Cell(position.Y - radius, rows);
-            int maxY = Cell(position.Y + radius, rows);
-            bool large = (long)(maxX - minX + 1) * (maxY - minY + 1) > LargeCellCount;
-
-            for (int g = 0; g < 2; g++)
+            body.Searched = pass;
+            foreach (long key in Cells(entity.Position, shape.RoughRadius))
             {
-                Grid grid = g == 0 ? fixedGrid : movingGrid;
-                for (int i = 0; i < grid.Large.Count; i++)
-                    Visit(body, grid.Large[i]);
-                if (large)
+                List<Body> cell;
+                if (fixedGrid.TryGetValue(key, out cell))
                 {
-                    foreach (List<Body> cell in grid.Cells.Values)
-                    {
-                        for (int i = 0; i < cell.Count; i++)
-                            Visit(body, cell[i]);
-                    }
-                    continue;
+                    for (int i = 0; i < cell.Count; i++)
+                        Visit(body, cell[i]);
                 }
-                for (int x = minX; x <= maxX; x++)
+                if (movingGrid.TryGetValue(key, out cell))
                 {
-                    for (int y = minY; y <= maxY; y++)
-                    {
-                        List<Body> cell;
-                        if (!grid.Cells.TryGetValue(((long)x << 32) | (uint)y, out cell))
-                            continue;
-                        for (int i = 0; i < cell.Count; i++)
-                            Visit(body, cell[i]);
-                    }
+                    for (int i = 0; i < cell.Count; i++)
+                        Visit(body, cell[i]);
                 }
             }
         }
 
+        /// <summary>
+        /// Collides the two if they overlap, unless other has already searched in this pass (and so met body).
+        /// </summary>
         private void Visit(Body body, Body other)
         {
-            if (other.Stamp == stamp || other.Removed)
+            if (other.Stamp == stamp || other.Searched == pass || other.Removed)
                 return;
             other.Stamp = stamp;
 
@@ -321,9 +235,6 @@ namespace Phantom.Physics
                 return;
             float reach = shapeA.RoughRadius + shapeB.RoughRadius;
             if (Vector2.DistanceSquared(a.Position, b.Position) > reach * reach)
-                return;
-            long pair = body.Id < other.Id ? ((long)body.Id << 32) | (uint)other.Id : ((long)other.Id << 32) | (uint)body.Id;
-            if (!pairs.Add(pair))
                 return;
             if (!a.CanCollideWith(b) || !b.CanCollideWith(a))
                 return;
@@ -375,10 +286,10 @@ namespace Phantom.Physics
         internal override List<Entity> GetEntitiesInRect(Vector2 topLeft, Vector2 bottomRight, bool partial)
         {
             List<Entity> result = new List<Entity>();
-            for (int i = 0; i < bodies.Count; i++)
+            foreach (Body body in bodies)
             {
-                Entity entity = bodies[i].Entity;
-                if (bodies[i].Removed || entity.Destroyed)
+                Entity entity = body.Entity;
+                if (body.Removed || entity.Destroyed)
                     continue;
                 float radius = partial && entity.Shape != null ? entity.Shape.RoughRadius : 0;
                 Vector2 position = entity.Position;

@@ -17,26 +17,26 @@ namespace Phantom.Shapes
             get { return Radius; }
         }
 
-        internal override Vector2 PlacedDistanceTo(Vector2 point)
+        public override Vector2 DistanceTo(Vector2 point)
         {
-            Vector2 delta = point - Center;
+            Vector2 delta = point - Entity.Position;
             float distance = delta.Length();
             if (distance <= Radius)
                 return Vector2.Zero;
             return delta * ((distance - Radius) / distance);
         }
 
-        internal override Vector2 PlacedEdgeIntersection(Vector2 point)
+        public override Vector2 EdgeIntersection(Vector2 point)
         {
-            Vector2 delta = point - Center;
+            Vector2 delta = point - Entity.Position;
             if (delta.LengthSquared() < 1e-8f)
-                return Center + new Vector2(Radius, 0);
-            return Center + Vector2.Normalize(delta) * Radius;
+                return Entity.Position + new Vector2(Radius, 0);
+            return Entity.Position + Vector2.Normalize(delta) * Radius;
         }
 
-        internal override Vector2 PlacedClosestVertice(Vector2 point)
+        public override Vector2 ClosestVertice(Vector2 point)
         {
-            return PlacedEdgeIntersection(point);
+            return EdgeIntersection(point);
         }
     }
 }

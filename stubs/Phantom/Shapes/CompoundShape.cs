@@ -6,7 +6,8 @@ using Microsoft.Xna.Framework;
 namespace Phantom.Shapes
 {
     /// <summary>
-    /// Several shapes at offsets from the entity's position, turning with it.
+    /// Several shapes at offsets from the entity's position, turning with it. It only collides: the
+    /// project asks DistanceTo, EdgeIntersection and ClosestVertice of single shapes alone.
     /// </summary>
     public class CompoundShape : Shape
     {
@@ -35,45 +36,6 @@ namespace Phantom.Shapes
             base.Place(position, orientation);
             for (int i = 0; i < Parts.Count; i++)
                 Parts[i].Place(position + Rotate(offsets[i], orientation), orientation);
-        }
-
-        internal override Vector2 PlacedDistanceTo(Vector2 point)
-        {
-            Vector2 best = new Vector2(float.MaxValue, 0);
-            foreach (Shape part in Parts)
-            {
-                Vector2 distance = part.PlacedDistanceTo(point);
-                if (distance.LengthSquared() < best.LengthSquared())
-                    best = distance;
-            }
-            return best;
-        }
-
-        internal override Vector2 PlacedEdgeIntersection(Vector2 point)
-        {
-            return Closest(point, false);
-        }
-
-        internal override Vector2 PlacedClosestVertice(Vector2 point)
-        {
-            return Closest(point, true);
-        }
-
-        private Vector2 Closest(Vector2 point, bool vertices)
-        {
-            Vector2 best = Center;
-            float bestDistance = float.MaxValue;
-            foreach (Shape part in Parts)
-            {
-                Vector2 candidate = vertices ? part.PlacedClosestVertice(point) : part.PlacedEdgeIntersection(point);
-                float distance = Vector2.DistanceSquared(candidate, point);
-                if (distance < bestDistance)
-                {
-                    bestDistance = distance;
-                    best = candidate;
-                }
-            }
-            return best;
         }
     }
 }

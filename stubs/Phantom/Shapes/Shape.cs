@@ -11,7 +11,6 @@ namespace Phantom.Shapes
     public abstract class Shape : EntityComponent
     {
         internal Vector2 Center;
-        internal float Angle;
 
         /// <summary>
         /// Corners relative to the entity (null for shapes without corners), and placed in the world.
@@ -24,43 +23,9 @@ namespace Phantom.Shapes
         /// </summary>
         public abstract float RoughRadius { get; }
 
-        /// <summary>
-        /// Vector from the nearest point of the shape to the point (zero inside).
-        /// </summary>
-        public Vector2 DistanceTo(Vector2 point)
-        {
-            PlaceOnEntity();
-            return PlacedDistanceTo(point);
-        }
-
-        /// <summary>
-        /// Point where the line from the entity's position towards the point leaves the shape.
-        /// </summary>
-        public Vector2 EdgeIntersection(Vector2 point)
-        {
-            PlaceOnEntity();
-            return PlacedEdgeIntersection(point);
-        }
-
-        /// <summary>
-        /// The corner of the shape closest to the point (for a circle: the closest point of its outline).
-        /// </summary>
-        public Vector2 ClosestVertice(Vector2 point)
-        {
-            PlaceOnEntity();
-            return PlacedClosestVertice(point);
-        }
-
-        internal void PlaceOnEntity()
-        {
-            if (Entity != null)
-                Place(Entity.Position, Entity.Orientation);
-        }
-
         internal virtual void Place(Vector2 position, float orientation)
         {
             Center = position;
-            Angle = orientation;
             if (Outline == null)
                 return;
             if (Corners == null || Corners.Length != Outline.Length)
@@ -69,8 +34,12 @@ namespace Phantom.Shapes
                 Corners[i] = position + Rotate(Outline[i], orientation);
         }
 
-        internal virtual Vector2 PlacedDistanceTo(Vector2 point)
+        /// <summary>
+        /// Vector from the nearest point of the shape to the point (zero inside).
+        /// </summary>
+        public virtual Vector2 DistanceTo(Vector2 point)
         {
+            Place(Entity.Position, Entity.Orientation);
             if (Contains(point))
                 return Vector2.Zero;
             Vector2 closest, edgeNormal;
@@ -78,8 +47,12 @@ namespace Phantom.Shapes
             return point - closest;
         }
 
-        internal virtual Vector2 PlacedEdgeIntersection(Vector2 point)
+        /// <summary>
+        /// Point where the line from the entity's position towards the point leaves the shape.
+        /// </summary>
+        public virtual Vector2 EdgeIntersection(Vector2 point)
         {
+            Place(Entity.Position, Entity.Orientation);
             Vector2 direction = point - Center;
             float best = -1;
             for (int i = 0; i < Corners.Length; i++)
@@ -98,8 +71,12 @@ namespace Phantom.Shapes
             return best < 0 ? Center : Center + direction * best;
         }
 
-        internal virtual Vector2 PlacedClosestVertice(Vector2 point)
+        /// <summary>
+        /// The corner of the shape closest to the point (for a circle: the closest point of its outline).
+        /// </summary>
+        public virtual Vector2 ClosestVertice(Vector2 point)
         {
+            Place(Entity.Position, Entity.Orientation);
             Vector2 closest = Center;
             float best = float.MaxValue;
             for (int i = 0; i < Corners.Length; i++)

@@ -1,4 +1,4 @@
-// Stand-in for the Phantom engine (not in the repo), written from its callers.
+// Stand-in for the Phantom engine (not in the repo): written only from its callers.
 namespace Phantom.Utils
 {
     /// <summary>

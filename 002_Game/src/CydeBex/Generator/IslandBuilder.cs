@@ -28,7 +28,6 @@ namespace CydeBex.Generator
         {
             entities.ChangeSize(map.Width, map.Height);
             TargetArea.ActiveIndex = 0;
-            TargetArea.CurrentTargetArea = null;
 
             for (int y = 0; y < map.Height; y++)
             {

@@ -24,7 +24,7 @@ namespace CydeBex.Graphics.Sprites
             this.frameHeight = frameHeight;
         }
 
-        public static Sprite Sprite
+        private static Sprite Sprite
         {
             get
             {

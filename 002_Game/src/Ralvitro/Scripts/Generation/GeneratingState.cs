@@ -1,6 +1,5 @@
 using System;
 using Phantom.Core;
-using Phantom.PhantomGame;
 using Phantom.GameUI;
 using Phantom.Graphics;
 using Microsoft.Xna.Framework;
