@@ -323,6 +323,9 @@ namespace CydeBex.Tests
             fixture.Type("summon");
             Assert.Equal(play.Entities.Players[0].Position, play.Entities.Players[5].GetComponentByType<SimpleAutoPilot>().DesiredPosition);
             fixture.Type("player_locations");
+            var shown = (List<string>)typeof(Konsoul).GetField("lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PhantomGame.Game.Console);
+            foreach (Player p in play.Entities.Players)
+                Assert.Contains("Player " + p.CharacterIndex + ": " + p.Position, shown);
 
             PlayState title = fixture.Play(title: true);
             fixture.Type("clear");

@@ -55,6 +55,14 @@ namespace Phantom.Core
             commands[command] = Tuple.Create(help, handler);
         }
 
+        /// <summary>
+        /// Adds a line of output to the lines shown above the input line.
+        /// </summary>
+        public void AddLine(string line)
+        {
+            lines.Add(line);
+        }
+
         public override void OnAdd(Component parent)
         {
             base.OnAdd(parent);

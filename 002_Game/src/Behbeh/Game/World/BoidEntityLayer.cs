@@ -19,6 +19,7 @@ namespace CydeBex.Game.World
             {
                 foreach (Entities.Player p in Players)
                 {
+                    PhantomGame.Game.Console.AddLine("Player " + p.CharacterIndex + ": " + p.Position);
                 }
             });
         }
