@@ -24,6 +24,22 @@ namespace PhantomGrammar.Tests
             Assert.Contains(module.Errors, e => e.Contains(error));
         }
 
+        // A rule that cannot be read (bad.grm's "broken", no > separator) is reported and left out; the others run.
+        [Fact]
+        public void UnreadableRuleIsReportedAndLeftOut()
+        {
+            var system = new GenerationSystem();
+            system.FileContext = Path.Combine(AppContext.BaseDirectory, "Data") + "\\";
+            var module = new GenerationModule(system);
+
+            module.ApplyInstruction(new Instruction("OpenGrammar(\"bad.grm\")", module));
+            module.ApplyInstruction(new Instruction("Clear()", module));
+            module.ApplyInstruction(new Instruction("Execute(10)", module));
+
+            Assert.Equal("STRING c b", module.Output.ToString());
+            Assert.Contains(module.Errors, e => e.Contains("No left, right hand seperator"));
+        }
+
         [Fact]
         public void UnknownModuleInputIsReportedAndTheSystemStillRuns()
         {

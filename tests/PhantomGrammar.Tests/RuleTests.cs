@@ -28,6 +28,10 @@ namespace PhantomGrammar.Tests
         [InlineData("STRING a", "a > a b\nb > a", "ExecuteLSystem(4)", "STRING a b a a b a b a")]
         [InlineData("TILEMAP 3 3 o o o o x o o o o", "spread(gt=1) = TILEMAP 2 1 o x > TILEMAP 2 1 x x", "ExecuteCellular(1)", "TILEMAP 3 3 o x o x x x o x o")]
         [InlineData("STRING x a a a", "r(max=2) = 0:x 1:a > {0(prob=0f) = 0:b 1:x} | {1 = 0:c 1:x}", "Execute(10)", "STRING c c x a")]
+        [InlineData("SHAPE room(x=0f, y=0f, x1=4f, y1=0f, x2=4f, y2=4f, x3=0f, y3=4f)",
+            "room(x=0f, y=0f, x1=1f, y1=0f, x2=1f, y2=1f, x3=0f, y3=1f) > half(x=0f, y=0f, x1=0.5f, y1=0f, x2=0.5f, y2=1f, x3=0f, y3=1f) room(x=0.5f, y=0f, x1=1f, y1=0f, x2=1f, y2=1f, x3=0.5f, y3=1f)", "Execute(2)",
+            "SHAPE half(x=0f, y=0f, x1=2f, y1=0f, x2=2f, y2=4f, x3=0f, y3=4f) half(x=2f, y=0f, x1=3f, y1=0f, x2=3f, y2=4f, x3=2f, y3=4f) room(x=3f, y=0f, x1=4f, y1=0f, x2=4f, y2=4f, x3=3f, y3=4f)")]
+        [InlineData("STRING a b a b", "a > c c", "ExecuteCellular(1)", "STRING c c b c c b")]
         public void GrammarRewritesTheExpression(string start, string rules, string instruction, string expected)
         {
             GenerationModule module = ModuleWithGrammar(start, rules);
@@ -48,6 +52,9 @@ namespace PhantomGrammar.Tests
         [InlineData("STRING a", "r(max=1) = a > a(n=1D1+4)", "Execute(10)", "STRING a(n=5)")]
         [InlineData("GRAPH a b e(0>1)", "0:a 1:b 2:e(0>1) > 0:a 1:b 2:e(1>0)", "Execute(1)", "GRAPH a b e(1>0)")]
         [InlineData("STRING a", "never = z > y\nfallback = a > b", "TryRule(\"never\", \"fallback\")", "STRING b")]
+        [InlineData("STRING a", "r = a > {0 = b a > MultiplyProbability(0)}", "Execute(10)", "STRING b a")]
+        [InlineData("TILEMAP 1 1 a(n=0)", "r = a > {0 = a(n+=1) > IncrementRuleProbability(-1)}", "Execute(10)", "TILEMAP 1 1 a(n=1)")]
+        [InlineData("SHAPE p(x=0f, y=0f)", "r = p(x=0f, y=0f) > {0 = p(x=1f, y=0f) > MultiplyRuleProbability(0)}", "Execute(10)", "SHAPE p(x=1f, y=0f)")]
         public void RuleMatchesAndRewrites(string start, string rules, string instruction, string expected)
         {
             GrammarRewritesTheExpression(start, rules, instruction, expected);

@@ -81,6 +81,7 @@ namespace PhantomGrammar.Converters
         {
             Symbol start = null;
 
+            expression.CreateInputsAndOutputs();
             for (int i = expression.Symbols.Count - 1; i >= 0; i--)
             {
                 if (!expression.Symbols[i].IsEdge() && expression.Symbols[i].Inputs.Count == 0)

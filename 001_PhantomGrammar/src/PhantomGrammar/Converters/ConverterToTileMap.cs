@@ -37,8 +37,8 @@ namespace PhantomGrammar.Converters
         private static Expression StringToTileGrid(Expression expression, int width, int height, string defaultTile)
         {
             expression.Width = width;
-            expression.ChangeHeight(height, defaultTile);
             expression.Type = ExpressionType.TileMap;
+            expression.ChangeHeight(height, defaultTile);
             return expression;
             
         }

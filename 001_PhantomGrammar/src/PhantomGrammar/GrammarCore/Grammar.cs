@@ -85,7 +85,12 @@ namespace PhantomGrammar.GrammarCore
                         StartExpression.ClearReplaceIDs();
                         break;
                     case "rule":
-                        Rules.Add(new Rule(this, value));
+                        int errors = Context.Errors.Count;
+                        Rule rule = new Rule(this, value);
+                        if (Context.Errors.Count == errors)
+                        {
+                            Rules.Add(rule);
+                        }
                         break;
                     case "findOnlyOneOption":
                         FindOnlyOneOption = value == "true";
@@ -227,7 +232,7 @@ namespace PhantomGrammar.GrammarCore
 
         /// <summary>
         /// One cellular step: for every cell a transformation starting there is chosen on the state
-        /// before the step, then all are applied.
+        /// before the step, then all are applied, last to first, so that a change of length leaves the cells before it in place.
         /// </summary>
         public bool IterateCellular(Expression expression, List<Rule> rules)
         {
@@ -255,7 +260,7 @@ namespace PhantomGrammar.GrammarCore
                 }
             }
 
-            for (int i = 0; i < chosen.Count; i++)
+            for (int i = chosen.Count - 1; i >= 0; i--)
             {
                 if (chosen[i].Rule.ExecutionsLeft != 0 && expression.Transform(chosen[i]))
                 {

@@ -370,7 +370,7 @@ namespace PhantomGrammar.GrammarCore
         /// </summary>
         public bool TransformInto(Symbol other, bool copy)
         {
-            if (other.IsEdge() != IsEdge())
+            if (!copy && other.IsEdge() != IsEdge())
             {
                 return false;
             }

@@ -50,7 +50,7 @@ namespace PhantomGrammar.Utils
                             results.Add(new Transformation(
                                                             rule,
                                                             startFrom.Index,
-                                                            rule.Right[i], rule.Right[i].Probability));
+                                                            rule.Right[i], rule.Right[i].CurrentProbability));
                         }
                     }
                 }
@@ -136,6 +136,7 @@ namespace PhantomGrammar.Utils
             int n = expression.Symbols.Count;
             Symbol match = expression.Symbols[transformation.StartIndex];
             Symbol pattern = transformation.Rule.Left.Symbols[0];
+            expression.ClearJustAdded();
 
             for (int i = 0; i < transformation.ReplaceWith.Expression.Symbols.Count; i++)
             {

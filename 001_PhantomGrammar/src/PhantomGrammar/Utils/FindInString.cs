@@ -44,7 +44,7 @@ namespace PhantomGrammar.Utils
                         results.Add(new Transformation(
                                                         rule,
                                                         startFrom.Index,
-                                                        rule.Right[i], rule.Right[i].Probability));
+                                                        rule.Right[i], rule.Right[i].CurrentProbability));
                     }
                 }
             }

@@ -223,7 +223,7 @@ namespace PhantomGrammar.Utils
                         results.Add(new Transformation(
                                                         rule,
                                                         startFrom.Index,
-                                                        rule.Right[i], rule.Right[i].Probability, orientation, mirror));
+                                                        rule.Right[i], rule.Right[i].CurrentProbability, orientation, mirror));
                     }
                 }
             }
