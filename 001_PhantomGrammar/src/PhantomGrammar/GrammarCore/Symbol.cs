@@ -366,7 +366,7 @@ namespace PhantomGrammar.GrammarCore
         /// Turns this symbol into the other: its label (unless *) and members. With copy the members are
         /// replaced by the other's; otherwise they are set or changed by their operators, and an edge takes
         /// the other's end points (linked by replace ID in ConnectAfterTransform).
-        /// Returns false if a node would have to become an edge or back.
+        /// Without copy, returns false if a node would have to become an edge or back.
         /// </summary>
         public bool TransformInto(Symbol other, bool copy)
         {
