@@ -40,6 +40,22 @@ namespace PhantomGrammar.Tests
             Assert.Contains(module.Errors, e => e.Contains("No left, right hand seperator"));
         }
 
+        // GenerateError reports its message where the output holds the pattern: found through a later option of an edge,
+        // or through an undirected edge that runs the other way.
+        [Theory]
+        [InlineData("GRAPH a b b d e(0>1) e(0>2) e(2>3)", "GRAPH a b d e(0>1) e(1>2)")]
+        [InlineData("GRAPH a b e(1<>0)", "GRAPH e(1<>2) a b")]
+        public void GenerateErrorReportsAPatternInTheGraph(string output, string pattern)
+        {
+            var module = new GenerationModule(new GenerationSystem());
+            module.Output = new Expression(module, output);
+            module.Output.ClearReplaceIDs();
+
+            module.ApplyInstruction(new Instruction("GenerateError(\"" + pattern + "\", \"found\")", module));
+
+            Assert.Contains("found", module.Errors);
+        }
+
         [Fact]
         public void UnknownModuleInputIsReportedAndTheSystemStillRuns()
         {

@@ -43,6 +43,10 @@ namespace PhantomGrammar.Tests
             Assert.Equal(new[] { SymbolType.Quad, SymbolType.Point }, new Expression(module, texts[3]).Symbols.Select(s => s.Type));
             var voronoi = new Expression(module, texts[4]);
             Assert.Same(voronoi.Symbols[1], voronoi.Symbols[2].End);
+            Assert.Equal(2, new Expression(module, "STRING  a b").Symbols.Count);
+
+            graph.Combine(new Expression(module, "GRAPH room"));
+            Assert.Equal("room", graph.Symbols[0].Label);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using PhantomGrammar.GrammarCore;
 using Xunit;
 
@@ -32,6 +33,7 @@ namespace PhantomGrammar.Tests
             "room(x=0f, y=0f, x1=1f, y1=0f, x2=1f, y2=1f, x3=0f, y3=1f) > half(x=0f, y=0f, x1=0.5f, y1=0f, x2=0.5f, y2=1f, x3=0f, y3=1f) room(x=0.5f, y=0f, x1=1f, y1=0f, x2=1f, y2=1f, x3=0.5f, y3=1f)", "Execute(2)",
             "SHAPE half(x=0f, y=0f, x1=2f, y1=0f, x2=2f, y2=4f, x3=0f, y3=4f) half(x=2f, y=0f, x1=3f, y1=0f, x2=3f, y2=4f, x3=2f, y3=4f) room(x=3f, y=0f, x1=4f, y1=0f, x2=4f, y2=4f, x3=3f, y3=4f)")]
         [InlineData("STRING a b a b", "a > c c", "ExecuteCellular(1)", "STRING c c b c c b")]
+        [InlineData("STRING a", "a > a b\nb > a", "ExecuteLSystem((1+1)*2)", "STRING a b a a b a b a")]
         public void GrammarRewritesTheExpression(string start, string rules, string instruction, string expected)
         {
             GenerationModule module = ModuleWithGrammar(start, rules);
@@ -55,9 +57,36 @@ namespace PhantomGrammar.Tests
         [InlineData("STRING a", "r = a > {0 = b a > MultiplyProbability(0)}", "Execute(10)", "STRING b a")]
         [InlineData("TILEMAP 1 1 a(n=0)", "r = a > {0 = a(n+=1) > IncrementRuleProbability(-1)}", "Execute(10)", "TILEMAP 1 1 a(n=1)")]
         [InlineData("SHAPE p(x=0f, y=0f)", "r = p(x=0f, y=0f) > {0 = p(x=1f, y=0f) > MultiplyRuleProbability(0)}", "Execute(10)", "SHAPE p(x=1f, y=0f)")]
+        [InlineData("STRING a", "r(max=1) = a > a(n=(2+3)-1)", "Execute(10)", "STRING a(n=4)")]
+        [InlineData("STRING a", "r(con=\"\\\"a,b\\\" != \\\"a,b\\\"\") = a > c", "Execute(10)", "STRING a")]
+        [InlineData("GRAPH a b e(1<>0)", "0:e(1<>2) 1:a 2:b > 0:e(1<>2) 1:a 2:c", "Execute(1)", "GRAPH a c e(0<>1)")]
         public void RuleMatchesAndRewrites(string start, string rules, string instruction, string expected)
         {
             GrammarRewritesTheExpression(start, rules, instruction, expected);
+        }
+
+        // A rule's clone reads the text the rule prints, whatever the culture's decimal separator.
+        [Fact]
+        public void RuleClonesWithItsMembers()
+        {
+            GenerationModule module = ModuleWithGrammar("STRING a", "r = a > {0(prob=0.5f) = b}");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Rule clone = module.Grammar.Rules[0].Clone();
+            CultureInfo.CurrentCulture = culture;
+
+            Assert.Equal(0.5f, clone.Right[0].Probability);
+            Assert.Empty(module.Errors);
+        }
+
+        // Evaluator.NeedEvaluate tells a value with operators or variables from a plain one.
+        [Theory]
+        [InlineData("n+1", true)]
+        [InlineData("hits", true)]
+        [InlineData("12", false)]
+        public void EvaluatorTellsWhatNeedsEvaluating(string value, bool expected)
+        {
+            Assert.Equal(expected, Evaluator.NeedEvaluate(value));
         }
 
         // A run the system is asked to abort (the game asking for a new island) stops before its next rewrite.

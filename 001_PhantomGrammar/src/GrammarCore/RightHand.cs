@@ -104,7 +104,12 @@ namespace PhantomGrammar.GrammarCore
                     k = i + 1;
                 }
             }
-            return ParseMember(members.Substring(k, members.Length - k));
+            if (!ParseMember(members.Substring(k, members.Length - k)))
+            {
+                Rule.Grammar.Context.Errors.Add("Could not parse rule member '" + members.Substring(k, members.Length - k) + "'.");
+                return false;
+            }
+            return true;
         }
 
         private bool ParseMember(string member)
@@ -148,7 +153,7 @@ namespace PhantomGrammar.GrammarCore
             string x = "";
 
             if (Probability != 1)
-                x += "prob=" + Probability + "f, ";
+                x += "prob=" + PhantomComponentNotation.ValueToString(Probability) + ", ";
             if (MaxApplications != "")
                 x += "max=" + MaxApplications + ", ";
 

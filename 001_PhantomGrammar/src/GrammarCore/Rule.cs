@@ -149,10 +149,15 @@ namespace PhantomGrammar.GrammarCore
         private bool ParseMembers(string members)
         {
             int k = 0;
+            bool inQuotes = false;
             for (int i = 0; i < members.Length; i++)
             {
                 char c = members[i];
-                if (c == ',')
+                if (c == '\\')
+                    i++;
+                else if (c == '"')
+                    inQuotes = !inQuotes;
+                else if (c == ',' && !inQuotes)
                 {
                     if (!ParseMember(members.Substring(k, i - k)))
                     {
@@ -258,9 +263,9 @@ namespace PhantomGrammar.GrammarCore
             if (GridTransformations > 0)
                 x += "gt=" + GridTransformations + ", ";
             if (MaxResize >= 0)
-                x += "maxResize=" + MaxResize + "f, ";
+                x += "maxResize=" + PhantomComponentNotation.ValueToString(MaxResize) + ", ";
             if (MinResize >= 0)
-                x += "minResize=" + MinResize + "f, ";
+                x += "minResize=" + PhantomComponentNotation.ValueToString(MinResize) + ", ";
 
             if (Condition != null && Condition != "")
                 x += "con=" + PhantomComponentNotation.ValueToString(Condition) + ", ";

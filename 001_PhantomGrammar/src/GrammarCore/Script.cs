@@ -44,11 +44,16 @@ namespace PhantomGrammar.GrammarCore
                 if (!inString)
                 {
                     if (c == '(')
-                        depth++;
+                    {
+                        if (depth++ > 0)    // Parentheses inside a parameter belong to it.
+                            currentParam += c;
+                    }
                     else if (c == ')')
                     {
                         depth--;
-                        if (depth == 0)     // End of parameters.
+                        if (depth > 0)
+                            currentParam += c;
+                        else if (depth == 0)     // End of parameters.
                         {
                             currentParam = currentParam.Trim();
                             object value = PhantomComponentNotation.StringToValue(currentParam);
@@ -195,7 +200,7 @@ namespace PhantomGrammar.GrammarCore
         {
             while (script != null && script.Length > 0)
             {
-                Instruction instruction = GetNextInstruction(ref script, expression.Context);
+                Instruction instruction = GetNextInstruction(ref script, expression != null ? expression.Context : null);
 
                 if (instruction != null && instruction.Name != "")
                 {

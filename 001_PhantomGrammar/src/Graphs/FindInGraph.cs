@@ -31,7 +31,7 @@ namespace PhantomGrammar.Utils
                     curr.CreateInputsAndOutputs();
 
                     if (SingleMatchGraphNode(results, curr, curr.Symbols[i], i, pattern,
-                        pattern.Symbols[0], 0)) return true;
+                        pattern.Symbols[0], 0) || results.Count > 0) return true;
                 }
             }
             return false;
@@ -238,7 +238,7 @@ namespace PhantomGrammar.Utils
                 {
                     if (patternNode.Type == SymbolType.BidirectionalEdge)
                     {
-                        if (!(MatchGraphEdgeSurface(consideringNode, patternNode, 1) &&
+                        if (!(MatchGraphEdgeSurfaceReversed(consideringNode, patternNode, 1) &&
                         MatchGraphEdgeReversed(results, currentMatch, consideringNode, startIndex,
                                        pattern, patternNode, patternStartIndex, 1))) return false;
                     }
@@ -535,7 +535,7 @@ namespace PhantomGrammar.Utils
                 {
                     if (patternNode.Type == SymbolType.BidirectionalEdge)
                     {
-                        if (!(MatchGraphEdgeSurface(consideringNode, patternNode, 1) &&
+                        if (!(MatchGraphEdgeSurfaceReversed(consideringNode, patternNode, 1) &&
                         SingleMatchGraphEdgeReversed(results, currentMatch, consideringNode, startIndex,
                                        pattern, patternNode, patternStartIndex, 1))) return false;
                     }

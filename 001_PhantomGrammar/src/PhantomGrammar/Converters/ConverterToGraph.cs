@@ -167,8 +167,6 @@ namespace PhantomGrammar.Converters
                                     Symbol newSymbol = new Symbol(expression, child, false);
                                     newSymbol.ParentExpression = expression;
 
-                                    expression.Symbols.Add(newSymbol);
-
                                     Symbol newEdge = new Symbol(expression, edge.Label, false);
                                     newEdge.ParentExpression = expression;
                                     newEdge.Type = SymbolType.ContainmentEdge;

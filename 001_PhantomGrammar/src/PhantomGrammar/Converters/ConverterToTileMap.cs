@@ -58,7 +58,7 @@ namespace PhantomGrammar.Converters
             float minOffsetX = bounds.X * -1;
             float minOffsetY = bounds.Y * -1;
 
-            float scale = Math.Min(scaleX, scaleY);
+            float scale = Math.Max(scaleX, scaleY);
             minOffsetX = 0.5f * bounds.Width;
             minOffsetY = 0.5f * bounds.Height;
 
@@ -201,11 +201,14 @@ namespace PhantomGrammar.Converters
                     float size = expression.Symbols[i].GetMemberValue<float>("size", 40f);
                     size *= 0.5f;
 
+                    int right = rectangle.Right;
+                    int bottom = rectangle.Bottom;
+
                     rectangle.X = (int)Math.Floor(Math.Min(x - size, rectangle.X));
-                    rectangle.Width = (int)Math.Ceiling(Math.Max(x + size - rectangle.X, rectangle.Width));
+                    rectangle.Width = (int)Math.Ceiling(Math.Max(x + size, right)) - rectangle.X;
 
                     rectangle.Y = (int)Math.Floor(Math.Min(y - size, rectangle.Y));
-                    rectangle.Height = (int)Math.Ceiling(Math.Max(y + size - rectangle.Y, rectangle.Height));
+                    rectangle.Height = (int)Math.Ceiling(Math.Max(y + size, bottom)) - rectangle.Y;
                 }
             }
 

@@ -49,7 +49,7 @@ namespace PhantomGrammar.GrammarCore
         }
 
         static private bool IsOperand( char c ){ return operands.IndexOf( c ) >= 0; }
-        static private bool IsVariable( char c ){ return operands.IndexOf( c ) >= 'a' && operands.IndexOf( c ) <= 'z' && operands.IndexOf( c ) >= 'A' && operands.IndexOf( c ) <= 'Z' && operands.IndexOf(c) != 'D'; }
+        static private bool IsVariable( char c ){ return ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z')) && c != 'D'; }
         static public bool IsOperator( char c ){ return operators.IndexOf( c ) >= 0; }
 
         private static List<Token> postFix;
@@ -142,7 +142,7 @@ namespace PhantomGrammar.GrammarCore
             {
                 if(tokens[i].Operator == "-")
                 {
-                    if(i == 0 || tokens[i-1].Type == TokenType.Operator)
+                    if(i == 0 || (tokens[i-1].Type == TokenType.Operator && tokens[i-1].Operator != ")"))
                     {
                         if(i < tokens.Count-1 && tokens[i+1].Type == TokenType.Operand)
                         {
@@ -507,7 +507,7 @@ namespace PhantomGrammar.GrammarCore
                                 result = 0;
                             break;
                         case "/": 
-                            if(val1 is int && val2 is int)
+                            if(val1 is int && val2 is int && (int)val2 != 0)
                                 result = (int)val1 / (int)val2;
                             else if(val1 is int && val2 is float)
                                 result = (int)val1 / (float)val2;
@@ -519,7 +519,7 @@ namespace PhantomGrammar.GrammarCore
                                 result = false;
                             break;
                         case "%": 
-                            if(val1 is int && val2 is int)
+                            if(val1 is int && val2 is int && (int)val2 != 0)
                                 result = (int)val1 % (int)val2;
                             else if(val1 is int && val2 is float)
                                 result = (int)val1 % (float)val2;
@@ -580,7 +580,7 @@ namespace PhantomGrammar.GrammarCore
             {
                 if (value[i] == '\"')
                     isInString = !isInString;
-                if (!isInString && IsOperator(value[i]) && IsVariable(value[i]))
+                if (!isInString && (IsOperator(value[i]) || IsVariable(value[i])))
                     return true;
             }
 

@@ -209,7 +209,7 @@ namespace PhantomGrammar.GrammarCore
                 {
                     inQuotes = 1 - inQuotes;
                 }
-                if (expression[i] == ' ' && expression[i - 1] == ' ')
+                if (expression[i] == ' ' && (i == 0 || expression[i - 1] == ' '))
                 {
                     i++;
                 }
@@ -1509,7 +1509,7 @@ namespace PhantomGrammar.GrammarCore
         }
         void CombineGraph(Expression source)
         {
-            for (int i = 0; i < Symbols.Count; i++)
+            for (int i = 0; i < Symbols.Count && i < source.Symbols.Count; i++)
             {
                 Symbols[i].TransformInto(source.Symbols[i], true);
             }

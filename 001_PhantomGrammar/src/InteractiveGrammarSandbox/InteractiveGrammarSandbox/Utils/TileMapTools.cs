@@ -231,7 +231,7 @@ namespace PhantomGrammar.Utils
                 if (map.Symbols[i].HasMember("floodfill"))
                 {
                     if (map.Symbols[i].GetMemberValue<int>("floodfill", 0) != maxArea)
-                        map.Symbols[i].Label = fill;
+                        map.Symbols[i].Label = border;
                     map.Symbols[i].RemoveMember("floodfill");
                 }
             }
@@ -1120,7 +1120,7 @@ namespace PhantomGrammar.Utils
             }
 
             byte[] edges = new byte[numCompartments * numCompartments];
-            for (int i = map.Width; i < map.Symbols.Count; i++)
+            for (int i = 0; i < map.Symbols.Count; i++)
             {
                 int x = i % map.Width;
                 int y = i / map.Width;

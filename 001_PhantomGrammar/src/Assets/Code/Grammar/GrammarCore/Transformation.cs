@@ -124,6 +124,7 @@ namespace PhantomGrammar.GrammarCore
             {
                 res.MarkedExpression = MarkedExpression.Clone();
             }
+            res.ReplaceIDs = ReplaceIDs;
             return res;
         }
     }
