@@ -7,8 +7,9 @@ namespace PhantomGrammar.Tests
 {
     public class InstructionTests
     {
-        // recipe.ldp runs cave.rcp: register instructions, a grammar (script.grm) whose right hand's script spends an extra
-        // execution of its rule and whose rule script counts in a register, then tile-map instructions on a loaded map.
+        // recipe.ldp runs cave.rcp: register instructions, a grammar (script.grm, a symbol added by AddSymbol) whose right
+        // hand's script spends an extra execution of its rule and whose rule script counts in a register, saved under a
+        // name held in a register, then tile-map instructions on a loaded map.
         [Fact]
         public void RecipeModuleRunsModuleExpressionRuleAndRegisterInstructions()
         {
@@ -22,7 +23,7 @@ namespace PhantomGrammar.Tests
             var script = new Expression(new GenerationModule(system));
             script.OpenFile(GenerationSystemTests.DataPath("script.out"));
             Assert.Equal(2, script.Symbols.Count(s => s.Label == "c"));
-            Assert.Equal(4, script.Symbols.Count(s => s.Label == "a"));
+            Assert.Equal(5, script.Symbols.Count(s => s.Label == "a"));
             Assert.Equal(6, system.GetRegister("hits"));
             system.Output.ClearReplaceIDs();
             Assert.Equal("TILEMAP 7 3 rock rock rock rock rock rock rock rock wall wall floor floor floor rock rock rock rock rock rock rock rock", system.Output.ToString());

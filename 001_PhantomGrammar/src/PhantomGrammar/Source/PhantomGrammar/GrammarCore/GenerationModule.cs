@@ -1192,7 +1192,6 @@ namespace PhantomGrammar.GrammarCore
 				return true;
 				case "AddSymbol":
 				if (instruction.Parameters.Count == 1 && instruction.Parameters [0] is string) {
-					grammar = new Grammar (ExpressionType.None, this);
 					new Symbol (Output, (string)instruction.Parameters [0], true);
 				} else {
 					Errors.Add ("Syntax Error: AddSymbol expects 1 parameter: AddSymbol(string symbol).");
@@ -1451,7 +1450,7 @@ namespace PhantomGrammar.GrammarCore
 					return true;
 				case "SaveFile":
 					if (instruction.Parameters.Count == 1 && Instruction.ParamToString (instruction.Parameters [0], ref file)) {
-						output.SaveFile (StringUtils.ResolveRelativePath ((string)instruction.Parameters [0], Context.FileContext));
+						output.SaveFile (StringUtils.ResolveRelativePath (file, Context.FileContext));
 					} else {
 						Errors.Add ("Syntax Error: use SaveFile(string filename)");
 					}
