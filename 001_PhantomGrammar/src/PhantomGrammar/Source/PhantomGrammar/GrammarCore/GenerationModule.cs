@@ -1059,6 +1059,9 @@ namespace PhantomGrammar.GrammarCore
 					if (data [index].StartsWith ("showMembers: true")) {
 						ShowMembers = true;
 					}
+					if (data [index].StartsWith ("alwaysStartWithToken: true")) {
+						AlwaysStartWithToken = true;
+					}
 					if (data [index].StartsWith ("output: ")) {
 						Output = new Expression (this, data [index].Substring (8));
 					}
