@@ -53,3 +53,15 @@ namespace PhantomGrammar.Tests
         }
     }
 }
+
+        // fold.ldp folds a tile map (not a graph) over a graph: the folding module fails and passes no token on.
+        [Fact]
+        public void FailedFoldIsKeptAndStopsTheChain()
+        {
+            var system = new GenerationSystem();
+            system.OpenFromFile(GenerationSystemTests.DataPath("fold.ldp"));
+            system.Reset();
+
+            Assert.Equal("Fold", system.Execute().Name);
+            Assert.Equal(ModuleState.Failed, system.GetModule("Fold").State);
+        }

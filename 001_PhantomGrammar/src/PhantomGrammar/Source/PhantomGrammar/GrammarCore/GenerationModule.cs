@@ -204,6 +204,10 @@ namespace PhantomGrammar.GrammarCore
 				ExecutionHistory.Add(new ExecutionHistoryItem(Context.TimeStamp));
 			}
 			CreateInput();
+			if (State == ModuleState.Failed) { //The inputs could not be combined: keep the failure and pass no token
+				ActivationToken = false;
+				return;
+			}
 			//Do this again in case these settings changed in the editor...
 			if (GrammarFile != "") {
 				Grammar = new Grammar(ExpressionType.None, this);
