@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PhantomGrammar.GrammarCore;
@@ -36,6 +37,20 @@ namespace PhantomGrammar.Tests
 
             system.SaveToFile(DataPath("system.saved.ldp"));
             Assert.Equal(File.ReadAllText(DataPath("system.ldp")), File.ReadAllText(DataPath("system.saved.ldp")));
+        }
+
+        // An input module's change is reapplied to the tile marked with the same index; tiles whose members hold no
+        // index are passed over.
+        [Fact]
+        public void ReappliedInputPassesOverTilesWithoutAnIndex()
+        {
+            GenerationModule module = RuleTests.ModuleWithGrammar("TILEMAP 2 1 a(k=1) a(index=3)", "a > a");
+            module.Input = module.Output.Clone();
+            module.PreviousInput = module.Output.Clone();
+
+            Assert.True(module.RankedReapplication(new Rule(module.Grammar, "0:a(index=3) > 0:b(index=3)"), 0, 3, new Dictionary<int, int>(), new List<int>()));
+
+            Assert.Equal("TILEMAP 2 1 a(k=1) b(index=3)", module.Output.ToString());
         }
     }
 }

@@ -802,7 +802,7 @@ namespace PhantomGrammar.GrammarCore
 		private int GetFirstSymbolIndex(Expression grid, string label, int type) {
 			foreach (Symbol y in grid.Symbols) {
 				if (y.Label.Equals(label) && y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) { 
 						return y.Index;
 					}
@@ -814,7 +814,7 @@ namespace PhantomGrammar.GrammarCore
 		private int GetFirstSymbolIndex (Expression grid, int type) {
 			foreach (Symbol y in grid.Symbols) {
 				if (y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) { 
 						return y.Index;
 					}
@@ -828,7 +828,7 @@ namespace PhantomGrammar.GrammarCore
 
 			foreach(Symbol y in grid.Symbols) {
 				if (y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) {
 						result.Add(y.Index);
 					}
