@@ -1633,8 +1633,7 @@ namespace PhantomGrammar.GrammarCore
 				case "IncrementRegister":
 					if (instruction.Parameters.Count == 0 || instruction.Parameters.Count > 2 || !Instruction.ParamToString (instruction.Parameters [0], ref file)) {
 						Errors.Add("Syntax Error: use IncrementRegister(string register, value = 1)");
-					} 
-					if (instruction.Parameters.Count == 2) {
+					} else if (instruction.Parameters.Count == 2) {
 						Context.IncrementRegister (file, instruction.Parameters [1]);
 					} else {
 						Context.IncrementRegister (file, 1);
@@ -1643,8 +1642,7 @@ namespace PhantomGrammar.GrammarCore
 					case "DecrementRegister":
 					if (instruction.Parameters.Count == 0 || instruction.Parameters.Count > 2 || !Instruction.ParamToString (instruction.Parameters [0], ref file)) {
 						Errors.Add("Syntax Error: use DecrementRegister(string register, value = 1)");
-					} 
-					if (instruction.Parameters.Count == 2) {
+					} else if (instruction.Parameters.Count == 2) {
 						Context.DecrementRegister (file, instruction.Parameters [1]);
 					} else {
 						Context.DecrementRegister (file, 1);
