@@ -1031,9 +1031,9 @@ namespace PhantomGrammar.GrammarCore
             {
                 if (item.Value.Results.Count > 0)
                 {
-                    this.Errors.Add("");
-                    this.Errors.Add("Results of module " + item.Value.Name);
-                    this.Errors.AddRange(item.Value.Results);
+                    this.Results.Add("");
+                    this.Results.Add("Results of module " + item.Value.Name);
+                    this.Results.AddRange(item.Value.Results);
                 }
             }
         }
