@@ -279,7 +279,7 @@ namespace PhantomGrammar.Utils
 
                     Symbol s = pattern.Symbols[j].Container;
                     Symbol g = grid.Symbols[indexInGrid].Container;
-                    if (s != null && g != null)
+                    while (s != null && g != null)
                     {
                         g.ReplaceID = int.MaxValue;
                         s = s.Container;
