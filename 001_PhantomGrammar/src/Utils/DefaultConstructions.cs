@@ -91,7 +91,7 @@ namespace PhantomGrammar.Utils
             r = 1;
             c = 0;
             int t = 0;
-            for (int i = 1; i < nodeCount; i++)
+            for (int i = 1; i < nodeCount && branches > 0; i++)
             {
                 var s = new Symbol(expression, edgeStr, true);
                 var parent = t + (int)(c / branches);
