@@ -13,6 +13,7 @@ namespace PhantomGrammar.Tests
         [InlineData("OpenGrammar(\"bad.grm\")", "Unknown line in grammar file")]
         [InlineData("OpenFile(\"missing.map\")", "File not found")]
         [InlineData("ExecuteRule(\"nothing\", 10)", "Rules not found 'nothing'")]
+        [InlineData("CreateVoronoiGraph(\"cell\", \"edge\", 10)", "use CreateVoronoiGraph")]
         public void UnusableInstructionIsReported(string instruction, string error)
         {
             var system = new GenerationSystem();
@@ -22,6 +23,7 @@ namespace PhantomGrammar.Tests
             module.ApplyInstruction(new Instruction(instruction, module));
 
             Assert.Contains(module.Errors, e => e.Contains(error));
+            Assert.NotNull(module.Output);
         }
 
         // A rule that cannot be read (bad.grm's "broken", no > separator) is reported and left out; the others run.
@@ -51,8 +53,6 @@ namespace PhantomGrammar.Tests
             Assert.Equal("Lonely", system.Execute().Name);
             Assert.Empty(system.GetModule("Lonely").Inputs);
         }
-    }
-}
 
         // fold.ldp folds a tile map (not a graph) over a graph: the folding module fails and passes no token on.
         [Fact]
@@ -65,3 +65,5 @@ namespace PhantomGrammar.Tests
             Assert.Equal("Fold", system.Execute().Name);
             Assert.Equal(ModuleState.Failed, system.GetModule("Fold").State);
         }
+    }
+}

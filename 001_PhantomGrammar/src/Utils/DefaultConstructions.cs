@@ -280,7 +280,7 @@ namespace PhantomGrammar.Utils
                 || !Instruction.ParamToInt(parameters[2], ref nodeCount) || !Instruction.ParamToInt(parameters[3], ref width) || !Instruction.ParamToInt(parameters[4], ref height) || !Instruction.ParamToInt(parameters[5], ref relax))
             {
                context.Errors.Add("Syntax Error: use CreateVoronoiGraph(string node, string edge, int nodeCount, int width, int height, int relax).");
-               return null;
+               return new Expression(context, ExpressionType.Voronoi);
             }
 
             var expression = CreateDelaunayTriangles(context, parameters, false);
