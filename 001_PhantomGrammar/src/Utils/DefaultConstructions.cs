@@ -91,7 +91,7 @@ namespace PhantomGrammar.Utils
             r = 1;
             c = 0;
             int t = 0;
-            for (int i = 1; i < nodeCount; i++)
+            for (int i = 1; i < nodeCount && branches > 0; i++)
             {
                 var s = new Symbol(expression, edgeStr, true);
                 var parent = t + (int)(c / branches);
@@ -280,7 +280,7 @@ namespace PhantomGrammar.Utils
                 || !Instruction.ParamToInt(parameters[2], ref nodeCount) || !Instruction.ParamToInt(parameters[3], ref width) || !Instruction.ParamToInt(parameters[4], ref height) || !Instruction.ParamToInt(parameters[5], ref relax))
             {
                context.Errors.Add("Syntax Error: use CreateVoronoiGraph(string node, string edge, int nodeCount, int width, int height, int relax).");
-               return null;
+               return new Expression(context, ExpressionType.Voronoi);
             }
 
             var expression = CreateDelaunayTriangles(context, parameters, false);

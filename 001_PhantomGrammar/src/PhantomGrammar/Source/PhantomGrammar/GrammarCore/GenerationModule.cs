@@ -204,6 +204,10 @@ namespace PhantomGrammar.GrammarCore
 				ExecutionHistory.Add(new ExecutionHistoryItem(Context.TimeStamp));
 			}
 			CreateInput();
+			if (State == ModuleState.Failed) { //The inputs could not be combined: keep the failure and pass no token
+				ActivationToken = false;
+				return;
+			}
 			//Do this again in case these settings changed in the editor...
 			if (GrammarFile != "") {
 				Grammar = new Grammar(ExpressionType.None, this);
@@ -798,7 +802,7 @@ namespace PhantomGrammar.GrammarCore
 		private int GetFirstSymbolIndex(Expression grid, string label, int type) {
 			foreach (Symbol y in grid.Symbols) {
 				if (y.Label.Equals(label) && y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) { 
 						return y.Index;
 					}
@@ -810,7 +814,7 @@ namespace PhantomGrammar.GrammarCore
 		private int GetFirstSymbolIndex (Expression grid, int type) {
 			foreach (Symbol y in grid.Symbols) {
 				if (y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) { 
 						return y.Index;
 					}
@@ -824,7 +828,7 @@ namespace PhantomGrammar.GrammarCore
 
 			foreach(Symbol y in grid.Symbols) {
 				if (y.Members.Count() > 0) {
-					Symbol.Member symbolType = y.Members.First(mem => mem.ID.Equals("index"));
+					Symbol.Member symbolType = y.Members.FirstOrDefault(mem => mem.ID.Equals("index"));
 					if (symbolType != null && (int)symbolType.Value == type) {
 						result.Add(y.Index);
 					}
@@ -1059,6 +1063,9 @@ namespace PhantomGrammar.GrammarCore
 					if (data [index].StartsWith ("showMembers: true")) {
 						ShowMembers = true;
 					}
+					if (data [index].StartsWith ("alwaysStartWithToken: true")) {
+						AlwaysStartWithToken = true;
+					}
 					if (data [index].StartsWith ("output: ")) {
 						Output = new Expression (this, data [index].Substring (8));
 					}
@@ -1192,7 +1199,6 @@ namespace PhantomGrammar.GrammarCore
 				return true;
 				case "AddSymbol":
 				if (instruction.Parameters.Count == 1 && instruction.Parameters [0] is string) {
-					grammar = new Grammar (ExpressionType.None, this);
 					new Symbol (Output, (string)instruction.Parameters [0], true);
 				} else {
 					Errors.Add ("Syntax Error: AddSymbol expects 1 parameter: AddSymbol(string symbol).");
@@ -1451,7 +1457,7 @@ namespace PhantomGrammar.GrammarCore
 					return true;
 				case "SaveFile":
 					if (instruction.Parameters.Count == 1 && Instruction.ParamToString (instruction.Parameters [0], ref file)) {
-						output.SaveFile (StringUtils.ResolveRelativePath ((string)instruction.Parameters [0], Context.FileContext));
+						output.SaveFile (StringUtils.ResolveRelativePath (file, Context.FileContext));
 					} else {
 						Errors.Add ("Syntax Error: use SaveFile(string filename)");
 					}
@@ -1627,8 +1633,7 @@ namespace PhantomGrammar.GrammarCore
 				case "IncrementRegister":
 					if (instruction.Parameters.Count == 0 || instruction.Parameters.Count > 2 || !Instruction.ParamToString (instruction.Parameters [0], ref file)) {
 						Errors.Add("Syntax Error: use IncrementRegister(string register, value = 1)");
-					} 
-					if (instruction.Parameters.Count == 2) {
+					} else if (instruction.Parameters.Count == 2) {
 						Context.IncrementRegister (file, instruction.Parameters [1]);
 					} else {
 						Context.IncrementRegister (file, 1);
@@ -1637,8 +1642,7 @@ namespace PhantomGrammar.GrammarCore
 					case "DecrementRegister":
 					if (instruction.Parameters.Count == 0 || instruction.Parameters.Count > 2 || !Instruction.ParamToString (instruction.Parameters [0], ref file)) {
 						Errors.Add("Syntax Error: use DecrementRegister(string register, value = 1)");
-					} 
-					if (instruction.Parameters.Count == 2) {
+					} else if (instruction.Parameters.Count == 2) {
 						Context.DecrementRegister (file, instruction.Parameters [1]);
 					} else {
 						Context.DecrementRegister (file, 1);
