@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using PhantomGrammar.GrammarCore;
@@ -21,11 +22,15 @@ namespace PhantomGrammar.Tests
         {
             File.Delete(DataPath("system.map"));
             var system = new GenerationSystem();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             system.OpenFromFile(DataPath("system.ldp"));
+            CultureInfo.CurrentCulture = culture;
             system.Reset();
             system.Execute();
 
             Assert.Empty(system.Errors);
+            Assert.Equal(0.5f, system.Design.Symbols[0].Vertices[0].X);
             var map = new Expression(new GenerationModule(system));
             map.OpenFile(DataPath("system.map"));
             Assert.Equal(ExpressionType.TileMap, map.Type);

@@ -308,11 +308,11 @@ namespace PhantomGrammar.GrammarCore
             {
                 if (item.Value is GenerationModule)
                 {
-                    new Symbol(this.Design, "Mod(x=" + item.Value.Position.X + "f ,y=" + item.Value.Position.Y + ", module=\"" + item.Value.Name + "\")", true);
+                    new Symbol(this.Design, "Mod(x=" + PhantomComponentNotation.ValueToString(item.Value.Position.X) + " ,y=" + PhantomComponentNotation.ValueToString(item.Value.Position.Y) + ", module=\"" + item.Value.Name + "\")", true);
                 }
                 else
                 {
-                    new Symbol(this.Design, "Chk(x=" + item.Value.Position.X +  "f ,y=" + item.Value.Position.Y + ", module=\"" + item.Value.Name + "\")", true);
+                    new Symbol(this.Design, "Chk(x=" + PhantomComponentNotation.ValueToString(item.Value.Position.X) + " ,y=" + PhantomComponentNotation.ValueToString(item.Value.Position.Y) + ", module=\"" + item.Value.Name + "\")", true);
                 }
             }
 
