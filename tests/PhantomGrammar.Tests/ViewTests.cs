@@ -11,6 +11,7 @@ using Phantom.Graphics;
 using Phantom.Physics;
 using PhantomGrammar.Editors;
 using PhantomGrammar.GrammarCore;
+using PhantomGrammar.Renderers;
 using PhantomGrammar.Utils;
 using Xunit;
 
@@ -221,6 +222,16 @@ namespace PhantomGrammar.Tests
                 editor.DeleteSelectedSymbols();
                 Assert.Null(system.GetModule("Module1"));
                 Assert.Equal(2, system.Design.Symbols.Count(s => !s.IsEdge()));
+
+                // A node, the edge into it and the node it comes from, deleted together
+                EdgeRenderer edge = editor.entities.Select(e => e.GetComponentByType<EdgeRenderer>()).First(r => r != null);
+                editor.MouseDown(editor.entities.First(e => e.Symbol.GetMemberValue<string>("module", "") == "B").Position, false, false);
+                editor.MouseDown((edge.StartPos + edge.EndPos) * 0.5f, true, false);
+                editor.MouseDown(editor.entities.First(e => e.Symbol.GetMemberValue<string>("module", "") == "A").Position, true, false);
+                editor.DeleteSelectedSymbols();
+                Assert.Null(system.GetModule("A"));
+                Assert.Null(system.GetModule("B"));
+                Assert.Empty(system.Design.Symbols);
 
                 // The register view writes the registers at the top, right of the alphabet
                 Color[] pixels = Render(editor.GetAncestor<GameState>());

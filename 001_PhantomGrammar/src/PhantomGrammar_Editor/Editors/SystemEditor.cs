@@ -98,7 +98,11 @@ namespace PhantomGrammar.Editors
                     {
                         Module source = system.GetModule(s1);
                         Module target = system.GetModule(s2);
-                        target.Inputs.Remove(source);
+                        // The target's module is gone when its node was deleted first
+                        if (target != null)
+                        {
+                            target.Inputs.Remove(source);
+                        }
 
                         // If we are connected to a check, remove our output
                         if (source is Check)
@@ -126,7 +130,10 @@ namespace PhantomGrammar.Editors
                 {
                     Module source = system.GetModule(m1);
                     Module target = system.GetModule(m2);
-                    target.Inputs.Remove(source);
+                    if (target != null)
+                    {
+                        target.Inputs.Remove(source);
+                    }
 
                     // If we are connected to a check, remove our output
                     if (source is Check)
