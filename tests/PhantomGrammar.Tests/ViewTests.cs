@@ -129,6 +129,24 @@ namespace PhantomGrammar.Tests
             });
         }
 
+        // Job 17: a node renderer draws a symbol outside any expression, as a Voronoi cell makes for its children.
+        [Fact]
+        public void ANodeOutsideAnExpressionShows()
+        {
+            fixture.Do(() =>
+            {
+                GameState state = new GameState();
+                EntityLayer layer = Layer(state);
+                ExpressionView view = new ExpressionView(fixture.Font, PhantomGame.Game.Resolution, "");
+                layer.AddComponent(view);
+                SymbolEntity node = new SymbolEntity(new Symbol(null, "a", false), view.Center);
+                node.AddComponent(new NodeRenderer(null, view.Center, view, false));
+                layer.AddComponent(node);
+
+                Assert.True(Shows(Render(state), view.Center, Color.White));
+            });
+        }
+
         // Job 17: in an editor, with tools picked from the alphabet, nodes are added, connected, renamed, moved and deleted.
         [Fact]
         public void EditorAddsConnectsRenamesMovesAndDeletesNodes()

@@ -410,8 +410,8 @@ namespace PhantomGrammar.Renderers
                     return;
                 }
 
-                // Module check
-                this.module = this.Entity.Symbol.ParentExpression.Context.Context.GetModule(this.Entity.Symbol);
+                // Module check (a symbol outside an expression has none)
+                this.module = this.Entity.Symbol.ParentExpression != null ? this.Entity.Symbol.ParentExpression.Context.Context.GetModule(this.Entity.Symbol) : null;
                 if (this.module != null)
                 {
                     // Find out what label to display
