@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -263,22 +264,37 @@ namespace PhantomGrammar.Tests
         {
             GenerationModule module = new GenerationModule(new GenerationSystem());
             Grammar grammar = new Grammar(ExpressionType.Graph, module);
-            grammar.Alphabet = new Expression(module, Colours);
+            grammar.Alphabet = new Expression(module, Colours + " c(shape=\"box\", width=60f, height=20f)");
             ExpressionView view = new ExpressionView(null, new Rectangle(0, 0, 400, 300), "");
             view.Grammar = grammar;
-            view.Expression = new Expression(module, "GRAPH a(x=-50f, y=0f) b(x=50f, y=0f) e(0>1)");
+            view.Expression = new Expression(module, "GRAPH a(x=-50f, y=0f) b(x=50f, y=0f) c(x=0f, y=100f) e(0>1)");
 
-            XDocument svg = XDocument.Parse(SVGUtils.ExpressionToSVG(view));
+            // Exported the same on a machine whose numbers take a decimal comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string exported;
+            try
+            {
+                exported = SVGUtils.ExpressionToSVG(view);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            XDocument svg = XDocument.Parse(exported);
             XNamespace ns = "http://www.w3.org/2000/svg";
             var circles = svg.Descendants(ns + "circle").ToList();
             Assert.Equal(new[] { "#FF0000", "#00FF00" }, circles.Select(c => (string)c.Attribute("fill")));
             Assert.Equal(100f, float.Parse((string)circles[1].Attribute("cx")) - float.Parse((string)circles[0].Attribute("cx")), 1);
             Assert.Equal("#0000FF", (string)Assert.Single(svg.Descendants(ns + "path")).Attribute("stroke"));
+            XElement box = Assert.Single(svg.Descendants(ns + "rect"));
+            Assert.Equal(new[] { "60.00", "20.00" }, new[] { (string)box.Attribute("width"), (string)box.Attribute("height") });
 
-            grammar.Rules.Add(new Rule(grammar, "grow = 0:a > 0:a 1:b 2:e(0>1)"));
+            grammar.Rules.Add(new Rule(grammar, "grow & branch = 0:a > 0:a 1:b 2:e(0>1)"));
             svg = XDocument.Parse(SVGUtils.GrammarToSVG(grammar, view));
             Assert.Equal(3, svg.Descendants(ns + "circle").Count());
-            Assert.Contains(svg.Descendants(ns + "text"), t => t.Value == "grow");
+            Assert.Contains(svg.Descendants(ns + "text"), t => t.Value == "grow & branch");
         }
 
         private static EntityLayer Layer(GameState state)

@@ -747,11 +747,25 @@ namespace PhantomGrammar.Renderers
 
             Microsoft.Xna.Framework.Vector2 pos = offset + this.Entity.Position - this.view.Center + new Vector2(this.view.Bounds.Width / 2, this.view.Bounds.Height / 2);
 
-            val += "<circle " +
-                        Utils.SVGUtils.CirclePositionToSVG(pos) + " " +
-                        Utils.SVGUtils.PixelsToSVG(this.size * 0.5f, "r") + " " +
-                        Utils.SVGUtils.ColorToSVG(this.fill, "fill") + " " +
-                        Utils.SVGUtils.ColorToSVG(this.color, "stroke") + " stroke-width=\"2\" />";
+            if (this.shape == Shape.Circle)
+            {
+                val += "<circle " +
+                            Utils.SVGUtils.CirclePositionToSVG(pos) + " " +
+                            Utils.SVGUtils.PixelsToSVG(this.scale * this.size * 0.5f, "r") + " " +
+                            Utils.SVGUtils.ColorToSVG(this.fill, "fill") + " " +
+                            Utils.SVGUtils.ColorToSVG(this.color, "stroke") + " stroke-width=\"2\" />";
+            }
+            else
+            {
+                // Squares, boxes and diamonds as rendered: width by size, turned by the entity's orientation
+                Vector2 half = new Vector2(this.scale * this.width * 0.5f, this.scale * this.size * 0.5f);
+                val += "<rect " +
+                            Utils.SVGUtils.PositionToSVG(pos - half) + " " +
+                            Utils.SVGUtils.SizeToSVG(half * 2) + " " +
+                            Utils.SVGUtils.ColorToSVG(this.fill, "fill") + " " +
+                            Utils.SVGUtils.ColorToSVG(this.color, "stroke") + " stroke-width=\"2\"" +
+                            " transform=\"rotate(" + MathHelper.ToDegrees(this.Entity.Orientation).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " " + Utils.SVGUtils.PositionToSVGPath(pos) + ")\" />";
+            }
 
             string displayText = this.Abbreviation != null ? this.Abbreviation : this.nodeSymbol;
 

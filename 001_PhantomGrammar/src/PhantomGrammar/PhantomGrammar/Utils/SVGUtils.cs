@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Security;
 using Microsoft.Xna.Framework;
 using PhantomGrammar.Editors;
 
@@ -8,27 +10,27 @@ namespace PhantomGrammar.Utils
     {
         public static string CirclePositionToSVG(Vector2 pos)
         {
-            return "cx=\"" + pos.X.ToString("0.00") + "\" cy=\"" + pos.Y.ToString("0.00") + "\"";
+            return "cx=\"" + pos.X.ToString("0.00", CultureInfo.InvariantCulture) + "\" cy=\"" + pos.Y.ToString("0.00", CultureInfo.InvariantCulture) + "\"";
         }
 
         public static string PositionToSVG(Vector2 pos)
         {
-            return "x=\"" + pos.X.ToString("0.00") + "\" y=\"" + pos.Y.ToString("0.00") + "\"";
+            return "x=\"" + pos.X.ToString("0.00", CultureInfo.InvariantCulture) + "\" y=\"" + pos.Y.ToString("0.00", CultureInfo.InvariantCulture) + "\"";
         }
 
         public static string PositionToSVGPath(Vector2 pos)
         {
-            return pos.X.ToString("0.00") + " " + pos.Y.ToString("0.00");
+            return pos.X.ToString("0.00", CultureInfo.InvariantCulture) + " " + pos.Y.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         public static string SizeToSVG(Vector2 size)
         {
-            return "width=\"" + size.X.ToString("0.00") + "\" height=\"" + size.Y.ToString("0.00") + "\"";
+            return "width=\"" + size.X.ToString("0.00", CultureInfo.InvariantCulture) + "\" height=\"" + size.Y.ToString("0.00", CultureInfo.InvariantCulture) + "\"";
         }
 
         public static string PixelsToSVG(float pixels, string attribute)
         {
-            return attribute + "=\"" + pixels.ToString("0.00") + "\"";
+            return attribute + "=\"" + pixels.ToString("0.00", CultureInfo.InvariantCulture) + "\"";
         }
 
         public static string ColorToSVG(Color color, string attribute)
@@ -67,14 +69,14 @@ namespace PhantomGrammar.Utils
 
                 string outline_color_attribute_value
                     = "#" + outline.R.ToString("X2") + outline.G.ToString("X2") + outline.B.ToString("X2");
-                xml += " style=\"font-size:" + size.ToString("0.0") + ";font-style:normal;font-weight:normal;"
+                xml += " style=\"font-size:" + size.ToString("0.0", CultureInfo.InvariantCulture) + ";font-style:normal;font-weight:normal;"
                        + "text-align:" + align + ";text-anchor:" + anchor + ";"
                        + "fill:" + outline_color_attribute_value + ";fill-opacity:1;"
                        + "stroke:" + outline_color_attribute_value + ";"
-                       + "stroke-width:" + width + "px;"
+                       + "stroke-width:" + width.ToString(CultureInfo.InvariantCulture) + "px;"
                        + "stroke-linecap:butt;stroke-linejoin:miter;stroke-opacity:1;"
                        + "font-family:Bitstream Vera Sans\"";
-                xml += ">" + text + "</text>";
+                xml += ">" + SecurityElement.Escape(text) + "</text>";
             }
 
             xml += "<text ";
@@ -82,14 +84,14 @@ namespace PhantomGrammar.Utils
 
             string color_attribute_value
                 = "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
-            xml += " style=\"font-size:" + size.ToString("0.0") + ";font-style:normal;font-weight:normal;"
+            xml += " style=\"font-size:" + size.ToString("0.0", CultureInfo.InvariantCulture) + ";font-style:normal;font-weight:normal;"
                 + "text-align:" + align + ";text-anchor:" + anchor + ";"
                 + "fill:" + color_attribute_value + ";fill-opacity:1;stroke:none;"
                 + "stroke-width:0;"
                 + "stroke-linecap:butt;stroke-linejoin:miter;stroke-opacity:1;"
                 + "font-family:Bitstream Vera Sans\"";
             
-            xml += ">" + text + "</text>";
+            xml += ">" + SecurityElement.Escape(text) + "</text>";
 
             if (width > 0)
             {
