@@ -203,7 +203,7 @@ namespace PhantomGrammar.Tests
             {
                 GenerationModule module = new GenerationModule(new GenerationSystem());
                 Grammar grammar = new Grammar(ExpressionType.TileMap, module);
-                grammar.Alphabet = new Expression(module, "TILEMAP 2 1 " + Colours.Replace(" e(color=#0000FF)", ""));
+                grammar.Alphabet = new Expression(module, "TILEMAP 2 1 " + Colours.Replace(" e(color=#0000FF)", "").Replace("b(", "b(connections=0, "));
                 AlphabetControl alphabet;
                 ExpressionEditor editor = Host(new ExpressionEditor(fixture.Font, PhantomGame.Game.Resolution, "map", false), grammar, new Expression(module, "TILEMAP 3 3 a"), out alphabet);
 
@@ -213,6 +213,13 @@ namespace PhantomGrammar.Tests
                 editor.MouseUp();
 
                 Assert.Equal("a a a a b b a a a", string.Join(" ", editor.Expression.Symbols.Select(s => s.Label)));
+                Assert.Equal(1, editor.Expression.Symbols[4].GetMemberValue<int>("connections", 0));
+
+                // Painted over, a tile is linked to its neighbour no longer
+                Pick(alphabet, "a");
+                editor.MouseDown(editor.Center + new Vector2(40, 0), false, false);
+                editor.MouseUp();
+                Assert.Equal(0, editor.Expression.Symbols[4].GetMemberValue<int>("connections", 0));
             });
         }
 

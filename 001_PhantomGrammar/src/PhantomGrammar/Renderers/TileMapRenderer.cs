@@ -132,7 +132,7 @@ namespace PhantomGrammar.Renderers
 
             int alphaRef = tile.AlphabetReference;
             // to prevent drawing missing alphabet elements.
-            if (Math.Abs(alphaRef) > alphabetInfo.Length)
+            if (Math.Abs(alphaRef) >= alphabetInfo.Length)
             {
                 ConstructAlphabetInfo(alphabet);
                 SetAlphabetReferences();
@@ -399,38 +399,55 @@ namespace PhantomGrammar.Renderers
                 SetAlphabetReferences();
             }
 
-            // handle connections:
-            if (alphabet.Symbols[alphabetIndex].HasMember("connections"))
+            // handle connections (also those of the tile painted over):
+            if (alphabet.Symbols[alphabetIndex].HasMember("connections") || grid.Symbols[index].HasMember("connections"))
             {
-                CheckConnections(index);
+                CheckConnections(index, alphabet.Symbols[alphabetIndex].HasMember("connections"));
             }
         }
 
-        private void CheckConnections(int index)
+        // Links the tile to its neighbours of the same symbol if it connects, and unlinks it from all others
+        private void CheckConnections(int index, bool connects)
         {
             int x = index % grid.Width;
             int y = index / grid.Width;
 
-            int connections = grid.Symbols[index].GetMemberValue<int>("connections", 0);
-            if (x < grid.Width - 1 && grid.Symbols[index].Label == grid.Symbols[index + 1].Label)
+            int connections = 0;
+            if (connects && x < grid.Width - 1 && grid.Symbols[index].Label == grid.Symbols[index + 1].Label)
             {
                 grid.Symbols[index + 1].SetMember("connections", grid.Symbols[index + 1].GetMemberValue<int>("connections", 0) | 4);
                 connections |= 1;
             }
-            if (y < grid.Height - 1 && grid.Symbols[index].Label == grid.Symbols[index + grid.Width].Label)
+            else if (x < grid.Width - 1 && grid.Symbols[index + 1].HasMember("connections"))
+            {
+                grid.Symbols[index + 1].SetMember("connections", grid.Symbols[index + 1].GetMemberValue<int>("connections", 0) & ~4);
+            }
+            if (connects && y < grid.Height - 1 && grid.Symbols[index].Label == grid.Symbols[index + grid.Width].Label)
             {
                 grid.Symbols[index + grid.Width].SetMember("connections", grid.Symbols[index + grid.Width].GetMemberValue<int>("connections", 0) | 8);
                 connections |= 2;
             }
-            if (x > 0 && grid.Symbols[index].Label == grid.Symbols[index - 1].Label)
+            else if (y < grid.Height - 1 && grid.Symbols[index + grid.Width].HasMember("connections"))
+            {
+                grid.Symbols[index + grid.Width].SetMember("connections", grid.Symbols[index + grid.Width].GetMemberValue<int>("connections", 0) & ~8);
+            }
+            if (connects && x > 0 && grid.Symbols[index].Label == grid.Symbols[index - 1].Label)
             {
                 grid.Symbols[index - 1].SetMember("connections", grid.Symbols[index - 1].GetMemberValue<int>("connections", 0) | 1);
                 connections |= 4;
             }
-            if (y > 0 && grid.Symbols[index].Label == grid.Symbols[index - grid.Width].Label)
+            else if (x > 0 && grid.Symbols[index - 1].HasMember("connections"))
+            {
+                grid.Symbols[index - 1].SetMember("connections", grid.Symbols[index - 1].GetMemberValue<int>("connections", 0) & ~1);
+            }
+            if (connects && y > 0 && grid.Symbols[index].Label == grid.Symbols[index - grid.Width].Label)
             {
                 grid.Symbols[index - grid.Width].SetMember("connections", grid.Symbols[index - grid.Width].GetMemberValue<int>("connections", 0) | 2);
                 connections |= 8;
+            }
+            else if (y > 0 && grid.Symbols[index - grid.Width].HasMember("connections"))
+            {
+                grid.Symbols[index - grid.Width].SetMember("connections", grid.Symbols[index - grid.Width].GetMemberValue<int>("connections", 0) & ~2);
             }
             grid.Symbols[index].SetMember("connections", connections);
         }
@@ -474,9 +491,9 @@ namespace PhantomGrammar.Renderers
 
             SetAlphabetReferences();
 
-            if (alphabet.Symbols[alphabetIndex].HasMember("connections"))
+            if (alphabet.Symbols[alphabetIndex].HasMember("connections") || grid.Symbols[index].HasMember("connections"))
             {
-                CheckConnections(index);
+                CheckConnections(index, alphabet.Symbols[alphabetIndex].HasMember("connections"));
             }
         }
 
