@@ -223,6 +223,25 @@ namespace PhantomGrammar.Tests
             });
         }
 
+        // Job 17: in a shape editor the selected shape turns its corners one place on and stays in the editor.
+        [Fact]
+        public void EditorRotatesSelectedShapes()
+        {
+            fixture.Do(() =>
+            {
+                GenerationModule module = new GenerationModule(new GenerationSystem());
+                Grammar grammar = new Grammar(ExpressionType.Shape, module);
+                grammar.Alphabet = new Expression(module, "SHAPE a(fill=#FF0000)");
+                AlphabetControl alphabet;
+                ExpressionEditor editor = Host(new ExpressionEditor(fixture.Font, PhantomGame.Game.Resolution, "shapes", false), grammar, new Expression(module, "SHAPE a(x=-50f, y=-50f, x1=50f, y1=-50f, x2=50f, y2=50f, x3=-50f, y3=50f)"), out alphabet);
+
+                editor.MouseDown(editor.Center, false, false);
+                editor.RotateSelectedShapes();
+                Assert.Equal(new Vector2(50, -50), editor.Expression.Symbols[0].Vertices[0]);
+                Assert.False(Assert.Single(editor.entities).Destroyed);
+            });
+        }
+
         // The system editor keeps the modules in step with the design graph: a node added is a module, a node deleted is none.
         [Fact]
         public void SystemEditorAddsAndRemovesModulesWithItsNodes()

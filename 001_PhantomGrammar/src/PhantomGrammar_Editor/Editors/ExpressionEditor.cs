@@ -534,8 +534,6 @@ namespace PhantomGrammar.Editors
             }
             for (int i = 0; i < Selected.Count; i++)
             {
-                Selected[i].Destroyed = true;
-
                 Symbol symbol = Selected[i].Symbol;
                 if (symbol.VerticeCount() >= 2)
                 {
