@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Xml.Linq;
@@ -192,6 +193,11 @@ namespace PhantomGrammar.Tests
                 editor.DeleteSelectedSymbols();
                 Assert.Equal("a", Assert.Single(graph.Symbols).Label);
                 Assert.Single(editor.entities);
+
+                // In bounds away from the corner the alphabet's tools wrap inside them, two rows high
+                typeof(AlphabetControl).GetMethod("SetBounds", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(alphabet, new object[] { new Rectangle(100, 40, 120, 0) });
+                Assert.Equal(100, alphabet.Bounds.Height);
+                Assert.All(alphabet.entities, e => Assert.InRange(e.Position.X, 100, 220));
             });
         }
 

@@ -99,9 +99,9 @@ namespace PhantomGrammar.Editors
             for (int i = 0; i < expression.Symbols.Count; i++)
             {
                 x += symbolWidth + symbolSpacing;
-                if (x > Bounds.Width - symbolSpacing-symbolWidth)
+                if (x > Bounds.Right - symbolSpacing-symbolWidth)
                 {
-                    x = symbolSpacing;
+                    x = symbolSpacing + Bounds.Left;
                     y += symbolHeight + symbolSpacing;
                 }
 
@@ -159,7 +159,7 @@ namespace PhantomGrammar.Editors
             }
             #endregion
 
-            return y + symbolHeight + symbolSpacing;
+            return y - Bounds.Top + symbolHeight + symbolSpacing;
         }
 
         private void RemoveAlphabet()
