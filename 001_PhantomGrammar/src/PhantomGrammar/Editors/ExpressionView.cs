@@ -109,7 +109,7 @@ namespace PhantomGrammar.Editors
 
         public bool MouseInView(int x, int y)
         {
-            return x >= bounds.Left && x < bounds.Right && y >= bounds.Top && y <= bounds.Bottom;
+            return x >= bounds.Left && x < bounds.Right && y >= bounds.Top && y < bounds.Bottom;
         }
 
         public override void OnAncestryChanged()
@@ -841,10 +841,10 @@ namespace PhantomGrammar.Editors
                         if (size.X > 0)
                         {
                             Vector2 position = hoveringPosition + new Vector2(30, 0);
-                            if (position.X + size.X > bounds.Width)
+                            if (position.X + size.X > bounds.Right)
                                 position.X -= (size.X + 60);
 
-                            if (position.Y + size.Y > bounds.Height)
+                            if (position.Y + size.Y > bounds.Bottom)
                                 position.Y -= size.Y;
 
                             size.X += 10;
