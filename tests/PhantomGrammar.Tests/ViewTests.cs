@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Xml.Linq;
@@ -11,6 +13,7 @@ using Phantom.Graphics;
 using Phantom.Physics;
 using PhantomGrammar.Editors;
 using PhantomGrammar.GrammarCore;
+using PhantomGrammar.Renderers;
 using PhantomGrammar.Utils;
 using Xunit;
 
@@ -128,6 +131,24 @@ namespace PhantomGrammar.Tests
             });
         }
 
+        // Job 17: a node renderer draws a symbol outside any expression, as a Voronoi cell makes for its children.
+        [Fact]
+        public void ANodeOutsideAnExpressionShows()
+        {
+            fixture.Do(() =>
+            {
+                GameState state = new GameState();
+                EntityLayer layer = Layer(state);
+                ExpressionView view = new ExpressionView(fixture.Font, PhantomGame.Game.Resolution, "");
+                layer.AddComponent(view);
+                SymbolEntity node = new SymbolEntity(new Symbol(null, "a", false), view.Center);
+                node.AddComponent(new NodeRenderer(null, view.Center, view, false));
+                layer.AddComponent(node);
+
+                Assert.True(Shows(Render(state), view.Center, Color.White));
+            });
+        }
+
         // Job 17: in an editor, with tools picked from the alphabet, nodes are added, connected, renamed, moved and deleted.
         [Fact]
         public void EditorAddsConnectsRenamesMovesAndDeletesNodes()
@@ -172,6 +193,11 @@ namespace PhantomGrammar.Tests
                 editor.DeleteSelectedSymbols();
                 Assert.Equal("a", Assert.Single(graph.Symbols).Label);
                 Assert.Single(editor.entities);
+
+                // In bounds away from the corner the alphabet's tools wrap inside them, two rows high
+                typeof(AlphabetControl).GetMethod("SetBounds", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(alphabet, new object[] { new Rectangle(100, 40, 120, 0) });
+                Assert.Equal(100, alphabet.Bounds.Height);
+                Assert.All(alphabet.entities, e => Assert.InRange(e.Position.X, 100, 220));
             });
         }
 
@@ -183,7 +209,7 @@ namespace PhantomGrammar.Tests
             {
                 GenerationModule module = new GenerationModule(new GenerationSystem());
                 Grammar grammar = new Grammar(ExpressionType.TileMap, module);
-                grammar.Alphabet = new Expression(module, "TILEMAP 2 1 " + Colours.Replace(" e(color=#0000FF)", ""));
+                grammar.Alphabet = new Expression(module, "TILEMAP 2 1 " + Colours.Replace(" e(color=#0000FF)", "").Replace("b(", "b(connections=0, "));
                 AlphabetControl alphabet;
                 ExpressionEditor editor = Host(new ExpressionEditor(fixture.Font, PhantomGame.Game.Resolution, "map", false), grammar, new Expression(module, "TILEMAP 3 3 a"), out alphabet);
 
@@ -193,6 +219,32 @@ namespace PhantomGrammar.Tests
                 editor.MouseUp();
 
                 Assert.Equal("a a a a b b a a a", string.Join(" ", editor.Expression.Symbols.Select(s => s.Label)));
+                Assert.Equal(1, editor.Expression.Symbols[4].GetMemberValue<int>("connections", 0));
+
+                // Painted over, a tile is linked to its neighbour no longer
+                Pick(alphabet, "a");
+                editor.MouseDown(editor.Center + new Vector2(40, 0), false, false);
+                editor.MouseUp();
+                Assert.Equal(0, editor.Expression.Symbols[4].GetMemberValue<int>("connections", 0));
+            });
+        }
+
+        // Job 17: in a shape editor the selected shape turns its corners one place on and stays in the editor.
+        [Fact]
+        public void EditorRotatesSelectedShapes()
+        {
+            fixture.Do(() =>
+            {
+                GenerationModule module = new GenerationModule(new GenerationSystem());
+                Grammar grammar = new Grammar(ExpressionType.Shape, module);
+                grammar.Alphabet = new Expression(module, "SHAPE a(fill=#FF0000)");
+                AlphabetControl alphabet;
+                ExpressionEditor editor = Host(new ExpressionEditor(fixture.Font, PhantomGame.Game.Resolution, "shapes", false), grammar, new Expression(module, "SHAPE a(x=-50f, y=-50f, x1=50f, y1=-50f, x2=50f, y2=50f, x3=-50f, y3=50f)"), out alphabet);
+
+                editor.MouseDown(editor.Center, false, false);
+                editor.RotateSelectedShapes();
+                Assert.Equal(new Vector2(50, -50), editor.Expression.Symbols[0].Vertices[0]);
+                Assert.False(Assert.Single(editor.entities).Destroyed);
             });
         }
 
@@ -222,6 +274,16 @@ namespace PhantomGrammar.Tests
                 Assert.Null(system.GetModule("Module1"));
                 Assert.Equal(2, system.Design.Symbols.Count(s => !s.IsEdge()));
 
+                // A node, the edge into it and the node it comes from, deleted together
+                EdgeRenderer edge = editor.entities.Select(e => e.GetComponentByType<EdgeRenderer>()).First(r => r != null);
+                editor.MouseDown(editor.entities.First(e => e.Symbol.GetMemberValue<string>("module", "") == "B").Position, false, false);
+                editor.MouseDown((edge.StartPos + edge.EndPos) * 0.5f, true, false);
+                editor.MouseDown(editor.entities.First(e => e.Symbol.GetMemberValue<string>("module", "") == "A").Position, true, false);
+                editor.DeleteSelectedSymbols();
+                Assert.Null(system.GetModule("A"));
+                Assert.Null(system.GetModule("B"));
+                Assert.Empty(system.Design.Symbols);
+
                 // The register view writes the registers at the top, right of the alphabet
                 Color[] pixels = Render(editor.GetAncestor<GameState>());
                 Assert.Contains(Enumerable.Range(500, 100).SelectMany(x => Enumerable.Range(0, 14).Select(y => pixels[y * 1280 + x])), p => p.R > 200 && p.G > 200 && p.B > 200);
@@ -234,22 +296,37 @@ namespace PhantomGrammar.Tests
         {
             GenerationModule module = new GenerationModule(new GenerationSystem());
             Grammar grammar = new Grammar(ExpressionType.Graph, module);
-            grammar.Alphabet = new Expression(module, Colours);
+            grammar.Alphabet = new Expression(module, Colours + " c(shape=\"box\", width=60f, height=20f)");
             ExpressionView view = new ExpressionView(null, new Rectangle(0, 0, 400, 300), "");
             view.Grammar = grammar;
-            view.Expression = new Expression(module, "GRAPH a(x=-50f, y=0f) b(x=50f, y=0f) e(0>1)");
+            view.Expression = new Expression(module, "GRAPH a(x=-50f, y=0f) b(x=50f, y=0f) c(x=0f, y=100f) e(0>1)");
 
-            XDocument svg = XDocument.Parse(SVGUtils.ExpressionToSVG(view));
+            // Exported the same on a machine whose numbers take a decimal comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string exported;
+            try
+            {
+                exported = SVGUtils.ExpressionToSVG(view);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            XDocument svg = XDocument.Parse(exported);
             XNamespace ns = "http://www.w3.org/2000/svg";
             var circles = svg.Descendants(ns + "circle").ToList();
             Assert.Equal(new[] { "#FF0000", "#00FF00" }, circles.Select(c => (string)c.Attribute("fill")));
             Assert.Equal(100f, float.Parse((string)circles[1].Attribute("cx")) - float.Parse((string)circles[0].Attribute("cx")), 1);
             Assert.Equal("#0000FF", (string)Assert.Single(svg.Descendants(ns + "path")).Attribute("stroke"));
+            XElement box = Assert.Single(svg.Descendants(ns + "rect"));
+            Assert.Equal(new[] { "60.00", "20.00" }, new[] { (string)box.Attribute("width"), (string)box.Attribute("height") });
 
-            grammar.Rules.Add(new Rule(grammar, "grow = 0:a > 0:a 1:b 2:e(0>1)"));
+            grammar.Rules.Add(new Rule(grammar, "grow & branch = 0:a > 0:a 1:b 2:e(0>1)"));
             svg = XDocument.Parse(SVGUtils.GrammarToSVG(grammar, view));
             Assert.Equal(3, svg.Descendants(ns + "circle").Count());
-            Assert.Contains(svg.Descendants(ns + "text"), t => t.Value == "grow");
+            Assert.Contains(svg.Descendants(ns + "text"), t => t.Value == "grow & branch");
         }
 
         private static EntityLayer Layer(GameState state)
