@@ -136,6 +136,18 @@ namespace CydeBex.Tests
         }
 
         /// <summary>
+        /// Runs MonoGame's SDL event loop once, as its run loop does before each frame: it takes in gamepads plugged in or out.
+        /// </summary>
+        public void PumpEvents()
+        {
+            Do(() =>
+            {
+                object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
+                platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, null);
+            });
+        }
+
+        /// <summary>
         /// The game's state stack, bottom first.
         /// </summary>
         public List<GameState> States

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 using CydeBex.Game.Entities;
 using CydeBex.Game.Entities.Components;
+using CydeBex.Game.Entities.Input;
 using CydeBex.Game.Entities.PlayerPowers;
 using CydeBex.Game.Entities.Statics;
 using CydeBex.Game.FreezeState;
@@ -118,7 +121,37 @@ namespace CydeBex.Tests
             Assert.True(dogs[3].IsBeingControlled);
             Assert.Null(dogs[3].GetComponentByType<SimpleAutoPilot>());
             Assert.False(dogs[0].IsBeingControlled);
+
+            // With every dog controlled the swap keeps its dog (off the game's thread, which a swap without end would hold).
+            var wasd = dogs[3].GetComponentByType<CydeBex.Game.Entities.Input.KeyboardInput>();
+            fixture.Frames(1);
+            fixture.Do(() =>
+            {
+                foreach (int i in new[] { 0, 4, 5 })
+                    dogs[i].AddComponent(new CydeBex.Game.Entities.Input.KeyboardInput(CydeBex.Game.Entities.Input.KeyboardInput.KeySet.ARROWS));
+            });
+            fixture.Press(Keys.Q);
+            Thread swap = new Thread(() => wasd.Update(1 / 60f)) { IsBackground = true };
+            swap.Start();
+            Assert.True(swap.Join(5000), "swap");
+            fixture.ReleaseAll();
+            Assert.Same(dogs[3], wasd.Entity);
+
+            // A connected gamepad (SDL's virtual one) drives the first dog; the others go on autopilot.
+            int pad = fixture.Do(() => SDL_JoystickAttachVirtual(1, 6, 15, 1));
+            fixture.PumpEvents();
+            dogs = fixture.Play().Entities.Players.ToArray();
+            fixture.Do(() => SDL_JoystickDetachVirtual(pad));
+            fixture.PumpEvents();
+            Assert.NotNull(dogs[0].GetComponentByType<GamePadInput>());
+            Assert.All(dogs.Skip(1), d => Assert.NotNull(d.GetComponentByType<SimpleAutoPilot>()));
         }
+
+        [DllImport("libSDL2-2.0.so.0")]
+        private static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
+
+        [DllImport("libSDL2-2.0.so.0")]
+        private static extern int SDL_JoystickDetachVirtual(int index);
 
         [Fact]
         public void TheFlockFleesAControlledDog()

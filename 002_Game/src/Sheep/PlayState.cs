@@ -124,11 +124,10 @@ namespace CydeBex.Game.World
                 Entities.Players[0].RemoveAllComponentsByType<SimpleAutoPilot>();
                 Entities.Players[1].RemoveAllComponentsByType<SimpleAutoPilot>();
                 Entities.Players[2].RemoveAllComponentsByType<SimpleAutoPilot>();
-
-                Entities.Players[4].AddComponent(new SimpleAutoPilot());
-                Entities.Players[5].AddComponent(new SimpleAutoPilot());
-
             }
+
+            Entities.Players[4].AddComponent(new SimpleAutoPilot());
+            Entities.Players[5].AddComponent(new SimpleAutoPilot());
 
 
             //Add random powers:

@@ -32,7 +32,7 @@ namespace CydeBex.Game.Entities.Input
                 nextIndex += state.Entities.Players.Count;
                 nextIndex %= state.Entities.Players.Count;
             }
-            while (state.Entities.Players[nextIndex].GetComponentByType<InputComponent>() != null);
+            while (nextIndex != player.CharacterIndex && state.Entities.Players[nextIndex].GetComponentByType<InputComponent>() != null);
             player.RemoveComponent(this);
             player.AddComponent(new SimpleAutoPilot());
             player = state.Entities.Players[nextIndex];
