@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using CydeBex.Game.Entities;
 using CydeBex.Game.Entities.Components;
 using CydeBex.Game.Entities.PlayerPowers;
@@ -91,6 +92,49 @@ namespace CydeBex.Tests
                 Assert.InRange(moved, -2, 2);
             else
                 Assert.True(moved * direction > 3, left + ": " + moved);
+        }
+
+        /// <summary>
+        /// A sheep that looks at another 100 px below it is drawn straight down to it: nothing pushes it sideways.
+        /// </summary>
+        [Fact]
+        public void ASheepFartherThanTheSeparationDistanceOnlyDrawsItsNeighbour()
+        {
+            PlayState play = fixture.Play();
+            float sideways = fixture.Do(() =>
+            {
+                Sheep[] two = KeepSheep(play, 2);
+                foreach (Player dog in play.Entities.Players)
+                    dog.RemoveAllComponentsByType<SimpleAutoPilot>();
+                for (int i = 0; i < 2; i++)
+                {
+                    two[i].Position = Middle + new Vector2(0, i * 100);
+                    two[i].Orientation = MathHelper.PiOver2;
+                    two[i].Mover.Velocity = Vector2.Zero;
+                }
+                for (int i = 0; i < 90; i++)
+                    play.Update(1 / 60f);
+                return two[0].Position.X - Middle.X;
+            });
+            Assert.InRange(sideways, -1, 1);
+        }
+
+        [Fact]
+        public void TouchingSheepMergeAndPartWhenApart()
+        {
+            PlayState play = fixture.Play();
+            FieldInfo mergedWith = typeof(SheepRenderer).GetField("MergedWith", BindingFlags.NonPublic | BindingFlags.Instance);
+            fixture.Do(() =>
+            {
+                Sheep[] two = KeepSheep(play, 2);
+                two[0].Position = Middle;
+                two[1].Position = Middle + new Vector2(10, 0);
+                play.Update(1 / 60f);
+                Assert.Contains(two, s => mergedWith.GetValue(s.Renderer) != null);
+                two[1].Position = Middle + new Vector2(200, 0);
+                play.Update(1 / 60f);
+                Assert.All(two, s => Assert.Null(mergedWith.GetValue(s.Renderer)));
+            });
         }
 
         [Theory]

@@ -94,7 +94,7 @@ namespace CydeBex.Game.Entities.Components
 
             walkCycle += Math.Max(0, sheep.Mover.Velocity.Length()) * elapsed * 0.1f;
 
-            if (MergedWith != null)
+            if (MergedWith == null)
             {
                 Vector2 sumPos = sheep.Position;
                 int count = 1;
@@ -124,7 +124,7 @@ namespace CydeBex.Game.Entities.Components
 
 
             orientation += PhantomUtils.AngleDifference(orientation, sheep.Orientation) * 0.05f;
-            headOrientation = orientation + MathHelper.Clamp(PhantomUtils.AngleDifference(orientation, sheep.Orientation) * 3, 0.05f, 0.05f);
+            headOrientation = orientation + MathHelper.Clamp(PhantomUtils.AngleDifference(orientation, sheep.Orientation) * 3, -0.05f, 0.05f);
             tailOrientation = orientation;
 
             if (wiggle < 1)
@@ -212,7 +212,7 @@ namespace CydeBex.Game.Entities.Components
 
             Sheep theSheepImLookingFor = other as Sheep;
 
-            if (theSheepImLookingFor != null && theSheepImLookingFor.Renderer.MergedWith == null && MergedWithMe.Count < 4)
+            if (theSheepImLookingFor != null && MergedWith == null && theSheepImLookingFor.Renderer.MergedWith == null && MergedWithMe.Count < 4)
             {
                 theSheepImLookingFor.Renderer.MergedWith = this;
                 this.MergedWithMe.Add(theSheepImLookingFor.Renderer);

@@ -155,7 +155,7 @@ namespace CydeBex.Game.Entities.Boids
         /// </summary>
         public Vector2 Seperation(IList<Entity> neighbors, float weight)
         {
-            Vector2 avg = Vector2.Zero;
+            Vector2 avg = Entity.Position;
 
             float minDist = 50 * 50;
 
@@ -302,7 +302,7 @@ namespace CydeBex.Game.Entities.Boids
                 if (dif.LengthSquared() < 150 * 150)
                 {
                     wantFleeSpeed = Math.Max(wantFleeSpeed, 1f);
-                    fleeDir = dif;
+                    fleeDir += dif;
 
                     count++;
                 }
