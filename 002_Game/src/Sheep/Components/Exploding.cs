@@ -194,11 +194,10 @@ namespace CydeBex.Game.Entities.Components
                     {
                         this.sheep.Z = 0;
                         velocity *= -0.5f;
-                        this.bounce--;
                     }
                     Sound.Play("baf" + PhantomGame.Randy.Next(5), -1, 0f);
                     GetAncestor<PlayState>().ParticleEffectLand(Entity.Position, Color.White);
-                    if (this.bounce <= 0)
+                    if (this.bounce-- <= 0)
                     {
                         this.sheep.Destroyed = true;
                     }
@@ -215,11 +214,10 @@ namespace CydeBex.Game.Entities.Components
                     {
                         this.hunter.Z = 0;
                         velocity *= -0.5f;
-                        this.bounce--;
                     }
                     Sound.Play("baf" + PhantomGame.Randy.Next(5), -1, 0f);
                     GetAncestor<PlayState>().ParticleEffectLand(Entity.Position, Color.DarkGray);
-                    if (this.bounce <= 0)
+                    if (this.bounce-- <= 0)
                     {
                         this.hunter.Destroyed = true;
                     }
@@ -236,11 +234,10 @@ namespace CydeBex.Game.Entities.Components
                     {
                         this.player.Z = 0;
                         velocity *= -0.5f;
-                        this.bounce--;
                     }
                     Sound.Play("baf" + PhantomGame.Randy.Next(5), -1, 0f);
                     GetAncestor<PlayState>().ParticleEffectLand(Entity.Position, player.PlayerColor);
-                    if (this.bounce <= 0)
+                    if (this.bounce-- <= 0)
                     {
                         this.player.Stunned = 2;
                         this.Destroyed = true;

@@ -90,7 +90,7 @@ namespace CydeBex.Game.Entities.Components
                     return;
                 }
 
-                Vector2 p = pos - csp; // Local position
+                Vector2 p = (pos - csp) * cam.Zoom; // Local position
                 switch (this.direction)
                 {
                     case ArrowDirection.Up:
@@ -110,7 +110,7 @@ namespace CydeBex.Game.Entities.Components
                 p.X = MathHelper.Clamp(p.X, padding, PhantomGame.Game.Width - padding);
                 p.Y = MathHelper.Clamp(p.Y, padding, PhantomGame.Game.Height - padding);
 
-                float angle = PhantomUtils.Angle((pos - csp) - p);
+                float angle = PhantomUtils.Angle((pos - csp) * cam.Zoom - p);
                 Arrows.RenderFrame(info, 2, p, angle + MathHelper.PiOver2, 0.5f);
                 Arrows.RenderFrame(info, 3, p, angle + MathHelper.PiOver2, 0.5f);
             }

@@ -98,7 +98,7 @@ namespace CydeBex.Game.Entities
                         Vector2 diff = entities.Players[i].Position - Position;
                         if (diff.LengthSquared() < 150 * 150)
                         {
-                            PhantomUtils.Normalized(diff);
+                            diff = PhantomUtils.Normalized(diff);
                             flee -= diff;
                         }
                     }
@@ -111,7 +111,7 @@ namespace CydeBex.Game.Entities
                     if (target != null)
                     {
                         Vector2 diff = target.Position - Position;
-                        PhantomUtils.Normalized(diff);
+                        diff = PhantomUtils.Normalized(diff);
                         flee -= diff;
                     }
                 }

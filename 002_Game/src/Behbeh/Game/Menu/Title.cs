@@ -62,7 +62,6 @@ namespace CydeBex.Game.Menu
                     PhantomGame.Game.PopAndPushState(new GeneratingState(false));
                 }
             }
-            base.Update(elapsed);
         }
 
         public override void Render(RenderInfo info)

@@ -71,10 +71,13 @@ namespace CydeBex.Game.Entities.PlayerPowers
                             {
                                 bestscore = score;
                                 carrying = e as Sheep;
-                                Phantom.Audio.Sound.Play("lift" + PhantomGame.Randy.Next(5), -1.0f);
                             }
                         }
                     }
+                }
+                if (carrying != null)
+                {
+                    Phantom.Audio.Sound.Play("lift" + PhantomGame.Randy.Next(5), -1.0f);
                 }
             }
             if (player.DoAction && carrying != null)

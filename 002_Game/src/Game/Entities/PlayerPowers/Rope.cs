@@ -52,8 +52,17 @@ namespace CydeBex.Game.Entities.PlayerPowers
                     ropeParts.Add(part);
                     this.GetAncestor<EntityLayer>().AddComponent(part);
                 }
-                Phantom.Audio.Sound.Play("rope-attach" + PhantomGame.Randy.Next(4), -1.0f);
             }
+            Phantom.Audio.Sound.Play("rope-attach" + PhantomGame.Randy.Next(4), -1.0f);
+        }
+
+        public override void OnRemove()
+        {
+            if (holding != null)
+            {
+                BreakHolding();
+            }
+            base.OnRemove();
         }
 
         public override void Update(float elapsed)
@@ -88,7 +97,7 @@ namespace CydeBex.Game.Entities.PlayerPowers
                     }
                 }
                 timeOut -= elapsed;
-                if (timeOut < 0 || !player.DoAction)
+                if (holding != null && (timeOut < 0 || !player.DoAction))
                 {
                     BreakHolding();
                 }

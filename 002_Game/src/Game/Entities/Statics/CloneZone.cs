@@ -46,7 +46,7 @@ namespace CydeBex.Game.Entities.Statics
                     c = Color.Lime;
 
                 }
-                else if (timer % 0.25f < 0.125f)
+                else if (timer <= 3 && timer % 0.25f < 0.125f)
                 {
                     c = Color.Lime;
                 }

@@ -58,6 +58,10 @@ namespace CydeBex.Game.Entities.Components
                     this.player.Position = lastOutOfScreenPosition;
                 }
             }
+            else
+            {
+                timer = 0;
+            }
             base.Update(elapsed);
         }
 
@@ -100,7 +104,7 @@ namespace CydeBex.Game.Entities.Components
                     return;
                 }
 
-                var arrowPos = (pos - mincampos);
+                var arrowPos = (pos - mincampos) * cam.Zoom;
 
                 switch (direction)
                 {
@@ -120,9 +124,9 @@ namespace CydeBex.Game.Entities.Components
                 arrowPos.X = MathHelper.Clamp(arrowPos.X, PlayerOffscreen.padding, PhantomGame.Game.Width - PlayerOffscreen.padding);
                 arrowPos.Y = MathHelper.Clamp(arrowPos.Y, PlayerOffscreen.padding, PhantomGame.Game.Height - PlayerOffscreen.padding);
 
-                float theta = PhantomUtils.Angle((pos - mincampos)- arrowPos);
+                float theta = PhantomUtils.Angle((pos - mincampos) * cam.Zoom - arrowPos);
 
-                lastOutOfScreenPosition = arrowPos + mincampos;
+                lastOutOfScreenPosition = arrowPos / cam.Zoom + mincampos;
                 Arrows.RenderFrame(info, 0, arrowPos, theta + MathHelper.TwoPi * 0.25f, 0.25f,Color.White);
                 Arrows.RenderFrame(info, 1, arrowPos, theta + MathHelper.TwoPi * 0.25f, 0.25f,player.PlayerColor);
             }

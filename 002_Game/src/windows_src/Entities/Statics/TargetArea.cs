@@ -132,7 +132,7 @@ namespace CydeBex.Game.Entities.Statics
                 }
                 else if (timer % 0.25f < 0.15f)
                     target = Color.Green;
-                Goal.RenderFrame(info, 0, Position, Orientation, 0.375f );
+                Goal.RenderFrame(info, 0, Position, Orientation, 0.375f, target);
             }
         }
     }
