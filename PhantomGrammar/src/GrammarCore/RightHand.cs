@@ -40,8 +40,7 @@ namespace PhantomGrammar.GrammarCore
         /// </summary>
         public RightHand Clone()
         {
-            RightHand r = new RightHand(Rule, ToString());
-            return r;
+            return new RightHand(Rule, ToString());
         }
 
         public void Parse(string description)

@@ -83,8 +83,7 @@ namespace PhantomGrammar.GrammarCore
         /// </summary>
         public Rule Clone()
         {
-            Rule r = new Rule(Grammar, ToString());
-            return r;
+            return new Rule(Grammar, ToString());
         }
 
         public void ParseRule(string description)
