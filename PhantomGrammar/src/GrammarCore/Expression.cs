@@ -1957,14 +1957,14 @@ namespace PhantomGrammar.GrammarCore
             }
 
 
-            Rule a;
+            Rule rule;
 
-            a = new Rule(g, "daRule", right, new Expression[] { left });
+            rule = new Rule(g, "daRule", right, new Expression[] { left });
             List<Rule> allRules;
 
             allRules = new List<Rule>();
 
-            allRules.Add(a);
+            allRules.Add(rule);
 
             bool found;
             found = g.ApplyARule(allRules, target);
