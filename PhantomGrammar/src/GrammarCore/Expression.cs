@@ -787,7 +787,7 @@ namespace PhantomGrammar.GrammarCore
                     }
                 }
             }
-            int y = -1;
+            int previousID = -1;
             for (int i = 0; i < with.Symbols.Count; i++)
             {
                 if (with.Symbols[i].Label != "" && with.Symbols[i].Label != "\"\"")
@@ -810,9 +810,9 @@ namespace PhantomGrammar.GrammarCore
                             construct.Vertices[0].Y = float.NaN;
                             if (Type == ExpressionType.String)
                             {
-                                if (y >= 0)
+                                if (previousID >= 0)
                                 {
-                                    Symbol s = FindSymbolByReplaceID(y);
+                                    Symbol s = FindSymbolByReplaceID(previousID);
                                     if (s != null)
                                     {
                                         MoveSymbolToIndex(construct, s.Index + 1);
@@ -825,7 +825,7 @@ namespace PhantomGrammar.GrammarCore
                             }
                         }
                     }
-                    y = with.Symbols[i].ReplaceID;
+                    previousID = with.Symbols[i].ReplaceID;
                 }
             }
 
