@@ -670,7 +670,7 @@ namespace PhantomGrammar.GrammarCore
             foreach (KeyValuePair<string, Module> item in this.modules)
             {
                 int inputs = 0;
-                int waiting = 0;
+                int finished = 0;
                 bool dependant = false;
                 for (int i = 0; i < item.Value.Inputs.Count; i++)
                 {
@@ -679,7 +679,7 @@ namespace PhantomGrammar.GrammarCore
                         inputs++;
                         if (item.Value.Inputs[i].State == ModuleState.Finished)
                         {
-                            waiting++;
+                            finished++;
                         }
                     }
                     if (item.Value.Inputs[i] == origin)
@@ -690,7 +690,7 @@ namespace PhantomGrammar.GrammarCore
 
                 if (dependant)
                 {
-                    if ((waiting == inputs) || (item.Value is Check))
+                    if ((finished == inputs) || (item.Value is Check))
                     {
                         if (TrackHistory && origin.ExecutionHistory.Count > 0)
                         {
