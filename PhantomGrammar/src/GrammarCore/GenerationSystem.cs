@@ -16,7 +16,7 @@ namespace PhantomGrammar.GrammarCore
     // This class stores all generation modules in a dictionary
     // and runs the execution until all iterations are done.
     // One instance represents one generation system, module writing supplant
-    // is possible by executing the moduleType parsing directly on a new
+    // is possible by executing the module parsing directly on a new
     // GenerationSystem instance or by using OpenFromFile etc.
     public class GenerationSystem
     {
@@ -46,10 +46,10 @@ namespace PhantomGrammar.GrammarCore
         // The modules of this generation system by name
         private Dictionary<string, Module> modules;
 
-        // The generation moduleType that should be used when editing a design
+        // The generation module that should be used when editing a design
         private GenerationModule designGenerator;
 
-        // Default generation moduleType for initial execution
+        // Default generation module for initial execution
         public GenerationModule DefaultGenerator;
 
         // The symbol graph showing the controlflow
@@ -69,7 +69,7 @@ namespace PhantomGrammar.GrammarCore
         // Number of finished modules after ending execution
         private int finishedModules;
 
-        // The last active moduleType
+        // The last active module
         public Module ActiveModule;
 
         // The data registers of the generation run
@@ -353,7 +353,7 @@ namespace PhantomGrammar.GrammarCore
             return defaultValue;
         }
 
-        // Get node in edit model for given moduleType
+        // Get node in edit model for given module
         private Symbol GetNode(string moduleName)
         {
             for (int i = 0; i < this.Design.Symbols.Count; i++)
@@ -368,7 +368,7 @@ namespace PhantomGrammar.GrammarCore
         }
 
         // Update the current state of all modules.
-        // Call before selecting next active moduleType
+        // Call before selecting next active module
         public void CheckState()
         {
             bool recheck = false;
@@ -582,7 +582,7 @@ namespace PhantomGrammar.GrammarCore
             return (int)(progress + ((moduleWorth * this.ActiveModule.GetProgress()) * 0.01f));
         }
 
-        // Execute a single moduleType and return it. Executes moduleType with token, resets its token and passes tokens to outputs
+        // Execute a single module and return it. Executes module with token, resets its token and passes tokens to outputs
         public Module Iterate()
         {
             this.CheckFirstIteration();
@@ -663,7 +663,7 @@ namespace PhantomGrammar.GrammarCore
             return isFirstIteration;
         }
 
-        // When a moduleType calls this function all other modules with the calling moduleType
+        // When a module calls this function all other modules with the calling module
         // in their inputs are activated. Should ONLY be called from GenerationModule instance
         public void PassToken(Module origin)
         {
@@ -703,7 +703,7 @@ namespace PhantomGrammar.GrammarCore
             }
         }
 
-        // Returns the first active moduleType    
+        // Returns the first active module    
         public Module GetNextModule()
         {
             this.ActiveModule = null;
@@ -723,7 +723,7 @@ namespace PhantomGrammar.GrammarCore
 
         #region Modules
 
-        // Returns the moduleType with given moduleType. May return null
+        // Returns the module with given name. May return null
         public Module GetModule(string moduleName)
         {
             if (this.modules.ContainsKey(moduleName))
@@ -734,14 +734,14 @@ namespace PhantomGrammar.GrammarCore
             return null;
         }
 
-        // Returns the moduleType of given symbol. May return null
+        // Returns the module of given symbol. May return null
         public Module GetModule(Symbol symbol)
         {
             string moduleName = symbol.GetMemberValue<string>("module", "");
             return this.GetModule(moduleName);
         }
 
-        // Create a new moduleType of given moduleType and returns new moduleType. Should ONLY be called from editor
+        // Create a new module of given type and returns new module. Should ONLY be called from editor
         internal Module AddModule(string type)
         {
             Module m;
@@ -773,7 +773,7 @@ namespace PhantomGrammar.GrammarCore
             return m;
         }
 
-        // Rename a moduleType
+        // Rename a module
         public bool RenameModule(string oldName, string newName)
         {
             if (oldName == newName || newName == "")
@@ -809,7 +809,7 @@ namespace PhantomGrammar.GrammarCore
             return true;
         }
 
-        // Remove a moduleType from the grammar
+        // Remove a module from the grammar
         internal void RemoveModule(string name)
         {
             this.modules.Remove(name);
