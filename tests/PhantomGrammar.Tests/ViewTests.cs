@@ -93,7 +93,7 @@ namespace PhantomGrammar.Tests
             this.fixture = fixture;
         }
 
-        // Job 17: a view shows each expression type through its renderers (nodes, edges, strings, tiles, shapes, cells).
+        // A view shows each expression type through its renderers (nodes, edges, strings, tiles, shapes, cells).
         [Theory]
         [InlineData("GRAPH a(x=-100f, y=0f) a(x=100f, y=0f) e(0>1)")]
         [InlineData("STRING a a a")]
@@ -131,7 +131,7 @@ namespace PhantomGrammar.Tests
             });
         }
 
-        // Job 17: a node renderer draws a symbol outside any expression, as a Voronoi cell makes for its children.
+        // A node renderer draws a symbol outside any expression, as a Voronoi cell makes for its children.
         [Fact]
         public void ANodeOutsideAnExpressionShows()
         {
@@ -149,7 +149,7 @@ namespace PhantomGrammar.Tests
             });
         }
 
-        // Job 17: in an editor, with tools picked from the alphabet, nodes are added, connected, renamed, moved and deleted.
+        // In an editor, with tools picked from the alphabet, nodes are added, connected, renamed, moved and deleted.
         [Fact]
         public void EditorAddsConnectsRenamesMovesAndDeletesNodes()
         {
@@ -201,7 +201,7 @@ namespace PhantomGrammar.Tests
             });
         }
 
-        // Job 17: on a tile map the editor paints the alphabet's tile where the mouse goes down and drags.
+        // On a tile map the editor paints the alphabet's tile where the mouse goes down and drags.
         [Fact]
         public void EditorPaintsTiles()
         {
@@ -229,7 +229,7 @@ namespace PhantomGrammar.Tests
             });
         }
 
-        // Job 17: in a shape editor the selected shape turns its corners one place on and stays in the editor.
+        // In a shape editor the selected shape turns its corners one place on and stays in the editor.
         [Fact]
         public void EditorRotatesSelectedShapes()
         {
@@ -290,7 +290,7 @@ namespace PhantomGrammar.Tests
             });
         }
 
-        // Job 16: SVGUtils exports a view's symbols and a grammar's rules as SVG documents.
+        // SVGUtils exports a view's symbols and a grammar's rules as SVG documents.
         [Fact]
         public void SvgUtilsExportsAViewAndAGrammar()
         {

@@ -9,7 +9,7 @@ namespace PhantomGrammar.Tests
 {
     public class VoronoiTests
     {
-        // The job as the library runs it: the CreateVoronoiGraph instruction (with relaxation) builds a VORONOI expression.
+        // The CreateVoronoiGraph instruction (with relaxation) builds a VORONOI expression.
         [Fact]
         public void CreateVoronoiGraphMakesANodePerCellJoinedToItsNeighbours()
         {
