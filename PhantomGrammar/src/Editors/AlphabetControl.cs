@@ -189,10 +189,10 @@ namespace PhantomGrammar.Editors
         {
             if (Tool != null)
             {
-                Tool.HandleMessage(1006, null);
+                Tool.HandleMessage(Message.Deselect, null);
             }
             Tool = SelectTool;
-            Tool.HandleMessage(1005, null);
+            Tool.HandleMessage(Message.MouseDown, null);
         }
         #endregion
 
@@ -214,7 +214,7 @@ namespace PhantomGrammar.Editors
 
             if (Tool == null)
             {
-                SelectTool.HandleMessage(1005, position);
+                SelectTool.HandleMessage(Message.MouseDown, position);
                 Selected.Add(SelectTool);
             }
         }

@@ -101,14 +101,14 @@ namespace PhantomGrammar.Editors
             switch (message.Type)
             {
                 // Handle message for notifying whether a toolset entity is selected
-                case 1005:
+                case Message.MouseDown:
                     selected = true;
                     alphabet.Tool = Entity;
 
                     message.Handle();
                     break;
 
-                case 1006:
+                case Message.Deselect:
                     selected = false;
 
                     if (alphabet.Tool == Entity)
