@@ -69,7 +69,7 @@ namespace PhantomGrammar.Editors
             for (int i = Selected.Count - 1; i >= 0; i--)
             {
 	            // 1018 - MSG_SymbolEntity_DraggingVertice
-                Selected[i].HandleMessage(1018, -1);
+                Selected[i].HandleMessage(Message.MessageType.SetSubSelection, -1);
             }
         }
 
@@ -129,9 +129,9 @@ namespace PhantomGrammar.Editors
                         if (Expression.Type != ExpressionType.Shape || hover.Symbol.VerticeCount() == alphabet.Tool.Symbol.VerticeCount())
                         {
                             hover.Symbol.Label = label;
-                            hover.HandleMessage(1025, position);
-                            hover.HandleMessage(1007, null);
-                            hover.HandleMessage(1005, null);
+                            hover.HandleMessage(Message.SymbolEntityMouseContains, position);
+                            hover.HandleMessage(MessageType.PROPERTIES_CHANGED, null);
+                            hover.HandleMessage(Message.MouseDown, null);
                             Selected.Add(hover);
 
                             createNode = false;
@@ -178,10 +178,10 @@ namespace PhantomGrammar.Editors
                         hover = AddSymbol(node, true);
 
                         // Send a message to the node to track its mouse position
-                        hover.HandleMessage(1025, position);
+                        hover.HandleMessage(Message.SymbolEntityMouseContains, position);
 
                         // Select the shape
-                        hover.HandleMessage(1005, null);
+                        hover.HandleMessage(Message.MouseDown, null);
                         Selected.Add(hover);
 
                         // If the type is string, string layout work to do with it
@@ -199,9 +199,9 @@ namespace PhantomGrammar.Editors
                     if (EdgeStart == null && hover.Symbol.IsEdge())
                     {
                         hover.Symbol.Label = label;
-                        hover.HandleMessage(1025, position);
-                        hover.HandleMessage(1007, null);
-                        hover.HandleMessage(1005, null);
+                        hover.HandleMessage(Message.SymbolEntityMouseContains, position);
+                        hover.HandleMessage(MessageType.PROPERTIES_CHANGED, null);
+                        hover.HandleMessage(Message.MouseDown, null);
                         Selected.Add(hover);
                     }
                     // Start the edge off by setting its parent node
@@ -221,7 +221,7 @@ namespace PhantomGrammar.Editors
 
                         // Add the symbol and handle rendering of it
                         hover = AddSymbol(edge, true);
-                        hover.HandleMessage(1005, null);
+                        hover.HandleMessage(Message.MouseDown, null);
                         Selected.Add(hover);
 
                         EdgeStart = null;
@@ -271,7 +271,7 @@ namespace PhantomGrammar.Editors
                     // Otherwise send a message that the end found is the one that will move
                     else
                     {
-                        movingEdgeRenderer.HandleMessage(1018, end);
+                        movingEdgeRenderer.HandleMessage(Message.MessageType.SetSubSelection, end);
                     }
                 }
             }
@@ -296,7 +296,7 @@ namespace PhantomGrammar.Editors
                     }
                 }
 
-                selection.HandleMessage(1018, draggingVertice);
+                selection.HandleMessage(Message.MessageType.SetSubSelection, draggingVertice);
             }
         }
 
@@ -330,7 +330,7 @@ namespace PhantomGrammar.Editors
             // Update moving an edge endpoint
             if (movingEdgeRenderer != null)
             {
-                movingEdgeRenderer.HandleMessage(1012, position - draggingConnectionDown);
+                movingEdgeRenderer.HandleMessage(MessageType.SYMBOL_DRAG, position - draggingConnectionDown);
                 draggingConnectionDown = position;
             }
 
@@ -425,7 +425,7 @@ namespace PhantomGrammar.Editors
             {
                 SymbolEntity closest = GetEntityAt(mousePosition + Center, false, movingEdgeRenderer.Parent as SymbolEntity);
                 
-                movingEdgeRenderer.HandleMessage(1026, closest);
+                movingEdgeRenderer.HandleMessage(MessageType.DROPPED_ACTOR, closest);
                 movingEdgeRenderer = null;
             }
 
@@ -521,7 +521,7 @@ namespace PhantomGrammar.Editors
                 Symbol symbol = Selected[i].Symbol;
                 symbol.Parse(value);
 
-                Selected[i].HandleMessage(1007, null);
+                Selected[i].HandleMessage(MessageType.PROPERTIES_CHANGED, null);
             }
         }
 
@@ -544,7 +544,7 @@ namespace PhantomGrammar.Editors
                     }
                     symbol.Vertices[symbol.VerticeCount() - 1] = first;
 
-                    Selected[i].HandleMessage(1030, null);
+                    Selected[i].HandleMessage(Message.ExpressionViewUpdateSymbolPosition, null);
                 }
             }
         }
