@@ -80,7 +80,7 @@ namespace PhantomGrammar.Renderers
         {
             switch (message.Type)
             {
-                case 1030: 
+                case MsgType.VoronoiCellUpdated: 
                     SetShape();
                     message.Handle();
                     break;
