@@ -25,7 +25,7 @@ namespace PhantomGrammar.Editors
         protected override SymbolEntity AddSymbol(Symbol symbol, bool addToEntities)
         {
             // Handle expression syntactic sugar
-            SymbolEntity hover = null;
+            SymbolEntity entity = null;
             if (!symbol.IsEdge())
             {
                 // Look up the module this symbol already refers to
@@ -48,12 +48,12 @@ namespace PhantomGrammar.Editors
                     symbol.SetMember("size", 30.0f);
                 }
 
-                hover = base.AddSymbol(symbol, addToEntities);
-                module.Position = hover.Position;
+                entity = base.AddSymbol(symbol, addToEntities);
+                module.Position = entity.Position;
             }
             else
             {
-                hover = base.AddSymbol(symbol, addToEntities);
+                entity = base.AddSymbol(symbol, addToEntities);
 
                 symbol.ParentExpression.CreateInputsAndOutputs();
 
@@ -73,7 +73,7 @@ namespace PhantomGrammar.Editors
                 }
             }
 
-            return hover;
+            return entity;
         }
 
         public override void DeleteSelectedSymbols()
