@@ -137,25 +137,25 @@ namespace PhantomGrammar.Renderers
                 ConstructAlphabetInfo(alphabet);
                 SetAlphabetReferences();
             }
-            AlphabetInfo invalid = alphabetInfo[0];
+            AlphabetInfo entry = alphabetInfo[0];
             if (Math.Abs(alphaRef) < alphabetInfo.Length)
             {
                 if (alphaRef >= 0)
                 {
-                    invalid = alphabetInfo[alphaRef];
-                    label = invalid.Label;
-                    fill = invalid.Fill;
-                    text = invalid.Text;
+                    entry = alphabetInfo[alphaRef];
+                    label = entry.Label;
+                    fill = entry.Fill;
+                    text = entry.Text;
                 }
                 else
                 {
-                    invalid = alphabetInfo[-alphaRef];
-                    label = "!" + invalid.Label;
-                    text = invalid.Fill;
-                    fill = invalid.Text;
+                    entry = alphabetInfo[-alphaRef];
+                    label = "!" + entry.Label;
+                    text = entry.Fill;
+                    fill = entry.Text;
                 }
             }
-            int frame = invalid.Frame;
+            int frame = entry.Frame;
             int connections = 0;
             if (tile.HasMember("shape"))
             {
