@@ -175,7 +175,7 @@ namespace PhantomGrammar.Utils
 
         internal static bool FindTileMap(List<Transformation> results, Expression grid, Rule rule, Expression pattern, Symbol startFrom)
         {
-            int a = (rule.GridTransformations & 1) == 1 ? 4 : 1;
+            int a = (rule.GridTransformations & Rule.CAN_ROTATE) == Rule.CAN_ROTATE ? 4 : 1;
 
             for (int orientation = 0; orientation < a; orientation++)
             {
@@ -186,11 +186,11 @@ namespace PhantomGrammar.Utils
                     FindTileMap(results, grid, rule, pattern, startFrom, orientation, 3);
                 }
 
-                if ((rule.GridTransformations & 4) == 4)
+                if ((rule.GridTransformations & Rule.CAN_MIRROR_VER) == Rule.CAN_MIRROR_VER)
                 {
                     FindTileMap(results, grid, rule, pattern, startFrom, orientation, 2);
                 }
-                if ((rule.GridTransformations & 2) == 2)
+                if ((rule.GridTransformations & Rule.CAN_MIRROR_HOR) == Rule.CAN_MIRROR_HOR)
                 {
                     FindTileMap(results, grid, rule, pattern, startFrom, orientation, 1);
                 }
