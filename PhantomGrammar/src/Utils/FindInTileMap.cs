@@ -175,13 +175,13 @@ namespace PhantomGrammar.Utils
 
         internal static bool FindTileMap(List<Transformation> results, Expression grid, Rule rule, Expression pattern, Symbol startFrom)
         {
-            int a = (rule.GridTransformations & Rule.CAN_ROTATE) == Rule.CAN_ROTATE ? 4 : 1;
+            int orientations = (rule.GridTransformations & Rule.CAN_ROTATE) == Rule.CAN_ROTATE ? 4 : 1;
 
-            for (int orientation = 0; orientation < a; orientation++)
+            for (int orientation = 0; orientation < orientations; orientation++)
             {
                 FindTileMap(results, grid, rule, pattern, startFrom, orientation, 0);
 
-                if ((rule.GridTransformations & 6) == 6 && a == 1)
+                if ((rule.GridTransformations & 6) == 6 && orientations == 1)
                 {
                     FindTileMap(results, grid, rule, pattern, startFrom, orientation, 3);
                 }
