@@ -17,9 +17,7 @@ namespace PhantomGrammar.Utils
             {
                 context.Errors.Add("Syntax Error: use CreateString(string description).");
             }
-            var expr = new Expression(context, Expression.TypeString(ExpressionType.String) +  str);
-            
-            return expr;
+            return new Expression(context, Expression.TypeString(ExpressionType.String) +  str);
         }
 
         public static Expression CreateTileMap(GenerationModule context, List<object> parameters)
@@ -90,11 +88,11 @@ namespace PhantomGrammar.Utils
 
             r = 1;
             c = 0;
-            int t = 0;
+            int firstParent = 0;
             for (int i = 1; i < nodeCount && branches > 0; i++)
             {
                 var s = new Symbol(expression, edgeStr, true);
-                var parent = t + (int)(c / branches);
+                var parent = firstParent + c / branches;
                 s.Start = expression.Symbols[parent];
                 s.End   = expression.Symbols[i];
                 s.Type = SymbolType.Edge;
@@ -102,7 +100,7 @@ namespace PhantomGrammar.Utils
                 if (c >= Math.Pow(branches, r))
                 {
                     c = 0;
-                    t += (int)(Math.Pow(branches, r - 1));
+                    firstParent += (int)(Math.Pow(branches, r - 1));
                     r++;
                 }
             }
@@ -238,11 +236,11 @@ namespace PhantomGrammar.Utils
                     s.Vertices[0].X -= width * .5f;
                     s.Vertices[0].Y -= height * .5f;
                 }
-                var maxDist = 0f;
+                var averageDist = 0f;
                 for(var p = 0; p < v.CellPoints.Count; p++)
-                    maxDist += (v.CellPoints[p].ToVector2() - v.Vertex.ToVector2()).Length();
-                maxDist /= v.CellPoints.Count;
-                s.SetMember("cellSize", (float)Math.Floor(maxDist));
+                    averageDist += (v.CellPoints[p].ToVector2() - v.Vertex.ToVector2()).Length();
+                averageDist /= v.CellPoints.Count;
+                s.SetMember("cellSize", (float)Math.Floor(averageDist));
                 v.NodeIndex = index;
                 index++;
             }
