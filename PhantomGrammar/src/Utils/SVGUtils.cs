@@ -35,8 +35,8 @@ namespace PhantomGrammar.Utils
 
         public static string ColorToSVG(Color color, string attribute)
         {
-            string orig = "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
-            return attribute + "=\"" + orig + "\"";
+            string hex = "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
+            return attribute + "=\"" + hex + "\"";
         }
 
         public static string TextToSVG(string text, Vector2 position, float size, string align, Color color)
@@ -189,8 +189,7 @@ namespace PhantomGrammar.Utils
             
             foreach (Phantom.Core.Entity entity in view.entities)
             {
-                Phantom.Core.Component c = (Phantom.Core.Component)entity;
-                foreach (var component in c.Components)
+                foreach (var component in entity.Components)
                 {
                     if (component is Renderers.ISVGRenderable)
                     {
