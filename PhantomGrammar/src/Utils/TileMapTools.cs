@@ -886,7 +886,7 @@ namespace PhantomGrammar.Utils
         private static List<Symbol> openList;
         private static void MarkPath(Expression map, Symbol node, Symbol path)
         {
-            List<Symbol> tmp = new List<Symbol>();
+            List<Symbol> candidates = new List<Symbol>();
 
             int mark = node.Mark;
             node.Mark = int.MaxValue;
@@ -900,13 +900,13 @@ namespace PhantomGrammar.Utils
 
             for (int i = 0; i < node.Outputs.Count; i++)
             {
-                if (node.Outputs[i].Mark == mark) tmp.Add(node.Outputs[i]);
+                if (node.Outputs[i].Mark == mark) candidates.Add(node.Outputs[i]);
             }
-            int randomIndex = map.Context.Random.Next(tmp.Count);
-            if (tmp.Count == 0 || tmp[randomIndex].Mark == 0) return;
+            int randomIndex = map.Context.Random.Next(candidates.Count);
+            if (candidates.Count == 0 || candidates[randomIndex].Mark == 0) return;
 
-            tmp[randomIndex].TransformInto(path, true);
-            MarkPath(map, tmp[randomIndex], path);
+            candidates[randomIndex].TransformInto(path, true);
+            MarkPath(map, candidates[randomIndex], path);
         }
 
         /// <summary>
