@@ -76,7 +76,7 @@ namespace PhantomGrammar.Converters
                     {
                         case "square":
                             {
-                                float size = symbol.GetMemberValue<float>("size", 40f);
+                                float size = symbol.GetMemberValue<float>("size", GenerationModule.DEFAULT_NODE_SIZE);
                                 size *= 0.5f;
 
                                 for (float a = x - size; a < x + size; a += scale)
@@ -119,7 +119,7 @@ namespace PhantomGrammar.Converters
                         case "circle":
                         default:
                             {
-                                float size = symbol.GetMemberValue<float>("size", 40f);
+                                float size = symbol.GetMemberValue<float>("size", GenerationModule.DEFAULT_NODE_SIZE);
                                 size *= 0.5f;
 
                                 for (float a = x - size; a < x + size; a += scale)
@@ -198,7 +198,7 @@ namespace PhantomGrammar.Converters
                     float x = expression.Symbols[i].Vertices[0].X;
                     float y = expression.Symbols[i].Vertices[0].Y;
 
-                    float size = expression.Symbols[i].GetMemberValue<float>("size", 40f);
+                    float size = expression.Symbols[i].GetMemberValue<float>("size", GenerationModule.DEFAULT_NODE_SIZE);
                     size *= 0.5f;
 
                     int right = rectangle.Right;
