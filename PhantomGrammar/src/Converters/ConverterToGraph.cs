@@ -214,8 +214,8 @@ namespace PhantomGrammar.Converters
                 float x = centroid.Vertices[0].X;
                 float y = centroid.Vertices[0].Y;
 
-                x = (float)Math.Floor((double)(x / scale));
-                y = (float)Math.Floor((double)(y / scale));
+                x = (float)Math.Floor(x / scale);
+                y = (float)Math.Floor(y / scale);
 
                 int j = (int)(x + y * tileMap.Width);
                 centroid.TransformInto(tileMap.Symbols[j], true);
