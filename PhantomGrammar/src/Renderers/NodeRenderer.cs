@@ -99,29 +99,29 @@ namespace PhantomGrammar.Renderers
             {
                 case "circle":
                     this.shape = Shape.Circle;
-                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, 40);
+                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, GenerationModule.DEFAULT_NODE_SIZE);
                     if (this.size <= 0)
                     {
-                        this.size = 40;
+                        this.size = GenerationModule.DEFAULT_NODE_SIZE;
                     }
 
                     break;
                 case "square":
                     this.shape = Shape.Square;
-                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, 40);
+                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, GenerationModule.DEFAULT_NODE_SIZE);
                     if (this.size <= 0)
                     {
-                        this.size = 40;
+                        this.size = GenerationModule.DEFAULT_NODE_SIZE;
                     }
 
                     this.width = this.size;
                     break;
                 case "diamond":
                     this.shape = Shape.Diamond;
-                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, 40);
+                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, GenerationModule.DEFAULT_NODE_SIZE);
                     if (this.size <= 0)
                     {
-                        this.size = 40;
+                        this.size = GenerationModule.DEFAULT_NODE_SIZE;
                     }
 
                     this.width = this.size;
@@ -143,10 +143,10 @@ namespace PhantomGrammar.Renderers
                     break;
                 default:
                     this.shape = Shape.Circle;
-                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, 40);
+                    this.size = this.GetMemberValue<float>("size", this.alphabetNode, GenerationModule.DEFAULT_NODE_SIZE);
                     if (this.size <= 0)
                     {
-                        this.size = 40;
+                        this.size = GenerationModule.DEFAULT_NODE_SIZE;
                     }
 
                     break;
