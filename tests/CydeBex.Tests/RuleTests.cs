@@ -13,7 +13,7 @@ using Xunit;
 namespace CydeBex.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on, played out on the small test island with fixed time steps.
+    /// The rules the game rests on, played out on the small test island with fixed time steps.
     /// </summary>
     [Collection("Game")]
     public class RuleTests
@@ -40,7 +40,7 @@ namespace CydeBex.Tests
 
         /// <summary>
         /// How far a lone sheep in the middle of the island moves in half a second along x,
-        /// with something 60 px to its left (a controlled dog: the flock's job test).
+        /// with something 60 px to its left (a controlled dog: GameTests.TheFlockFleesAControlledDog).
         /// </summary>
         [Theory]
         [InlineData("dog nobody controls", 0)]

@@ -24,14 +24,14 @@ using Xunit;
 namespace CydeBex.Tests
 {
     /// <summary>
-    /// One test for each job of the game, run in the one Game1 as a player would meet it.
+    /// The game's features, each run in the one Game1 as a player would meet it.
     /// </summary>
     [Collection("Game")]
-    public class JobTests
+    public class GameTests
     {
         private readonly GameFixture fixture;
 
-        public JobTests(GameFixture fixture)
+        public GameTests(GameFixture fixture)
         {
             this.fixture = fixture;
             fixture.ReleaseAll();
