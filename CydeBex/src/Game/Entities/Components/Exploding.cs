@@ -93,7 +93,7 @@ namespace CydeBex.Game.Entities.Components
             {
                 CheckExplode(layer.Hunters[i]);
             }
-            state.Camera.HandleMessage(34, new Vector2(0.7f, 2f));
+            state.Camera.HandleMessage(CameraMessages.Shake, new Vector2(0.7f, 2f));
             Sound.Play("woesj" + PhantomGame.Randy.Next(3), -1, 0f);
         }
 
