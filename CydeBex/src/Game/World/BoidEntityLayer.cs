@@ -62,8 +62,8 @@ namespace CydeBex.Game.World
 
         internal void ChangeSize(int width, int height)
         {
-            Properties.SetFloat("Width", width * 56);
-            Properties.SetFloat("Height", height * 56);
+            Properties.SetFloat("Width", width * PlayState.TileSize);
+            Properties.SetFloat("Height", height * PlayState.TileSize);
 
             HandleMessage(999);
         }
