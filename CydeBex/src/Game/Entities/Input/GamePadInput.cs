@@ -87,7 +87,7 @@ namespace CydeBex.Game.Entities.Input
                 float scale = 0.5f;
                 if (switched > 0)
                 {
-                    scale = 0.625f + MathHelper.Clamp((float)Math.Sin(switched * 3.1415927f * 3), -0.5f, 0.5f) * 0.125f;
+                    scale = 0.625f + MathHelper.Clamp((float)Math.Sin(switched * MathHelper.Pi * 3), -0.5f, 0.5f) * 0.125f;
                 }
                 Graphics.Phonts.FreezeFontMedium.DrawString(info, s, player.Position + new Vector2(0, 35), player.PlayerColor, scale, 0, origin, Graphics.Phonts.FreezeFontOutlineMedium, Color.White);
             }

@@ -108,7 +108,7 @@ namespace CydeBex.Game.Entities.Statics
                 Color = Color.Lerp(PhantomUtils.ToColor(0x7FB46E), PhantomUtils.ToColor(0xD4E49F), z * 0.25f + 0.125f + (PhantomUtils.NextFloat(PhantomGame.Randy) - PhantomUtils.NextFloat(PhantomGame.Randy)) * 0.1f);
                 float l = (PhantomUtils.NextFloat(PhantomGame.Randy) + PhantomUtils.NextFloat(PhantomGame.Randy)) * 10 + (float)Math.Sin(Z) * 20;
                 Offset = PhantomUtils.NextVector2(PhantomGame.Randy) * l * 0.8f;
-                Radius = (PhantomUtils.NextFloat(PhantomGame.Randy) + PhantomUtils.NextFloat(PhantomGame.Randy)) * 10 + ((float)Math.Sin(Z / 3f * 3.14159274f) * 80) + 10;
+                Radius = (PhantomUtils.NextFloat(PhantomGame.Randy) + PhantomUtils.NextFloat(PhantomGame.Randy)) * 10 + ((float)Math.Sin(Z / 3f * MathHelper.Pi) * 80) + 10;
                 Radius *= 0.8f;
             }
         }
