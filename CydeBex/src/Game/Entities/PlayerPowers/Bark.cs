@@ -69,7 +69,7 @@ namespace CydeBex.Game.Entities.PlayerPowers
         {
             base.Render(info);
 
-            if ( info.Pass == 4 )
+            if ( info.Pass == PlayState.ENTITY_LAYER )
             {
                 float z = (1 + player.Z / 10);
                 if (player.IsBeingControlled)
@@ -86,7 +86,7 @@ namespace CydeBex.Game.Entities.PlayerPowers
 
             }
 
-            if ( info.Pass == 5)
+            if ( info.Pass == PlayState.ABSOLUTE_LAYER)
             {
                 float covered = (float)(Math.Abs(Math.Cos(player.WalkCycle * 0.5f)));
                 Vector2 shadowDistance = (player.Position - info.Camera.Position) * 0.01f * covered;
