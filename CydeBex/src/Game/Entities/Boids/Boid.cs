@@ -52,7 +52,7 @@ namespace CydeBex.Game.Entities.Boids
         {
             if (other is Tree || other is Rock || other is Water)
             {
-                fearForAwhile = other as Entity;
+                fearForAwhile = other;
             }
 
             base.AfterCollisionWith(other, collision);

@@ -76,7 +76,7 @@ namespace CydeBex.Game.Entities.PlayerPowers
                 size.Y = (1 - size.X / 200) * 8 + 3;
                 for (int i = 0; i < ropeParts.Count; i++)
                 {
-                    float off = (float)(i + 0.5f) / ropeParts.Count;
+                    float off = (i + 0.5f) / ropeParts.Count;
                     ropeParts[i].Active = true;
                     ropeParts[i].Position = player.Position + off * (holding.Position - player.Position);
                     ropeParts[i].Orientation = PhantomUtils.Angle(holding.Position - player.Position);
