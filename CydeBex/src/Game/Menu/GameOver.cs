@@ -29,12 +29,9 @@ namespace CydeBex.Game.Menu
             {
                 base.Update(elapsed);
 
-                GamePadState gamePadState1 = GamePad.GetState(PlayerIndex.One);
                 KeyboardState kbState = Keyboard.GetState();
 
-                GamePadState gamePadState2 = GamePad.GetState(PlayerIndex.One);
-                GamePadButtons buttons2 = gamePadState2.Buttons;
-                if (buttons2.A == ButtonState.Pressed
+                if (GamePad.GetState(PlayerIndex.One).Buttons.A == ButtonState.Pressed
                     || GamePad.GetState(PlayerIndex.Two).Buttons.A == ButtonState.Pressed
                     || GamePad.GetState(PlayerIndex.Three).Buttons.A == ButtonState.Pressed
                     || GamePad.GetState(PlayerIndex.Four).Buttons.A == ButtonState.Pressed

@@ -84,7 +84,6 @@ namespace CydeBex.Game.Entities.Boids
             {
                 Entity potNeighbor = layer.Sheep[i];
 
-                ShapeRenderer comp = potNeighbor.GetComponentByType<ShapeRenderer>();
                 if (Entity != potNeighbor && Vector2.DistanceSquared(myPos, potNeighbor.Position) <= ViewDistance)
                 {
                     Vector2 dif = potNeighbor.Position - myPos;
