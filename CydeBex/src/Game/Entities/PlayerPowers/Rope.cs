@@ -133,9 +133,9 @@ namespace CydeBex.Game.Entities.PlayerPowers
             {
                 if (holding != null)
                 {
-                    Vector2 a = (player.Position + holding.Position) * 0.5f;
+                    Vector2 center = (player.Position + holding.Position) * 0.5f;
                     float angle = PhantomUtils.Angle(player.Position - holding.Position);
-                    Rect.RenderFrame(info, 0, a, size, angle, PhantomUtils.ToColor(0xF4EE55));
+                    Rect.RenderFrame(info, 0, center, size, angle, PhantomUtils.ToColor(0xF4EE55));
                 }
             }
             if (info.Pass == CydeBex.Game.World.PlayState.ABSOLUTE_LAYER)

@@ -85,32 +85,32 @@ namespace CydeBex.Game.Entities.Statics
         private void KillSheep()
         {
             GetAncestor<PlayState>().ParticleEffectExplosion(Position, Color.Black, 4f);
-            var a = GetAncestor<BoidEntityLayer>();
-            for(int i = 0; i < a.Sheep.Count; i++)
+            var layer = GetAncestor<BoidEntityLayer>();
+            for(int i = 0; i < layer.Sheep.Count; i++)
             {
-                Vector2 dif = a.Sheep[i].Position - Position;
+                Vector2 dif = layer.Sheep[i].Position - Position;
                 if (dif.LengthSquared() < radius * radius)
                 {
-                    a.Sheep[i].Mover.Velocity += dif/radius * 500;
-                    a.Sheep[i].AddComponent(new Launched(30));
+                    layer.Sheep[i].Mover.Velocity += dif/radius * 500;
+                    layer.Sheep[i].AddComponent(new Launched(30));
                 }
             }
-            for (int i = 0; i < a.Hunters.Count; i++)
+            for (int i = 0; i < layer.Hunters.Count; i++)
             {
-                Vector2 dif = a.Hunters[i].Position - Position;
+                Vector2 dif = layer.Hunters[i].Position - Position;
                 if (dif.LengthSquared() < radius * radius)
                 {
-                    a.Hunters[i].Mover.Velocity += dif / radius * 500;
-                    a.Hunters[i].AddComponent(new Launched(30));
+                    layer.Hunters[i].Mover.Velocity += dif / radius * 500;
+                    layer.Hunters[i].AddComponent(new Launched(30));
                 }
             }
-            for (int i = 0; i < a.Players.Count; i++)
+            for (int i = 0; i < layer.Players.Count; i++)
             {
-                Vector2 dif = a.Players[i].Position - Position;
+                Vector2 dif = layer.Players[i].Position - Position;
                 if (dif.LengthSquared() < radius * radius)
                 {
-                    a.Players[i].Mover.Velocity += dif / radius * 500;
-                    a.Players[i].AddComponent(new Launched(30));
+                    layer.Players[i].Mover.Velocity += dif / radius * 500;
+                    layer.Players[i].AddComponent(new Launched(30));
                 }
             }
         }

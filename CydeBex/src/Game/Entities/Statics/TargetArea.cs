@@ -97,27 +97,27 @@ namespace CydeBex.Game.Entities.Statics
         }
         void CloneSheep()
         {
-            var te = GetAncestor<BoidEntityLayer>();
+            var layer = GetAncestor<BoidEntityLayer>();
             List<Sheep> toadd = new List<Sheep>();
-            for (int i = 0; i < te.Sheep.Count; i++)
+            for (int i = 0; i < layer.Sheep.Count; i++)
             {
-                if ((te.Sheep[i].Position - Position).LengthSquared() < radius * radius - 16*16)
+                if ((layer.Sheep[i].Position - Position).LengthSquared() < radius * radius - 16*16)
                 {
-                    var s = new Sheep(te.Sheep[i].Position + PhantomUtils.NextVector2(PhantomGame.Randy));
+                    var s = new Sheep(layer.Sheep[i].Position + PhantomUtils.NextVector2(PhantomGame.Randy));
                     toadd.Add(s);
-                    if(te.Sheep[i].GetComponentByType<Zombie>() != null)
+                    if(layer.Sheep[i].GetComponentByType<Zombie>() != null)
                         s.AddComponent(new Zombie());
-                    if (te.Sheep[i].GetComponentByType<SecretWolf>() != null)
+                    if (layer.Sheep[i].GetComponentByType<SecretWolf>() != null)
                     {
                         s.AddComponent(new SecretWolf());
-                        te.Sheep[i].GetComponentByType<SecretWolf>().SetState(WolfState.Revealed);
+                        layer.Sheep[i].GetComponentByType<SecretWolf>().SetState(WolfState.Revealed);
                     }
 
                 }
             }
             for (int i = 0; i < toadd.Count; i++)
             {
-                te.AddComponent(toadd[i]);
+                layer.AddComponent(toadd[i]);
             }
         }
         public override void Render(RenderInfo info)
