@@ -73,8 +73,8 @@ namespace CydeBex.Game.Entities.PlayerPowers
                     {
                         var angle = PhantomUtils.Angle(e.Position - this.player.Position);
                         angle = PhantomUtils.AngleDifference(angle, player.Orientation);
-                        const float angle5 = (float)Math.PI * 0.4f; /* angle of view in radians */
-                        if (Math.Abs(angle) < angle5)
+                        const float angleOfView = (float)Math.PI * 0.4f; /* angle of view in radians */
+                        if (Math.Abs(angle) < angleOfView)
                         {
                             if (e.GetComponentByType<SecretWolf>() != null)
                             {
