@@ -52,7 +52,7 @@ namespace CydeBex.Game.Entities.Boids
         {
             if (other is Tree || other is Rock || other is Water)
             {
-                fearForAwhile = other as Entity;
+                fearForAwhile = other;
             }
 
             base.AfterCollisionWith(other, collision);
@@ -84,7 +84,6 @@ namespace CydeBex.Game.Entities.Boids
             {
                 Entity potNeighbor = layer.Sheep[i];
 
-                ShapeRenderer comp = potNeighbor.GetComponentByType<ShapeRenderer>();
                 if (Entity != potNeighbor && Vector2.DistanceSquared(myPos, potNeighbor.Position) <= ViewDistance)
                 {
                     Vector2 dif = potNeighbor.Position - myPos;
