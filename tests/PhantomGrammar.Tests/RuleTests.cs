@@ -2,6 +2,9 @@ using System.Globalization;
 using PhantomGrammar.GrammarCore;
 using Xunit;
 
+// The evaluator keeps its working lists in static fields, as the library runs one generation at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PhantomGrammar.Tests
 {
     public class RuleTests
