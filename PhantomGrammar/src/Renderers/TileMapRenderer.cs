@@ -400,15 +400,16 @@ namespace PhantomGrammar.Renderers
             }
 
             // handle connections (also those of the tile painted over):
-            if (alphabet.Symbols[alphabetIndex].HasMember("connections") || grid.Symbols[index].HasMember("connections"))
-            {
-                CheckConnections(index, alphabet.Symbols[alphabetIndex].HasMember("connections"));
-            }
+            CheckConnections(index, alphabetIndex);
         }
 
-        // Links the tile to its neighbours of the same symbol if it connects, and unlinks it from all others
-        private void CheckConnections(int index, bool connects)
+        // Links the tile to its neighbours of the same symbol if its alphabet entry connects, and unlinks it from all others
+        private void CheckConnections(int index, int alphabetIndex)
         {
+            bool connects = alphabet.Symbols[alphabetIndex].HasMember("connections");
+            if (!connects && !grid.Symbols[index].HasMember("connections"))
+                return;
+
             int x = index % grid.Width;
             int y = index / grid.Width;
 
@@ -491,10 +492,7 @@ namespace PhantomGrammar.Renderers
 
             SetAlphabetReferences();
 
-            if (alphabet.Symbols[alphabetIndex].HasMember("connections") || grid.Symbols[index].HasMember("connections"))
-            {
-                CheckConnections(index, alphabet.Symbols[alphabetIndex].HasMember("connections"));
-            }
+            CheckConnections(index, alphabetIndex);
         }
 
         internal void MouseMove(Vector2 mousePosition, bool shift, bool control, bool button, int alphabetIndex)
