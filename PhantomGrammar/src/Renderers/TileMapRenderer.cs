@@ -414,43 +414,32 @@ namespace PhantomGrammar.Renderers
             int y = index / grid.Width;
 
             int connections = 0;
-            if (connects && x < grid.Width - 1 && grid.Symbols[index].Label == grid.Symbols[index + 1].Label)
-            {
-                grid.Symbols[index + 1].SetMember("connections", grid.Symbols[index + 1].GetMemberValue<int>("connections", 0) | 4);
+            if (x < grid.Width - 1 && ConnectNeighbour(index, index + 1, 4, connects))
                 connections |= 1;
-            }
-            else if (x < grid.Width - 1 && grid.Symbols[index + 1].HasMember("connections"))
-            {
-                grid.Symbols[index + 1].SetMember("connections", grid.Symbols[index + 1].GetMemberValue<int>("connections", 0) & ~4);
-            }
-            if (connects && y < grid.Height - 1 && grid.Symbols[index].Label == grid.Symbols[index + grid.Width].Label)
-            {
-                grid.Symbols[index + grid.Width].SetMember("connections", grid.Symbols[index + grid.Width].GetMemberValue<int>("connections", 0) | 8);
+            if (y < grid.Height - 1 && ConnectNeighbour(index, index + grid.Width, 8, connects))
                 connections |= 2;
-            }
-            else if (y < grid.Height - 1 && grid.Symbols[index + grid.Width].HasMember("connections"))
-            {
-                grid.Symbols[index + grid.Width].SetMember("connections", grid.Symbols[index + grid.Width].GetMemberValue<int>("connections", 0) & ~8);
-            }
-            if (connects && x > 0 && grid.Symbols[index].Label == grid.Symbols[index - 1].Label)
-            {
-                grid.Symbols[index - 1].SetMember("connections", grid.Symbols[index - 1].GetMemberValue<int>("connections", 0) | 1);
+            if (x > 0 && ConnectNeighbour(index, index - 1, 1, connects))
                 connections |= 4;
-            }
-            else if (x > 0 && grid.Symbols[index - 1].HasMember("connections"))
-            {
-                grid.Symbols[index - 1].SetMember("connections", grid.Symbols[index - 1].GetMemberValue<int>("connections", 0) & ~1);
-            }
-            if (connects && y > 0 && grid.Symbols[index].Label == grid.Symbols[index - grid.Width].Label)
-            {
-                grid.Symbols[index - grid.Width].SetMember("connections", grid.Symbols[index - grid.Width].GetMemberValue<int>("connections", 0) | 2);
+            if (y > 0 && ConnectNeighbour(index, index - grid.Width, 2, connects))
                 connections |= 8;
-            }
-            else if (y > 0 && grid.Symbols[index - grid.Width].HasMember("connections"))
-            {
-                grid.Symbols[index - grid.Width].SetMember("connections", grid.Symbols[index - grid.Width].GetMemberValue<int>("connections", 0) & ~2);
-            }
             grid.Symbols[index].SetMember("connections", connections);
+        }
+
+        // Sets the neighbour's bit towards the tile if the tile connects and both show the same symbol (then true);
+        // otherwise clears that bit where the neighbour keeps connections
+        private bool ConnectNeighbour(int index, int neighbour, int bit, bool connects)
+        {
+            Symbol tile = grid.Symbols[neighbour];
+            if (connects && grid.Symbols[index].Label == tile.Label)
+            {
+                tile.SetMember("connections", tile.GetMemberValue<int>("connections", 0) | bit);
+                return true;
+            }
+            if (tile.HasMember("connections"))
+            {
+                tile.SetMember("connections", tile.GetMemberValue<int>("connections", 0) & ~bit);
+            }
+            return false;
         }
 
         private void StackTile(bool control, int alphabetIndex, int index)
